@@ -1,0 +1,47 @@
+using System.Collections;
+using System.IO;
+using Xunit;
+using ZalroRio;
+
+public class HtmlSanitizerTests
+{
+	// As ChatPlace.CheckMessage drives it.
+	static string Sanitize(string html)
+	{
+		SafeHtmlWriter convertor = new SafeHtmlWriter();
+		convertor.Sinks.Add(new HtmlSkipFilter());
+		convertor.SanitizeHtml(html);
+		return convertor.ToString();
+	}
+
+	[Fact]
+	public void ScriptFramesAndObjectsAreDroppedWithTheirContent()
+	{
+		Assert.Equal("<b >hi</b>", Sanitize("<b>hi</b><script>alert(1)</script><iframe src='x'>in</iframe><object>o</object><embed src='e'><meta http-equiv='refresh'>"));
+	}
+
+	[Fact]
+	public void EventAttributesAndScriptUrlsAreDropped()
+	{
+		Assert.Equal("<a  target='_blank'    title=\"t\">go</a>", Sanitize("<a href=\"javascript:alert(1)\" onclick=\"x()\" title=\"t\">go</a>"));
+		Assert.Equal("<div    class=\"c\">d</div>", Sanitize("<div style='width:expression(alert(1))' id='i' class='c'>d</div>"));
+	}
+
+	[Fact]
+	public void HtmlAndBodyAreUnwrapped()
+	{
+		Assert.Equal("<p >para</p>", Sanitize("<html><head><title>T</title></head><body><p>para</p></body></html>"));
+	}
+
+	[Fact]
+	public void TextIsEncoded()
+	{
+		Assert.Equal("a &lt; b &amp; c &gt; &quot;d&quot;", Sanitize("a < b & c > \"d\""));
+	}
+
+	[Fact]
+	public void EmoticonImageBecomesItsMeaning()
+	{
+		Assert.Equal("hi :)", Sanitize("hi <img src='s.gif' meaning=':)'>"));
+	}
+}
