@@ -261,47 +261,10 @@ namespace ZalroRio
 
 
 		[Serializable]
-		public class TempIdentity : ChatIdentity
+		public class TempIdentity : GeneralChatIdentity
 		{
-			string _name;
-			bool _isanony;
-			string _uniqueid;
-			string _ipaddress;
-			public TempIdentity( string name , bool isanonymous , string uniqueid, string ipaddress )
+			public TempIdentity( string name , bool isanonymous , string uniqueid, string ipaddress ) : base( name , isanonymous , uniqueid , ipaddress )
 			{
-				if( name == null || name.Length == 0 )
-					throw new ArgumentNullException("name");
-				if( uniqueid == null || uniqueid.Length == 0 )
-					throw new ArgumentNullException("uniqueid");
-
-				_name = name;
-				_isanony = isanonymous;
-				_uniqueid = uniqueid;
-				_ipaddress = ipaddress;
-				if( _ipaddress == null )
-				{
-					_ipaddress = "";
-				}
-			}
-
-			public override string DisplayName
-			{
-				get{ return _name;}
-			}
-
-			public override bool IsAnonymous
-			{
-				get{ return _isanony;}
-			}
-
-			public override string UniqueId
-			{
-				get{ return _uniqueid;}
-			}
-
-			public override string IPAddress
-			{
-				get{ return _ipaddress;}
 			}
 		}
 	}

@@ -71,6 +71,7 @@ namespace ZalroRio {
             }
 
             string identity = ChatProvider.Instance.ToUserId(loginName);
+            System.Web.Security.FormsAuthentication.SetAuthCookie(identity, false);
 
             return LoginOK;
         }

@@ -1239,7 +1239,7 @@ namespace ZalroRio
 			{
 				if(Place.IsExpired)
 				{
-					Portal.RemoveStartedPlace(Place);
+					Portal.RemovePlace(Place);
 				}
 			}
 		}

@@ -779,7 +779,7 @@ namespace ZalroRio {
          this.Manager.PushSTCMessage(conn,"LSAGENT_COMMAND",null,"SESSIONDATA",sessionid,data);
       }
       public void SaveCustomerData(ChatConnection conn,string userid,string data) {
-         this.Portal.DataManager.SetCutomerData(userid,data);
+         this.Portal.DataManager.SetCustomerData(userid,data);
          this.Manager.PushSTCMessage(conn,"LSAGENT_COMMAND",null,"CUSTOMERDATA",userid,data);
       }
       public void SaveSessionData(ChatConnection conn,string sessionid,string data) {
