@@ -1,10 +1,30 @@
 using System;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
+using System.Reflection;
 using ZalroRio;
 
 /// <summary>
+/// Where tests/run.sh starts the program: every port moved by ZALRORIO_TEST_OFFSET (0), so that
+/// several checkouts can run their tests at once.
+/// </summary>
+static class Ports
+{
+	public static readonly int Offset = int.Parse(Environment.GetEnvironmentVariable("ZALRORIO_TEST_OFFSET") ?? "0");
+
+	/// <summary>
+	/// The program on 8080, the cluster server on 8090 and its client on 8091.
+	/// </summary>
+	public static string Url(int port, string path)
+	{
+		return "http://127.0.0.1:" + (port + Offset) + "/" + path;
+	}
+}
+
+/// <summary>
 /// The program as its web host starts it (Global.asax), in this process: AppSystem with its
-/// AppPortal on the stand-in of 127.0.0.1:14331 (tests/run.sh starts it), data directory a copy of
+/// AppPortal on the stand-in of 127.0.0.1:14331 (tests/run.sh starts it; SMTP to 2526), data directory a copy of
 /// web/LorriVex_Client/ZalroRio. There is no HttpContext, so the chat places check no licence.
 /// </summary>
 static class InProcess
@@ -22,6 +42,10 @@ static class InProcess
 					string data = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
 					CopyDirectory(Path.Combine(RepoRoot, "web/LorriVex_Client/ZalroRio"), data);
 					ChatSystem.PhysicalDataDirectory = data;
+					NameValueCollection settings = ConfigurationSettings.AppSettings;
+					typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+					settings["ZalroRio.ConnectionString"] = settings["ZalroRio.ConnectionString"].Replace("14331", (14331 + Ports.Offset).ToString());
+					settings["ZalroRio.SmtpPort"] = (2526 + Ports.Offset).ToString();
 					ChatSystem.Start(new AppSystem());
 				}
 			}
