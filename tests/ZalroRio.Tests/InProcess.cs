@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
-using System.Reflection;
+using System.Web.Configuration;
 using ZalroRio;
 
 /// <summary>
@@ -39,13 +37,18 @@ static class InProcess
 			{
 				if (!ChatSystem.HasStarted)
 				{
-					string data = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
+					string app = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
+					string data = Path.Combine(app, "LorriVex_Client/ZalroRio");
 					CopyDirectory(Path.Combine(RepoRoot, "web/LorriVex_Client/ZalroRio"), data);
 					ChatSystem.PhysicalDataDirectory = data;
-					NameValueCollection settings = ConfigurationSettings.AppSettings;
-					typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
-					settings["ZalroRio.ConnectionString"] = settings["ZalroRio.ConnectionString"].Replace("14331", (14331 + Ports.Offset).ToString());
-					settings["ZalroRio.SmtpPort"] = (2526 + Ports.Offset).ToString();
+					// Mono's System.Web, once used, serves all configuration (appSettings, Forms users) from the
+					// hosted application's web.config: the test settings go there, ports moved.
+					string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+					File.WriteAllText(Path.Combine(app, "web.config"), config.Replace("14331", (14331 + Ports.Offset).ToString()).Replace("\"2526\"", "\"" + (2526 + Ports.Offset) + "\""));
+					AppDomain.CurrentDomain.SetData(".appPath", app + "/");
+					AppDomain.CurrentDomain.SetData(".appVPath", "/");
+					AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+					WebConfigurationManager.GetSection("appSettings");
 					ChatSystem.Start(new AppSystem());
 				}
 			}
