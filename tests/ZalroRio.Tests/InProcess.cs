@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Web.Configuration;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 using ZalroRio;
+
+[assembly: Xunit.TestFramework("TestStart", "ZalroRio.Tests")]
 
 /// <summary>
 /// Where tests/run.sh starts the program: every port moved by ZALRORIO_TEST_OFFSET (0), so that
@@ -29,6 +33,25 @@ static class InProcess
 {
 	static readonly object gate = new object();
 
+	/// <summary>
+	/// Mono's System.Web, once used, serves all configuration (appSettings, Forms users) from the
+	/// hosted application's web.config: before any test runs (TestStart), the test settings go
+	/// there, ports moved, with the data directory beside them.
+	/// </summary>
+	public static void Prepare()
+	{
+		string app = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
+		string data = Path.Combine(app, "LorriVex_Client/ZalroRio");
+		CopyDirectory(Path.Combine(RepoRoot, "web/LorriVex_Client/ZalroRio"), data);
+		ChatSystem.PhysicalDataDirectory = data;
+		string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+		File.WriteAllText(Path.Combine(app, "web.config"), config.Replace("14331", (14331 + Ports.Offset).ToString()).Replace("\"2526\"", "\"" + (2526 + Ports.Offset) + "\""));
+		AppDomain.CurrentDomain.SetData(".appPath", app + "/");
+		AppDomain.CurrentDomain.SetData(".appVPath", "/");
+		AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+		WebConfigurationManager.GetSection("appSettings");
+	}
+
 	public static ChatPortal Portal
 	{
 		get
@@ -37,18 +60,6 @@ static class InProcess
 			{
 				if (!ChatSystem.HasStarted)
 				{
-					string app = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
-					string data = Path.Combine(app, "LorriVex_Client/ZalroRio");
-					CopyDirectory(Path.Combine(RepoRoot, "web/LorriVex_Client/ZalroRio"), data);
-					ChatSystem.PhysicalDataDirectory = data;
-					// Mono's System.Web, once used, serves all configuration (appSettings, Forms users) from the
-					// hosted application's web.config: the test settings go there, ports moved.
-					string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-					File.WriteAllText(Path.Combine(app, "web.config"), config.Replace("14331", (14331 + Ports.Offset).ToString()).Replace("\"2526\"", "\"" + (2526 + Ports.Offset) + "\""));
-					AppDomain.CurrentDomain.SetData(".appPath", app + "/");
-					AppDomain.CurrentDomain.SetData(".appVPath", "/");
-					AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
-					WebConfigurationManager.GetSection("appSettings");
 					ChatSystem.Start(new AppSystem());
 				}
 			}
@@ -80,5 +91,16 @@ static class InProcess
 		{
 			CopyDirectory(d, Path.Combine(to, Path.GetFileName(d)));
 		}
+	}
+}
+
+/// <summary>
+/// Made by xunit before any test runs.
+/// </summary>
+public class TestStart : XunitTestFramework
+{
+	public TestStart(IMessageSink sink) : base(sink)
+	{
+		InProcess.Prepare();
 	}
 }
