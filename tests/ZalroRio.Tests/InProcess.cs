@@ -42,8 +42,15 @@ static class InProcess
 					string data = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
 					CopyDirectory(Path.Combine(RepoRoot, "web/LorriVex_Client/ZalroRio"), data);
 					ChatSystem.PhysicalDataDirectory = data;
+					// Under Mono the first use of System.Web (HttpUtility, the program) puts in System.Web's configuration:
+					// its one cached AppSettings lacks this App.config's settings, so they are put there.
+					System.Web.Configuration.WebConfigurationManager.GetSection("appSettings");
 					NameValueCollection settings = ConfigurationSettings.AppSettings;
 					typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+					foreach (KeyValueConfigurationElement e in ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings)
+					{
+						settings[e.Key] = e.Value;
+					}
 					settings["ZalroRio.ConnectionString"] = settings["ZalroRio.ConnectionString"].Replace("14331", (14331 + Ports.Offset).ToString());
 					settings["ZalroRio.SmtpPort"] = (2526 + Ports.Offset).ToString();
 					ChatSystem.Start(new AppSystem());
