@@ -42,8 +42,15 @@ static class InProcess
 					string data = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
 					CopyDirectory(Path.Combine(RepoRoot, "web/LorriVex_Client/ZalroRio"), data);
 					ChatSystem.PhysicalDataDirectory = data;
-					NameValueCollection settings = ConfigurationSettings.AppSettings;
+					// On Mono, System.Web's config system takes over at the first HttpUtility call and then reads appSettings
+					// from a web.config this process lacks; it is put in place here and its one collection filled from App.config.
+					ExeConfigurationFileMap map = new ExeConfigurationFileMap();
+					map.ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+					KeyValueConfigurationCollection own = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).AppSettings.Settings;
+					NameValueCollection settings = (NameValueCollection)System.Web.Configuration.WebConfigurationManager.GetSection("appSettings");
 					typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+					foreach (string key in own.AllKeys)
+						settings[key] = own[key].Value;
 					settings["ZalroRio.ConnectionString"] = settings["ZalroRio.ConnectionString"].Replace("14331", (14331 + Ports.Offset).ToString());
 					settings["ZalroRio.SmtpPort"] = (2526 + Ports.Offset).ToString();
 					ChatSystem.Start(new AppSystem());
