@@ -9,4 +9,15 @@
 	{
 		ZalroRio.ChatSystem.Stop();
 	}
+
+	// Mono's Page wraps an HttpException in HttpUnhandledException (500); .NET keeps its status.
+	void Application_Error(object sender, EventArgs e)
+	{
+		Exception error = Server.GetLastError();
+		if (error is HttpUnhandledException && error.InnerException is HttpException)
+		{
+			Context.ClearError();
+			Context.AddError(error.InnerException);
+		}
+	}
 </script>

@@ -98,6 +98,8 @@ namespace ZalroRio
 		{
             _clientdata = new ClientData();
 
+            // Mono's cache throws when a NotRemovable item is inserted over an existing key.
+            Cache.Remove(ClientId.ToString());
             Cache.Insert(ClientId.ToString(), _clientdata, null, DateTime.MaxValue, TimeSpan.FromMinutes(1), System.Web.Caching.CacheItemPriority.NotRemovable, null);
 		}
 		
