@@ -64,7 +64,7 @@ http {
 	uwsgi_temp_path $state/nginx/uwsgi;
 	scgi_temp_path $state/nginx/scgi;
 	server {
-		ignore_invalid_headers off;
+		ignore_invalid_headers off; # lets the cluster header "ZalroRio.NLB" through
 		listen 127.0.0.1:$port;
 		root $state/web;
 		location / {
