@@ -1,8 +1,7 @@
 using System;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
-using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Web.Configuration;
 using ZalroRio;
 
 /// <summary>
@@ -39,13 +38,20 @@ static class InProcess
 			{
 				if (!ChatSystem.HasStarted)
 				{
-					string data = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
+					string app = Path.Combine(Path.GetTempPath(), "zalrorio-inprocess-" + Guid.NewGuid().ToString("N"));
+					string data = Path.Combine(app, "data");
 					CopyDirectory(Path.Combine(RepoRoot, "web/LorriVex_Client/ZalroRio"), data);
 					ChatSystem.PhysicalDataDirectory = data;
-					NameValueCollection settings = ConfigurationSettings.AppSettings;
-					typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
-					settings["ZalroRio.ConnectionString"] = settings["ZalroRio.ConnectionString"].Replace("14331", (14331 + Ports.Offset).ToString());
-					settings["ZalroRio.SmtpPort"] = (2526 + Ports.Offset).ToString();
+					// Mono's System.Web, once used, answers every configuration read (AppSettings too) from
+					// the web application's web.config; it is made here from App.config with the ports moved.
+					string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+					config = Regex.Replace(config, @"127\.0\.0\.1,\d+", "127.0.0.1," + (14331 + Ports.Offset));
+					config = Regex.Replace(config, "(ZalroRio.SmtpPort\" value=\")\\d+", "${1}" + (2526 + Ports.Offset));
+					File.WriteAllText(Path.Combine(app, "web.config"), config);
+					AppDomain.CurrentDomain.SetData(".appPath", app + "/");
+					AppDomain.CurrentDomain.SetData(".appVPath", "/");
+					AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+					WebConfigurationManager.GetSection("system.web/authentication");
 					ChatSystem.Start(new AppSystem());
 				}
 			}
