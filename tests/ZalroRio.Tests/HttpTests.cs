@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Xml;
 using Xunit;
 
@@ -11,23 +12,9 @@ static class SupportHttp
 {
 	public static string Send(string path, string form, CookieContainer cookies, out int status)
 	{
-		HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Ports.Url(8080, path));
-		req.CookieContainer = cookies ?? new CookieContainer();
-		if (form != null)
-		{
-			req.Method = "POST";
-			req.ContentType = "application/x-www-form-urlencoded";
-			using (StreamWriter w = new StreamWriter(req.GetRequestStream())) w.Write(form);
-		}
-		HttpWebResponse res;
-		try { res = (HttpWebResponse)req.GetResponse(); }
-		catch (WebException ex) when (ex.Response != null) { res = (HttpWebResponse)ex.Response; }
-		using (res)
-		using (StreamReader r = new StreamReader(res.GetResponseStream()))
-		{
-			status = (int)res.StatusCode;
-			return r.ReadToEnd();
-		}
+		HttpWebResponse res = PageHttp.Send(path, cookies, "application/x-www-form-urlencoded", form == null ? null : Encoding.UTF8.GetBytes(form));
+		status = (int)res.StatusCode;
+		return PageHttp.Text(res);
 	}
 
 	public static string Send(string path, string form, CookieContainer cookies = null)
