@@ -82,18 +82,6 @@ public class ClusterTests
 		Assert.Equal("This file is just for NLB service. do not need browse it directly!", new WebClient().DownloadString(Ports.Url(8080, "ChatNLBService.ashx")));
 	}
 
-	class CookieClient : WebClient
-	{
-		public CookieContainer Cookies = new CookieContainer();
-
-		protected override WebRequest GetWebRequest(Uri address)
-		{
-			HttpWebRequest req = (HttpWebRequest)base.GetWebRequest(address);
-			req.CookieContainer = Cookies;
-			return req;
-		}
-	}
-
 	/// <summary>
 	/// A new guest is answered by the client itself ("READY:Guest:id&amp;"); a known one by
 	/// ExecuteRequest, which a client runs on the server.
@@ -101,18 +89,18 @@ public class ClusterTests
 	[Fact]
 	public void SupportVisitOnClientIsAnsweredByServerAndFailsWithoutIt()
 	{
-		CookieClient wc = new CookieClient();
-		string url = Ports.Url(8091, "SupportCustomer.ashx?Type=VISIT");
-		string first = wc.DownloadString(url);
-		string id = wc.Cookies.GetCookies(new Uri(url))["CCUID"].Value;
+		CookieContainer cookies = new CookieContainer();
+		string path = "SupportCustomer.ashx?Type=VISIT";
+		string first = PageHttp.Text(PageHttp.Send(path, cookies, port: 8091));
+		string id = cookies.GetCookies(new Uri(Ports.Url(8091, path)))["CCUID"].Value;
 		Assert.Equal("READY:" + id + "&", first);
-		Assert.Equal("READY:" + id, wc.DownloadString(url));
+		Assert.Equal("READY:" + id, PageHttp.Text(PageHttp.Send(path, cookies, port: 8091)));
 
 		ProcessStartInfo stop = new ProcessStartInfo("bash", Path.Combine(InProcess.RepoRoot, "run/stop.sh"));
 		stop.UseShellExecute = false;
 		stop.EnvironmentVariables["ZALRORIO_PORT"] = (8090 + Ports.Offset).ToString();
 		Process.Start(stop).WaitForExit();
-		WebException x = Assert.Throws<WebException>(() => wc.DownloadString(url));
-		Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)x.Response).StatusCode);
+		using (HttpWebResponse res = PageHttp.Send(path, cookies, port: 8091))
+			Assert.Equal(HttpStatusCode.InternalServerError, res.StatusCode);
 	}
 }

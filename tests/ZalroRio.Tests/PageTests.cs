@@ -8,13 +8,13 @@ using Xunit;
 using ZalroRio;
 
 /// <summary>
-/// HTTP to the pages of the started program (8080), with cookies kept per visitor.
+/// HTTP to the started program (8080 unless told), with cookies kept per visitor.
 /// </summary>
 static class PageHttp
 {
-	public static HttpWebResponse Send(string path, CookieContainer cookies, string contentType = null, byte[] body = null)
+	public static HttpWebResponse Send(string path, CookieContainer cookies, string contentType = null, byte[] body = null, int port = 8080)
 	{
-		HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Ports.Url(8080, path));
+		HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Ports.Url(port, path));
 		req.AllowAutoRedirect = false;
 		req.CookieContainer = cookies ?? new CookieContainer();
 		if (body != null)
