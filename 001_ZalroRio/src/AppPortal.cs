@@ -68,12 +68,20 @@ namespace ZalroRio
 			return base.CreateChannel(name);
 		}
 
+		/// <summary>
+		/// Under the portal's lock, as the scheduler maintains it: what the places queued, their
+		/// PLACEREMOVED events too, is written before the provider closes.
+		/// </summary>
 		public override void Dispose()
 		{
-			base.Dispose();
-			if (_provider != null)
+			lock (this)
 			{
-				_provider.Dispose();
+				base.Dispose();
+				DataManager.Maintain();
+				if (_provider != null)
+				{
+					_provider.Dispose();
+				}
 			}
 		}
 	}

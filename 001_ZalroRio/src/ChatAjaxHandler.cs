@@ -210,7 +210,8 @@ namespace ZalroRio
 							if( r.CompletedSynchronously ) // almost run to here directly
 							{
 								res = place.Manager.EndSyncData( r );
-								return new CompletedAsyncResult(cb,extraData);
+								// BeginSyncData has called cb already.
+								return new CompletedAsyncResult(null,extraData);
 							}
 							else
 								return r;

@@ -39,11 +39,17 @@ namespace ZalroRio
 		}
 
 		/// <summary>
-		/// The guest id "Guest:&lt;guid&gt;" kept in the cookie CCUID; a new one is made when the
-		/// request has none.
+		/// The logged-on user's id; else the guest id "Guest:&lt;guid&gt;" kept in the cookie CCUID,
+		/// a new one made when the request has none.
 		/// </summary>
 		public static string InitUniqueId(out bool isNew)
 		{
+			AppChatIdentity logon = GetLogonIdentity();
+			if (logon != null)
+			{
+				isNew = false;
+				return logon.UniqueId;
+			}
 			HttpContext context = HttpContext.Current;
 			HttpCookie cookie = context.Request.Cookies["CCUID"];
 			if (cookie != null && cookie.Value != null && cookie.Value.StartsWith("Guest:"))

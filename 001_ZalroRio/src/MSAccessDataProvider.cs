@@ -1167,7 +1167,8 @@ namespace ZalroRio
 					 obj.FbTime = (DateTime)rd["FbTime"];
 					 obj.Name = (string)rd["Name"];
 					 obj.DisplayName = (string)rd["DisplayName"];
-					 obj.Email = (string)rd["Email"];
+					 obj.CustomerId = rd["CustomerId"] as string;
+					 obj.Email = rd["Email"].ToString();
 					 obj.Title = (string)rd["Title"];
 					 obj.Content = (string)rd["Content"];
 				 	 obj.Comment = rd["Comment"] as string;
@@ -1202,7 +1203,8 @@ namespace ZalroRio
 					 obj.FbTime = (DateTime)rd["FbTime"];
 					 obj.Name = (string)rd["Name"];
 					 obj.DisplayName = (string)rd["DisplayName"];
-					 obj.Email = (string)rd["Email"];
+					 obj.CustomerId = rd["CustomerId"] as string;
+					 obj.Email = rd["Email"].ToString();
 					 obj.Title = (string)rd["Title"];
 					 obj.Content = (string)rd["Content"];
 				 	 obj.Comment = rd["Comment"] as string;

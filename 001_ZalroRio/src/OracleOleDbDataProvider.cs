@@ -1292,6 +1292,7 @@ namespace ZalroRio
                     feedback.FbTime = (DateTime)dr["FbTime"];
                     feedback.Name = dr["Name"].ToString();
                     feedback.DisplayName = dr["DisplayName"].ToString();
+                    feedback.CustomerId = dr["CustomerId"] as string;
                     feedback.Email = dr["Email"].ToString();
                     feedback.Title = dr["Title"].ToString();
                     feedback.Content = dr["Content"].ToString();
@@ -1320,7 +1321,8 @@ namespace ZalroRio
 					feedback.FbTime=(DateTime)dr["FbTime"];
 					feedback.Name=(string)dr["Name"];
 					feedback.DisplayName=(string)dr["DisplayName"];
-					feedback.Email=(string)dr["Email"];
+					feedback.CustomerId=dr["CustomerId"] as string;
+					feedback.Email=dr["Email"].ToString();
 					feedback.Title=(string)dr["Title"];
 					feedback.Content=(string)dr["Content"];
 					feedback.Comment=dr["f_Comment"] as string;

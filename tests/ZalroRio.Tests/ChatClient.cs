@@ -9,7 +9,7 @@ using ZalroRio;
 /// </summary>
 class ChatClient
 {
-	public readonly ChatPortal Portal = InProcess.Portal;
+	public ChatPortal Portal = InProcess.Portal;
 	public readonly ChatIdentity Identity;
 	public ChatCookie Cookie = new ChatCookie();
 	public ChatPlace Place;

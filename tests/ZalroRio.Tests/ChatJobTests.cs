@@ -108,6 +108,21 @@ public class ChatJobTests
 	}
 
 	[Fact]
+	public void LobbyHistoryShowsAWhisperOnlyToItsSenderAndTarget()
+	{
+		string place = NewLobby();
+		ChatClient ann = new ChatClient("hw-ann"), bob = new ChatClient("hw-bob"), cy = new ChatClient("hw-cy");
+		Assert.Equal("READY", ann.Connect(place));
+		Assert.Equal("READY", bob.Connect(place));
+		bob.Sync(ChatClient.Msg("USER_MESSAGE", "psst", null, "hw-ann", null, "1"));
+		Flush();
+		ann.Sync();
+		Assert.Equal("READY", cy.Connect(place));
+		Assert.Equal(new[] { "psst" }, Texts(ann.Sync(ChatClient.Msg("USER_COMMAND", "LOADHISTORY")), 3).ToArray());
+		Assert.Empty(Texts(cy.Sync(ChatClient.Msg("USER_COMMAND", "LOADHISTORY")), 3));
+	}
+
+	[Fact]
 	public void UserCommandsAndAModeratorsKick()
 	{
 		ChatClient admin = new ChatClient("admin"), dan = new ChatClient("cmd-dan");

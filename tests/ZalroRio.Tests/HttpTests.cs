@@ -46,6 +46,14 @@ public class HttpTests
 	}
 
 	[Fact]
+	public void SyncDataAnswersOneResponse()
+	{
+		XmlDocument doc = new XmlDocument();
+		doc.LoadXml(SupportHttp.Send("ChatAjax.ashx", "METHOD=SYNCDATA&PLACE=GlobalChannel&ARGCOUNT=0&NVCCOUNT=0"));
+		Assert.Equal("Argument null:ConnectionId", doc.DocumentElement.GetAttribute("ServerMessage"));
+	}
+
+	[Fact]
 	public void RequestWithoutPlaceAnswersAnError()
 	{
 		int status;

@@ -125,18 +125,26 @@ public class SupportAgentTests
 	public void DepartmentsAreCreatedStaffedRenamedAndDeleted()
 	{
 		string name = Uid("dept"), renamed = name + "-r";
-		ChatClient agent = Agent(Uid("home"));
+		ChatClient agent = Agent(Uid("home")), other = Agent(Uid("home"));
+		Func<string> tree = () => { ArrayList t = ChatClient.Find(other.Sync(), "LSDEPARTMENTTREE"); return ((string[])t[t.Count - 1])[0]; };
 		Command(agent, "DEPARTMENT_CREATE", name);
+		Assert.Contains(name, tree());
 		string id = Department(name).DepartmentId.ToString();
 		Command(agent, "DEPARTMENT_ADDAGENT", id, "alice");
 		Assert.Equal("alice", Department(name).Agents[0].UserId);
 		Assert.True(Data(dm => dm.IsAgent("alice")));
+		Assert.Contains("userid=\"alice\"", tree());
 		string[] nouser = (string[])ChatClient.Find(Command(agent, "DEPARTMENT_ADDAGENT", id, "nobody-x"), "COMMAND_RETURN")[0];
 		Assert.Equal(new[] { "MESSAGE_ADDAGENT_NOUSER", "nobody-x" }, nouser);
+		Command(agent, "DEPARTMENT_REMOVEAGENT", id, "alice");
+		Assert.DoesNotContain("userid=\"alice\"", tree());
 		Command(agent, "DEPARTMENT_RENAME", id, renamed);
 		Assert.Contains(renamed, ChatApi.GetDepartments());
+		Assert.Contains(renamed, tree());
 		Command(agent, "DEPARTMENT_DELETE", id);
 		Assert.DoesNotContain(renamed, ChatApi.GetDepartments());
+		Assert.DoesNotContain(renamed, tree());
+		other.Disconnect();
 		agent.Disconnect();
 	}
 
@@ -146,7 +154,8 @@ public class SupportAgentTests
 		string title = Uid("fbtitle");
 		ChatClient agent = Agent(Uid("fb"));
 		SupportAgentChannel channel = (SupportAgentChannel)agent.Place;
-		string mail = Mail(title, () => { lock (InProcess.Portal) channel.AddFeedback(null, "Ann", "ann@example.com", title, "the content"); });
+		ChatIdentity ann = new ChatClient(Uid("fb-ann")).Identity;
+		string mail = Mail(title, () => { lock (InProcess.Portal) channel.AddFeedback(ann, "Ann", null, title, "the content"); });
 		Assert.Contains("Feedback from Ann: " + title, mail);
 		Assert.Equal(title, One(agent.Sync(), "FEEDBACK", title)[6]);
 		int id = 0;
@@ -157,6 +166,7 @@ public class SupportAgentTests
 		string[] updated = One(Command(agent, "FEEDBACK_COMMENT", id.ToString(), "answered"), "FEEDBACKUPDATE", title);
 		Assert.Equal(new[] { "answered", agent.Identity.DisplayName }, new[] { updated[8], updated[9] });
 		Assert.Equal("answered", Data(dm => dm.LoadFeedback(id)).Comment);
+		Assert.Equal(ann.UniqueId, Data(dm => dm.LoadFeedback(id)).CustomerId);
 		One(Command(agent, "FEEDBACK_DELETE", id.ToString()), "FEEDBACKDELETE", title);
 		Assert.Null(Data(dm => dm.LoadFeedback(id)));
 		agent.Disconnect();

@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Security.Principal;
 using System.Threading;
+using System.Web;
 using Xunit;
 using ZalroRio;
 
@@ -60,6 +63,43 @@ public class SupportCustomerTests
 		Assert.Equal(cid, logged[0].SenderId);
 		agentInSession.Disconnect();
 		customer.Disconnect();
+		agent.Disconnect();
+	}
+
+	/// <summary>
+	/// SupportCustomer.ashx in-process, for the logged-on user of that name.
+	/// </summary>
+	static string AsUser(string user, string query)
+	{
+		StringWriter body = new StringWriter();
+		HttpContext context = new HttpContext(new HttpRequest("SupportCustomer.ashx", "http://127.0.0.1/SupportCustomer.ashx", query), new HttpResponse(body));
+		context.User = new GenericPrincipal(new GenericIdentity(user, "Forms"), new string[0]);
+		HttpContext.Current = context;
+		try
+		{
+			new SupportCustomerHandler().ProcessRequest(context);
+		}
+		finally
+		{
+			HttpContext.Current = null;
+		}
+		return body.ToString();
+	}
+
+	[Fact]
+	public void LoggedOnCustomerAcceptsOrRejectsAnAgentsInvitation()
+	{
+		ChatClient agent = SupportAgentTests.Agent(SupportAgentTests.Uid("inv"));
+		string ann = SupportAgentTests.Uid("ann"), bob = SupportAgentTests.Uid("bob");
+		foreach (string user in new[] { ann, bob })
+		{
+			Assert.Equal("READY:" + user, AsUser(user, "Type=VISIT"));
+			agent.Sync(ChatClient.Msg("LSAGENT_COMMAND", "INVITECUSTOMER", user));
+			Assert.StartsWith("INVITE:", AsUser(user, "Type=VISIT"));
+		}
+		Assert.Equal("READY:SupportSession:" + ann, AsUser(ann, "Type=ACCEPT"));
+		Assert.Equal("READY", AsUser(bob, "Type=REJECT"));
+		SupportAgentTests.One(agent.Sync(), "LSCUSTOMER_REJECTINVITE", bob);
 		agent.Disconnect();
 	}
 }

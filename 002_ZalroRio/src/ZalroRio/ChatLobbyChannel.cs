@@ -108,6 +108,11 @@ namespace ZalroRio
 			Manager.PushSTCMessage(conn, "HISTORY_BEGIN", null);
 			foreach (ChatMsgData msg in Portal.DataManager.LoadChannelHistoryMessages(PlaceName, HistoryCount, DateTime.Now.AddDays(-HistoryDay)))
 			{
+				// A whisper goes only to its sender and its target.
+				if (msg.Whisper && String.Compare(msg.SenderId, conn.Identity.UniqueId, true) != 0 && String.Compare(msg.TargetId, conn.Identity.UniqueId, true) != 0)
+				{
+					continue;
+				}
 				Manager.PushSTCMessage(conn, "USER_MESSAGE", null, "", msg.SenderId, msg.Sender, msg.Text, msg.Html, msg.TargetId, msg.Target, msg.Whisper ? "1" : "0", msg.Time.ToUniversalTime().Ticks.ToString());
 			}
 			Manager.PushSTCMessage(conn, "HISTORY_END", null);

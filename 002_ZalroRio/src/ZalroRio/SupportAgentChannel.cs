@@ -184,20 +184,25 @@ namespace ZalroRio {
             }
             else if (function == "DEPARTMENT_CREATE") { //type,name
                this.Portal.DataManager.AddDepartment(args[1]);
+               this.SendDepartmentTree();
                return true;
             }
             else if (function == "DEPARTMENT_DELETE") { //type,departmentid
                this.Portal.DataManager.RemoveDepartment(args[1]);
+               this.SendDepartmentTree();
                return true;
             }
             else if (function == "DEPARTMENT_RENAME") { //type,departmentid,name
                this.Portal.DataManager.RenameDepartment(args[1],args[2]);
+               this.SendDepartmentTree();
                return true;
             }
             else if (function == "DEPARTMENT_ADDAGENT") { //type,departmentid,agentname
                string userid = this.Portal.DataManager.IsMemberDisplayName(args[2]);
-               if (userid != null)
+               if (userid != null) {
                   this.Portal.DataManager.AddAgent(args[1],userid);
+                  this.SendDepartmentTree();
+               }
                else {
                   this.Manager.PushSTCMessage(conn,"COMMAND_RETURN",null,"MESSAGE_ADDAGENT_NOUSER", args[2]);
                }
@@ -205,6 +210,7 @@ namespace ZalroRio {
             }
             else if (function == "DEPARTMENT_REMOVEAGENT") { //type,departmentid,agentuserid
                this.Portal.DataManager.RemoveAgent(args[1],args[2]);
+               this.SendDepartmentTree();
                return true;
             }
             else if (function == "CHANGETOOFFLINE") { //type,agentuserid
