@@ -4,7 +4,5 @@
 <body>
 <h1>[[UI_AdminConsole]]</h1>
 <p>[[UI_AdminWelcome]] <%= Server.HtmlEncode(User.Identity.Name) %></p>
-<%-- UI_AdminNotes has no text in Languages/en-us.xml: ResourceContext shows it as {UI_AdminNotes}. --%>
-<p>[[UI_AdminNotes]]</p>
 </body>
 </html>

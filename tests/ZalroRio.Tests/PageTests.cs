@@ -4,6 +4,8 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Web;
+using System.Web.UI;
 using Xunit;
 using ZalroRio;
 
@@ -136,8 +138,24 @@ public class PageTests
 	{
 		string html = PageHttp.Text(PageHttp.Send("ChatAdmin.aspx", PageHttp.Logon("admin", "adminpass")));
 		Assert.Contains("<h1>Administration</h1>", html);
-		Assert.Contains("{UI_AdminNotes}", html);
 		Assert.DoesNotContain("[[", html);
+	}
+
+	[Fact]
+	public void ResourceContextShowsAnUnknownKeyInBraces()
+	{
+		// ResourceContext takes the strings of the started ChatSystem and the response of the current HttpContext.
+		Assert.NotNull(InProcess.Portal);
+		HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null));
+		try
+		{
+			ResourceContext rc = new ResourceContext(new HtmlTextWriter(TextWriter.Null), new System.Globalization.CultureInfo("en-US"));
+			Assert.Equal("Administration {UI_NoSuchKey}", rc.ReplaseWithResource("[[UI_AdminConsole]] [[UI_NoSuchKey]]"));
+		}
+		finally
+		{
+			HttpContext.Current = null;
+		}
 	}
 
 	[Fact]
