@@ -198,6 +198,14 @@ public class SupportAgentTests
 		ChatClient agentInSession = new ChatClient(agent.Identity);
 		Assert.Equal("READY", customer.Connect(place));
 		Assert.Equal("READY", agentInSession.Connect(place));
+		customer.Sync(ChatClient.Msg("USER_MESSAGE", "hello " + name, null, null, null, "0"));
+		ChatMsgData[] logged = new ChatMsgData[0];
+		for (int i = 0; i < 100 && logged.Length == 0; i++)
+		{
+			Thread.Sleep(50);
+			logged = Data(dm => dm.LoadSessionMessages(dm.GetLastSession(cid).SessionId));
+		}
+		Assert.Equal(new[] { "hello " + name, cid }, new[] { Assert.Single(logged).Text, logged[0].SenderId });
 		Assert.Single(ChatClient.Find(customer.Sync(ChatClient.Msg("LSCUSTOMER_COMMAND", "SETAGENTRATING", "4")), "LSAGENTRATING"));
 
 		string[] session = (string[])ChatClient.Find(Command(agent, "LOADCUSTOMERSESSIONS", cid), "CUSTOMERSESSION")[0];
