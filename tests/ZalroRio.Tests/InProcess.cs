@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.Principal;
+using System.Web;
 using System.Web.Configuration;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -65,6 +67,30 @@ static class InProcess
 			}
 			return ChatSystem.Instance.GetCurrentPortal();
 		}
+	}
+
+	/// <summary>
+	/// Runs call with HttpContext.Current a request for path (query) by the logged-on Forms user
+	/// (none when null), as the web host would; returns what it wrote to the response.
+	/// </summary>
+	public static string InRequest(string path, string query, string user, Action<HttpContext> call)
+	{
+		StringWriter body = new StringWriter();
+		HttpContext context = new HttpContext(new HttpRequest(path, "http://127.0.0.1/" + path, query), new HttpResponse(body));
+		if (user != null)
+		{
+			context.User = new GenericPrincipal(new GenericIdentity(user, "Forms"), new string[0]);
+		}
+		HttpContext.Current = context;
+		try
+		{
+			call(context);
+		}
+		finally
+		{
+			HttpContext.Current = null;
+		}
+		return body.ToString();
 	}
 
 	public static string RepoRoot

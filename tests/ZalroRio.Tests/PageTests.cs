@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
 using System.Web.UI;
 using Xunit;
 using ZalroRio;
@@ -146,16 +145,11 @@ public class PageTests
 	{
 		// ResourceContext takes the strings of the started ChatSystem and the response of the current HttpContext.
 		Assert.NotNull(InProcess.Portal);
-		HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null));
-		try
+		InProcess.InRequest("", "", null, c =>
 		{
 			ResourceContext rc = new ResourceContext(new HtmlTextWriter(TextWriter.Null), new System.Globalization.CultureInfo("en-US"));
 			Assert.Equal("Administration {UI_NoSuchKey}", rc.ReplaseWithResource("[[UI_AdminConsole]] [[UI_NoSuchKey]]"));
-		}
-		finally
-		{
-			HttpContext.Current = null;
-		}
+		});
 	}
 
 	[Fact]

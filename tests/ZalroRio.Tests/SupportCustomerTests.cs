@@ -1,8 +1,5 @@
 using System;
-using System.IO;
 using System.Net;
-using System.Security.Principal;
-using System.Web;
 using Xunit;
 using ZalroRio;
 
@@ -23,19 +20,7 @@ public class SupportCustomerTests
 	/// </summary>
 	static string AsUser(string user, string query)
 	{
-		StringWriter body = new StringWriter();
-		HttpContext context = new HttpContext(new HttpRequest("SupportCustomer.ashx", "http://127.0.0.1/SupportCustomer.ashx", query), new HttpResponse(body));
-		context.User = new GenericPrincipal(new GenericIdentity(user, "Forms"), new string[0]);
-		HttpContext.Current = context;
-		try
-		{
-			new SupportCustomerHandler().ProcessRequest(context);
-		}
-		finally
-		{
-			HttpContext.Current = null;
-		}
-		return body.ToString();
+		return InProcess.InRequest("SupportCustomer.ashx", query, user, c => new SupportCustomerHandler().ProcessRequest(c));
 	}
 
 	[Fact]
