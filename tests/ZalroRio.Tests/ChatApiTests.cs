@@ -65,8 +65,8 @@ public class ChatApiTests
 	public void AnIPRuleThatDeniesAnAddressKicksItsConnect()
 	{
 		string ip = "10.201." + new Random().Next(256) + "." + new Random().Next(256);
-		IChatRule rule = ChatApi.AddIPRule(ip, 0, "Deny");
-		Assert.Contains(ChatApi.GetIPRules(), r => r.RuleId == rule.RuleId && r.Expression == ip);
+		IChatRule rule = ChatApi.AddIPRule(ip, 5, "Deny");
+		Assert.Contains(ChatApi.GetIPRules(), r => r.RuleId == rule.RuleId && r.Expression == ip && r.Sort == 5);
 		Assert.Equal("KICK", new ChatClient(Uid("ipuser"), true, ip).Connect("GlobalChannel"));
 		rule.Mode = "Allow";
 		ChatApi.UpdateIPRule(rule);

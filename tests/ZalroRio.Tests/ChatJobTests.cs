@@ -78,6 +78,7 @@ public class ChatJobTests
 		{
 			ChatApi.RemoveBadWord(rule.RuleId);
 		}
+		Assert.Equal("ERROR", new ChatClient(cy.Identity) { Place = cy.Place, Cookie = ben.Cookie }.Disconnect());
 		Assert.Equal("READY", ben.Disconnect());
 		Assert.Equal("USER", First(ann.Sync(), "ITEM_REMOVED")[0]);
 		ben.Sync();

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -53,6 +54,26 @@ public class ClusterTests
 		{
 			AppDomain.CurrentDomain.SetData("result", x.Message);
 		}
+	}
+
+	static void CountMessages()
+	{
+		int total;
+		ChatApi.GetMessages("Lobby", "ClusterCount", 1, 0, out total);
+		AppDomain.CurrentDomain.SetData("result", total.ToString());
+	}
+
+	[Fact]
+	public void MessagesPagedOnClientAreCountedOnServer()
+	{
+		using (SqlConnection conn = new SqlConnection("Server=127.0.0.1," + (14330 + Ports.Offset) + ";Database=ZalroRio;User Id=sa;Password=zalrorio;"))
+		{
+			conn.Open();
+			new SqlCommand("DELETE FROM ZalroRio_LogMessage WHERE Place='ClusterCount'", conn).ExecuteNonQuery();
+			new SqlCommand("INSERT INTO ZalroRio_LogMessage (MsgTime,Location,Place,Whisper,Text) VALUES (GETDATE(),'lobby','ClusterCount',0,'one')", conn).ExecuteNonQuery();
+			new SqlCommand("INSERT INTO ZalroRio_LogMessage (MsgTime,Location,Place,Whisper,Text) VALUES (GETDATE(),'lobby','ClusterCount',0,'two')", conn).ExecuteNonQuery();
+		}
+		Assert.Equal("2", OnClient(CountMessages));
 	}
 
 	[Fact]

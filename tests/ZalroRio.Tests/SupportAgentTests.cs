@@ -217,6 +217,7 @@ public class SupportAgentTests
 		}
 		Assert.Equal(new[] { "hello " + name, cid }, new[] { Assert.Single(logged).Text, logged[0].SenderId });
 		Assert.Single(ChatClient.Find(customer.Sync(ChatClient.Msg("LSCUSTOMER_COMMAND", "SETAGENTRATING", "4")), "LSAGENTRATING"));
+		Assert.Equal("INVALIDCOMMAND", ChatJobTests.First(customer.Sync(ChatClient.Msg("LSAGENT_COMMAND", "SENDFILE", "a.txt", "aGk=")), "SYS_ERROR_MESSAGE")[0]);
 
 		string[] session = (string[])ChatClient.Find(Command(agent, "LOADCUSTOMERSESSIONS", cid), "CUSTOMERSESSION")[0];
 		Assert.Equal(new[] { agent.Identity.UniqueId, cid, name, "4" }, new[] { session[3], session[4], session[5], session[12] });

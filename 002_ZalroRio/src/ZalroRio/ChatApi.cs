@@ -354,8 +354,6 @@ namespace ZalroRio
 		{
             if (ClusterSupport.IsClusterClient)
             {
-                // sort is forwarded to the server, but the local path below never assigns it to
-                // the rule.
                 return (IChatRule)ClusterSupport.ExecuteCurrentMethod(new object[] { exp, sort, mode });
             }
             
@@ -366,6 +364,7 @@ namespace ZalroRio
 
                 rule.Category = "IPRule";
                 rule.Expression = exp;
+                rule.Sort = sort;
                 rule.Mode = mode;
 
                 portal.DataManager.CreateRule(rule);
@@ -535,10 +534,11 @@ namespace ZalroRio
         {
             if (ClusterSupport.IsClusterClient)
             {
-                // An out parameter must be assigned before the forward; only the returned array
-                // comes back from the server, so a cluster client always sees totalcount as 0.
-                totalcount = 0;
-                return (ChatMsgData[])ClusterSupport.ExecuteCurrentMethod(new object[] { location, placename, pagesize, pageindex, totalcount });
+                // The server's totalcount comes back in the argument array.
+                object[] args = new object[] { location, placename, pagesize, pageindex, 0 };
+                ChatMsgData[] msgs = (ChatMsgData[])ClusterSupport.ExecuteCurrentMethod(args);
+                totalcount = (int)args[4];
+                return msgs;
             }
             
             ChatPortal portal = ChatSystem.Instance.GetCurrentPortal();
@@ -731,9 +731,9 @@ namespace ZalroRio
                 ChatPlaceUser[] users = agentchannel.GetAllUsers();
                 foreach (ChatPlaceUser user in users)
                 {
-                    // "Ready" means the status is exactly "ONLINE", compared case-sensitively;
-                    // unlike HasReadyAgents, AppearOffline is not checked here.
-                    if (user.OnlineStatus == "ONLINE")
+                    // "Ready" means the status is exactly "ONLINE", compared case-sensitively,
+                    // and the agent does not appear offline, as in HasReadyAgents.
+                    if (!user.AppearOffline && user.OnlineStatus == "ONLINE")
                     {
                         foreach (SupportAgent temp in dept.Agents)
                         {

@@ -188,7 +188,7 @@ namespace ZalroRio
 				if(!isModer && !IgnorePlaceQueue(identity))
 				{
 					queuepos = QueueConnection(conn);
-					if(queuepos!=-1)
+					if(queuepos>=0)
 					{
 						res.ReturnCode="INQUEUE";
 						res.QueuePosition = queuepos;
@@ -259,6 +259,20 @@ namespace ZalroRio
 			if(conn==null)
 			{
 				res.ReturnCode="NOCONNECTION";
+				return res;
+			}
+
+			if(identity!=conn.Identity)
+			{
+				res.ReturnCode="ERROR";
+				res.ServerMessage="INVALIDIDENTITY";
+				return res;
+			}
+
+			if(conn.ConnectionKey!=cookie.ConnectionKey)
+			{
+				res.ReturnCode="NOCONNECTION";
+				res.ServerMessage="key";
 				return res;
 			}
 
@@ -833,7 +847,10 @@ namespace ZalroRio
 			else
 			{
 				ChatPlaceUser target = Place.FindUser(targetid);
-				PushSTCMessage(target.Connection,"USER_BROADCAST",null,args);				
+				if(target!=null)
+				{
+					PushSTCMessage(target.Connection,"USER_BROADCAST",null,args);
+				}
 			}
 
 			return true;

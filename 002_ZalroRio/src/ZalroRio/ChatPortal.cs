@@ -313,7 +313,7 @@ namespace ZalroRio
             return channel;
         }
 
-        public void AddPlace(ChatPlace place)
+        public void AddPlace(ChatChannel place)
         {
             String n = place.PlaceName.ToLower();
             // Hashtable.Add throws if a place with that name is already registered, unlike the

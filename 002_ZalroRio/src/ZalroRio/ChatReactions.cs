@@ -47,6 +47,8 @@ namespace ZalroRio {
                 // first one and its sender and reaction map.
                 while (order.Count > Capacity) {
                     string evicted = order.Dequeue();
+                    // A forgotten id tracked again stands later in the queue too: its stale entry frees only the slot.
+                    if (order.Contains(evicted)) continue;
                     messages.Remove(evicted);
                     senders.Remove(evicted);
                 }

@@ -54,7 +54,7 @@ namespace ZalroRio
 
 		/// <summary>
 		/// Runs the calling method on the cluster server with these arguments and returns its
-		/// result; the server's error is thrown here.
+		/// result; the server's error is thrown here. Out arguments come back in args.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static object ExecuteCurrentMethod(params object[] args)
@@ -73,6 +73,7 @@ namespace ZalroRio
 			{
 				throw new Exception((string)answer[1]);
 			}
+			((object[])answer[2]).CopyTo(args, 0);
 			return answer[0];
 		}
 
@@ -107,12 +108,13 @@ namespace ZalroRio
 
 		/// <summary>
 		/// The server side: runs the requested [ChatServerType] method and returns its result, or
-		/// the error's message, serialized.
+		/// the error's message, serialized, with the arguments as the method left them.
 		/// </summary>
 		public static byte[] ProcessHttpRequest(Stream stream, string protocol)
 		{
 			object result = null;
 			string error = null;
+			object[] args = new object[0];
 			try
 			{
 				if (!IsClusterServer)
@@ -131,7 +133,8 @@ namespace ZalroRio
 				ChatServerTypeAttribute.ValidateMethod(method);
 				try
 				{
-					result = method.Invoke(null, (object[])request[3]);
+					args = (object[])request[3];
+					result = method.Invoke(null, args);
 				}
 				catch (TargetInvocationException x)
 				{
@@ -142,7 +145,7 @@ namespace ZalroRio
 			{
 				error = x.Message;
 			}
-			return Serialize(new object[] { result, error });
+			return Serialize(new object[] { result, error, args });
 		}
 
 		/// <summary>

@@ -92,9 +92,9 @@ namespace ZalroRio
 					string x=range[0];
 					if(x=="*") // just optimize for fast if a * is specified
 					{
-						if(testonly)
+						if(testonly || Not)
 							continue;
-						return !Not;
+						return true;
 					}
 					else
 					{

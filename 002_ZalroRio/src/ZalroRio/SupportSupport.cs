@@ -593,7 +593,7 @@ namespace ZalroRio
 
         public override bool PreProcessCTSMessage(ChatConnection conn, string msgid, string[] args, NameValueCollection nvc)
         {
-            if (msgid == "LSAGENT_COMMAND" && args[0] == "SENDFILE")
+            if (msgid == "LSAGENT_COMMAND" && args[0] == "SENDFILE" && this.Portal.DataManager.IsAgent(conn.Identity.UniqueId))
             {
                 this.SaveFile(conn, args[1], args[2]);
                 return true;
