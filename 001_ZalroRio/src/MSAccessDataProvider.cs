@@ -72,7 +72,7 @@ namespace ZalroRio
 
 		        // Formats the DateTime as text, e.g. 2020-01-02 03:04:05, for the database to read
 		        // as a date.
-		        pcoll.Add(pname, OleDbType.Char, 18).Value = dt.ToString("yyyy-MM-dd HH:mm:ss");
+		        pcoll.Add(pname, OleDbType.Char, 19).Value = dt.ToString("yyyy-MM-dd HH:mm:ss");
 			}else
 		        pcoll.Add(pname, obj);
 		}
@@ -104,7 +104,7 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			if(data==null)
 			{
-				cmd.CommandText="DELETE "+prefix+"Settings WHERE SettingName=@Name";
+				cmd.CommandText="DELETE FROM "+prefix+"Settings WHERE SettingName=@Name";
 				SetParameter(cmd.Parameters,"@Name",name);
 				cmd.ExecuteNonQuery();
 			}else
@@ -347,7 +347,7 @@ namespace ZalroRio
 		public void DeleteLobby(IChatLobby ilobby)
 		{
 			OleDbCommand cmd=CreateCommand();
-			cmd.CommandText="DELETE "+prefix+"Lobby WHERE LobbyId=@lobbyid";
+			cmd.CommandText="DELETE FROM "+prefix+"Lobby WHERE LobbyId=@lobbyid";
 			SetParameter(cmd.Parameters,"@lobbyid",ilobby.LobbyId);
 			cmd.ExecuteNonQuery();
 		}
@@ -452,7 +452,7 @@ namespace ZalroRio
 		public void DeleteRule(IChatRule irule)
 		{
 			OleDbCommand cmd=CreateCommand();
-			cmd.CommandText="DELETE "+prefix+"Rule WHERE RuleId=@ruleid";
+			cmd.CommandText="DELETE FROM "+prefix+"Rule WHERE RuleId=@ruleid";
 			SetParameter(cmd.Parameters,"@ruleid",irule.RuleId);
 			cmd.ExecuteNonQuery();
 		}
@@ -727,7 +727,7 @@ namespace ZalroRio
 		{
  			StringBuilder sb=new StringBuilder();
 			OleDbCommand cmd=CreateCommand();
-			sb.Append("DELETE ");
+			sb.Append("DELETE FROM ");
 			sb.Append(prefix);
 			sb.Append("InstantMessage ");
 			sb.Append("WHERE 1=1");
@@ -1019,7 +1019,7 @@ namespace ZalroRio
 		{
 	    	OleDbCommand cmd=CreateCommand();
 	    	StringBuilder sb=new StringBuilder();
-	    	sb.Append("DELETE ").Append(prefix).Append("SupportSession WHERE BeginTime>=@start AND BeginTime<=@endtime");
+	    	sb.Append("DELETE FROM ").Append(prefix).Append("SupportSession WHERE BeginTime>=@start AND BeginTime<=@endtime");
    		    SetParameter(cmd.Parameters,"@start",start);
    		    SetParameter(cmd.Parameters,"@endtime",endtime);
 
@@ -1149,8 +1149,7 @@ namespace ZalroRio
 
 		}
 		/// <summary>
-		/// With history false, only feedback with no CommentBy is returned. CustomerId is not read
-		/// back into the objects.
+		/// With history false, only feedback with no CommentBy is returned.
 		/// </summary>
 		public  SupportFeedback[] LoadFeedbacks(bool history)
 		{
@@ -1315,7 +1314,7 @@ namespace ZalroRio
 			if(value==null)
 			{
 				SetParameter(cmd.Parameters,"@userid",userid);
-				cmd.CommandText = "DELETE "+prefix+"SupportCustomer WHERE CustomerId=@userid";
+				cmd.CommandText = "DELETE FROM "+prefix+"SupportCustomer WHERE CustomerId=@userid";
  				cmd.ExecuteNonQuery();
 			}else
 			{
