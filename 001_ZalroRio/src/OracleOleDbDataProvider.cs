@@ -54,7 +54,7 @@ namespace ZalroRio
 				{
 					for(int j=0;j<16;j++)
 					{
-						Strs[i+j*16]=hex[i].ToString()+hex[j].ToString();
+						Strs[i*16+j]=hex[i].ToString()+hex[j].ToString();
 					}
 				}
 			}
@@ -180,7 +180,7 @@ namespace ZalroRio
 			{
 				sb.Append(Bytes.Strs[value[i]]);
 			}
-			return sb.ToString() ;
+			return "HEXTORAW('"+sb.ToString()+"')" ;
 		}
 
 
@@ -198,7 +198,7 @@ namespace ZalroRio
 			if ( double.IsNaN ( value ) )
 				throw new ArgumentException( "number value is NaN" ) ;
 
-			return value.ToString() ;
+			return value.ToString(System.Globalization.CultureInfo.InvariantCulture) ;
         }
 		#endregion
 
@@ -736,13 +736,7 @@ namespace ZalroRio
 
             StringBuilder sb = new StringBuilder();
 
-            sb.Append("SELECT ");
-            if (pagesize > 0 && pagesize < Int32.MaxValue)
-            {
-                sb.Append("TOP ");
-                sb.Append(pagesize);
-                sb.Append(" ");
-            }
+            sb.Append("SELECT * FROM (SELECT ");
             sb.Append("MessageId,MsgTime,SenderId,Sender,TargetId,Target,f_Offline,Text,Html ");
             sb.Append("From ");
             sb.Append(prefix);
@@ -806,7 +800,12 @@ namespace ZalroRio
                 SetParameter(cmd, "@ownerid", ownerid);
             }
 
-            sb.Append("ORDER BY MsgTime DESC");
+            sb.Append("ORDER BY MsgTime DESC)");
+            if (pagesize > 0 && pagesize < Int32.MaxValue)
+            {
+                sb.Append(" WHERE rownum<=");
+                sb.Append(pagesize);
+            }
 
             cmd.CommandText = sb.ToString();
             ApplyParameters(cmd);
@@ -1042,9 +1041,9 @@ namespace ZalroRio
 					session.SessionId=Convert.ToInt32(dr["SessionId"]);
 					session.BeginTime=(DateTime)dr["BeginTime"];
 					session.DepartmentId=Convert.ToInt32(dr["DepartmentId"]);
-					session.AgentUserId=(string)dr["AgentUserId"];
+					session.AgentUserId=dr["AgentUserId"].ToString();
 					session.CustomerId=(string)dr["CustomerId"];
-					session.DisplayName=(string)dr["DisplayName"];
+					session.DisplayName=dr["DisplayName"].ToString();
 					session.ActiveTime=(DateTime)dr["ActiveTime"];
 					session.Email=dr["Email"].ToString();
 					session.IPAddress=dr["IPAddress"].ToString();
@@ -1319,12 +1318,12 @@ namespace ZalroRio
 					SupportFeedback feedback=new SupportFeedback();
 					feedback.FeedbackId=Convert.ToInt32(dr["FeedbackId"]);
 					feedback.FbTime=(DateTime)dr["FbTime"];
-					feedback.Name=(string)dr["Name"];
-					feedback.DisplayName=(string)dr["DisplayName"];
+					feedback.Name=dr["Name"].ToString();
+					feedback.DisplayName=dr["DisplayName"].ToString();
 					feedback.CustomerId=dr["CustomerId"] as string;
 					feedback.Email=dr["Email"].ToString();
-					feedback.Title=(string)dr["Title"];
-					feedback.Content=(string)dr["Content"];
+					feedback.Title=dr["Title"].ToString();
+					feedback.Content=dr["Content"].ToString();
 					feedback.Comment=dr["f_Comment"] as string;
 					feedback.CommentBy=dr["CommentBy"] as string;
 					return feedback;
@@ -1456,10 +1455,13 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			SetParameter(cmd,"@date",dtExpire);
 			cmd.CommandText="DELETE FROM "+prefix+"SupportMessage WHERE MsgTime<@date";
+			ApplyParameters(cmd);
 			cmd.ExecuteNonQuery();
 			cmd.CommandText="DELETE FROM "+prefix+"InstantMessage WHERE MsgTime<@date";
+			ApplyParameters(cmd);
 			cmd.ExecuteNonQuery();
 			cmd.CommandText="DELETE FROM "+prefix+"LogMessage WHERE MsgTime<@date";
+			ApplyParameters(cmd);
 			cmd.ExecuteNonQuery();
 		}
 
@@ -1533,7 +1535,7 @@ namespace ZalroRio
             using (OleDbDataReader dr = cmd.ExecuteReader())
             {
                 while (dr.Read())
-                    ids.Add(dr.GetInt32(0));
+                    ids.Add(Convert.ToInt32(dr.GetValue(0)));
             }
             totalcount = ids.Count;
 
@@ -1561,7 +1563,7 @@ namespace ZalroRio
                 while (dr.Read())
                 {
                     ChatMsgData data = new ChatMsgData();
-                    data.MessageId = dr.GetInt32(0);
+                    data.MessageId = Convert.ToInt32(dr.GetValue(0));
                     data.Text = Convert.ToString(dr["Text"]);
                     data.Html = Convert.ToString(dr["Html"]);
                     data.Sender = Convert.ToString(dr["Sender"]);
@@ -1571,7 +1573,7 @@ namespace ZalroRio
                     data.Time = Convert.ToDateTime(dr["MsgTime"]);
                     if (ordLocation != -1) data.Location = dr.GetString(ordLocation);
                     if (ordPlace != -1) data.PlaceName = dr.GetString(ordPlace);
-                    if (ordWhisper != -1) data.Whisper = dr.GetInt32(ordWhisper) != 0;
+                    if (ordWhisper != -1) data.Whisper = Convert.ToInt32(dr.GetValue(ordWhisper)) != 0;
                     result.Add(data);
                 }
             }
