@@ -32,7 +32,7 @@ internal class SafeHtmlWriter : StringWriter
 		doc.LoadXml("<xml xmlns:v='urn:schemas-microsoft-com:vml' xmlns:o='urn:schemas-microsoft-com:office:office' xmlns:V='urn:schemas-microsoft-com:vml' xmlns:O='urn:schemas-microsoft-com:office:office'></xml>");
 		SafeHtmlParser.ParseHtml(doc.DocumentElement,source_html);
 		this.WriteNodes(doc.DocumentElement.ChildNodes);
-		return doc.InnerText;
+		return this.ToString();
 	}
 	
 	// conform XSLT
@@ -136,10 +136,12 @@ internal class SafeHtmlWriter : StringWriter
 		if(Name=="id" || Name=="name")
 			return;
 
-		string Value=attr.Value.ToLower();
-		if(Value.IndexOf("script:")!=-1)
+		// the value as a browser may read it, without the control characters and spaces it skips in a url
+		string Value=System.Text.RegularExpressions.Regex.Replace(attr.Value.ToLower(),"[\\x00-\\x20]","");
+		if(Value.IndexOf("script:")!=-1 || Value.StartsWith("data:"))
 			return;
-		if(Name=="style" && Value.IndexOf("expression")!=-1)
+		// css escapes and comments would hide a word from the check
+		if(Name=="style" && (Value.IndexOf("expression")!=-1 || Value.IndexOf("\\")!=-1 || Value.IndexOf("/*")!=-1))
 			return;
 		this.Write(attr.OuterXml);
 	}

@@ -28,6 +28,14 @@ public class HtmlSanitizerTests
 	}
 
 	[Fact]
+	public void UrlsAndStylesAreCheckedAsTheBrowserReadsThem()
+	{
+		Assert.Equal("<a  target='_blank'  >go</a>", Sanitize("<a href=\"javas\ncript:void(0)\">go</a>"));
+		Assert.Equal("<a  target='_blank'  >go</a>", Sanitize("<a href=\"data:text/plain,hi\">go</a>"));
+		Assert.Equal("<div  >d</div>", Sanitize("<div style='color:\\72 ed'>d</div>"));
+	}
+
+	[Fact]
 	public void HtmlAndBodyAreUnwrapped()
 	{
 		Assert.Equal("<p >para</p>", Sanitize("<html><head><title>T</title></head><body><p>para</p></body></html>"));
@@ -43,5 +51,11 @@ public class HtmlSanitizerTests
 	public void EmoticonImageBecomesItsMeaning()
 	{
 		Assert.Equal("hi :)", Sanitize("hi <img src='s.gif' meaning=':)'>"));
+	}
+
+	[Fact]
+	public void SanitizeHtmlReturnsTheMarkupItWrites()
+	{
+		Assert.Equal("<b >a &amp; b</b>", new SafeHtmlWriter().SanitizeHtml("<b>a &amp; b</b>"));
 	}
 }
