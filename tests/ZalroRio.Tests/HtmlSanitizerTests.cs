@@ -42,6 +42,24 @@ public class HtmlSanitizerTests
 	}
 
 	[Fact]
+	public void ListItemOutsideAListIsKept()
+	{
+		Assert.Equal("<li >one</li>", Sanitize("<li>one</li>"));
+	}
+
+	[Fact]
+	public void CDataKeepsItsLessThanSign()
+	{
+		Assert.Equal("1 &lt; 2!", Sanitize("<![CDATA[1 < 2]]>!"));
+	}
+
+	[Fact]
+	public void XmlDeclarationIsDropped()
+	{
+		Assert.Equal("<b >x</b>", Sanitize("<?xml version=\"1.0\"?><b>x</b>"));
+	}
+
+	[Fact]
 	public void TextIsEncoded()
 	{
 		Assert.Equal("a &lt; b &amp; c &gt; &quot;d&quot;", Sanitize("a < b & c > \"d\""));

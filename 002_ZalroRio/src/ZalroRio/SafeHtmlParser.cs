@@ -10,6 +10,7 @@ namespace ZalroRio
         private const string htmlBlockTags = ",IFRAME,A,P,DIV,OBJECT,ADDRESS,BIG,BLOCKQUOTE,B,CAPTION,CENTER,CITE,CODE,\r\n\t\t\t\t\t\t\t\t\t,DD,DFN,DIR,DL,DT,EM,FONT,FORM,H1,H2,H3,H4,H5,H6,HEAD,HTML,I,LI,MAP,MENU,OL,OPTION,\r\n\t\t\t\t\t\t\t\t\t,PRE,SELECT,SMALL,STRIKE,STRONG,SUB,SUP,TABLE,TD,TEXTAREA,TH,TITLE,TR,TT,U,";
 
 		private XmlDocument document;
+		private XmlElement rootElement;
 		private string xml;
 		private string xmlLowercase;
 		private int xmlLength;
@@ -24,6 +25,7 @@ namespace ZalroRio
 
 			SafeHtmlParser parser = new SafeHtmlParser();
 			parser.document = element.OwnerDocument;
+			parser.rootElement = element;
 			parser.xml = xmlstring;
 
 			// Parser is case-insensitive, so to make things easier
@@ -60,7 +62,7 @@ namespace ZalroRio
 					string newPrefix = pieces[1];
 					newPrefix = newPrefix.Replace(':', '-');
 					if (newPrefix == "") {
-						document.CreateElement(newName);
+						return document.CreateElement(newName);
 					}
 					if (newName == "") {
 						return document.CreateElement(newPrefix);
@@ -257,7 +259,7 @@ namespace ZalroRio
 							}
 							break;
 					}
-					if (popOut) {
+					if (popOut && currentNode != rootElement) {
 						parserPosition--;
 						currentNode = (XmlElement)currentNode.ParentNode;
 						return;
@@ -484,8 +486,6 @@ namespace ZalroRio
 				}
 
 				root.AppendChild(document.CreateComment(text));
-
-				parserPosition += 2;
 				return;
 			}
 
@@ -514,7 +514,8 @@ namespace ZalroRio
 			if (String != null) {
 				parserPosition += String.Length;
 
-				// eat it
+				// eat it, up to its '>'
+				ParseTextToString('>');
 				return;
 			}
 
@@ -558,7 +559,7 @@ namespace ZalroRio
 					return ParseTextToEnd();
 				}
 				string text = xml.Substring(parserPosition, index-parserPosition);
-				parserPosition = index+1;
+				parserPosition = index + expectedToken.Length;
 				return text;
 			}
 			return "";
@@ -622,11 +623,6 @@ namespace ZalroRio
 				int index = xml.IndexOf(expectedToken, parserPosition);
 				if (index == -1) {
 					return ParseTextToEnd();
-				}
-				// Stop early at a '<' that occurs before the token.
-				int badNested = xml.IndexOf('<', parserPosition, index-parserPosition);
-				if (badNested != -1) {
-					index = badNested;
 				}
 				string text = xml.Substring(parserPosition, index-parserPosition);
 				parserPosition = index + expectedToken.Length;
@@ -830,7 +826,7 @@ namespace ZalroRio
 					return "&#;";
 				}
 				try {
-					tokenLower = ((char)short.Parse(token.Substring(2, token.Length-3))).ToString();
+					tokenLower = ((char)ushort.Parse(token.Substring(2, token.Length-3))).ToString();
 				} catch {
 					tokenLower = token;
 				}
