@@ -468,7 +468,7 @@ namespace ZalroRio
 			if (String.Compare(xml, parserPosition, "[CDATA[", 0, 7, true) == 0) {
 				parserPosition += 7;
 
-				root.AppendChild(document.CreateCDataSection(ParseTextToEnd("]]>")));
+				root.AppendChild(document.CreateCDataSection(ParseTextToString("]]>")));
 				return;
 			}
 
@@ -623,6 +623,11 @@ namespace ZalroRio
 				int index = xml.IndexOf(expectedToken, parserPosition);
 				if (index == -1) {
 					return ParseTextToEnd();
+				}
+				// Stop early at a '<' that occurs before the token.
+				int badNested = xml.IndexOf('<', parserPosition, index-parserPosition);
+				if (badNested != -1) {
+					index = badNested;
 				}
 				string text = xml.Substring(parserPosition, index-parserPosition);
 				parserPosition = index + expectedToken.Length;
