@@ -28,9 +28,35 @@ public class HtmlSanitizerTests
 	}
 
 	[Fact]
+	public void UrlsAndStylesAreCheckedAsTheBrowserReadsThem()
+	{
+		Assert.Equal("<a  target='_blank'  >go</a>", Sanitize("<a href=\"javas\ncript:void(0)\">go</a>"));
+		Assert.Equal("<a  target='_blank'  >go</a>", Sanitize("<a href=\"data:text/plain,hi\">go</a>"));
+		Assert.Equal("<div  >d</div>", Sanitize("<div style='color:\\72 ed'>d</div>"));
+	}
+
+	[Fact]
 	public void HtmlAndBodyAreUnwrapped()
 	{
 		Assert.Equal("<p >para</p>", Sanitize("<html><head><title>T</title></head><body><p>para</p></body></html>"));
+	}
+
+	[Fact]
+	public void ListItemOutsideAListIsKept()
+	{
+		Assert.Equal("<li >one</li>", Sanitize("<li>one</li>"));
+	}
+
+	[Fact]
+	public void CDataKeepsItsLessThanSign()
+	{
+		Assert.Equal("1 &lt; 2!", Sanitize("<![CDATA[1 < 2]]>!"));
+	}
+
+	[Fact]
+	public void XmlDeclarationIsDropped()
+	{
+		Assert.Equal("<b >x</b>", Sanitize("<?xml version=\"1.0\"?><b>x</b>"));
 	}
 
 	[Fact]
@@ -43,5 +69,11 @@ public class HtmlSanitizerTests
 	public void EmoticonImageBecomesItsMeaning()
 	{
 		Assert.Equal("hi :)", Sanitize("hi <img src='s.gif' meaning=':)'>"));
+	}
+
+	[Fact]
+	public void SanitizeHtmlReturnsTheMarkupItWrites()
+	{
+		Assert.Equal("<b >a &amp; b</b>", new SafeHtmlWriter().SanitizeHtml("<b>a &amp; b</b>"));
 	}
 }
