@@ -16,7 +16,7 @@ public class SerializeTests
 			Guid.NewGuid(), (byte)200, (sbyte)-5, 'x', (short)-300, -42, -5000000000L, 1.5f, -2.25,
 			double.NaN, double.NegativeInfinity, double.PositiveInfinity, (ushort)65000, 4000000000u,
 			ulong.MaxValue, 12.345m, true, false, new DateTime(2020, 1, 2, 3, 4, 5),
-			new DateTime(637134650451234567L), TimeSpan.FromMinutes(-90)
+			new DateTime(637134650451234567L), TimeSpan.FromMinutes(-90), 0.1 + 0.2, 1f / 3f
 		};
 		foreach (object v in values)
 			Assert.Equal(v, RoundTrip(v));
@@ -45,6 +45,13 @@ public class SerializeTests
 		Assert.Equal(new bool[] { true, false }, RoundTrip(new bool[] { true, false }));
 		Assert.Equal(new byte[] { 0, 59, 255 }, RoundTrip(new byte[] { 0, 59, 255 }));
 		Assert.Equal(new int[0], RoundTrip(new int[0]));
+	}
+
+	[Fact]
+	public void JaggedArrayWithNullInnerArrayRoundTrips()
+	{
+		int[][] v = { new int[] { 1 }, null, new int[] { 2, 3 } };
+		Assert.Equal(v, RoundTrip(v));
 	}
 
 	[Fact]

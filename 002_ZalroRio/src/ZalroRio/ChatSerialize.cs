@@ -105,10 +105,13 @@ namespace ZalroRio
 			if(R==null)
 			{
 				string p=getPrefixOfType(x);
-				if(p==null)
-					R=_TypeToExp[x]=DBNull.Value;
-				else
-					R=_TypeToExp[x]=p;
+				lock(_TypeToExp)
+				{
+					if(p==null)
+						R=_TypeToExp[x]=DBNull.Value;
+					else
+						R=_TypeToExp[x]=p;
+				}
 			}
 			return R as string;
 		}
@@ -122,10 +125,13 @@ namespace ZalroRio
 			if(_R==null)
 			{
 				R=getTypeFromPrefix(x);
-				if(R==null)
-					_ExpToType[x]=DBNull.Value;
-				else
-					_ExpToType[x]=R;
+				lock(_ExpToType)
+				{
+					if(R==null)
+						_ExpToType[x]=DBNull.Value;
+					else
+						_ExpToType[x]=R;
+				}
 			}
 			return R;
 		}
@@ -201,7 +207,7 @@ namespace ZalroRio
 				||tn=="System.Int16"||tn=="System.Int32"||tn=="System.Int64"
 				||tn=="System.Single"||tn=="System.UInt16"||tn=="System.UInt32"||tn=="System.UInt64"||tn=="System.Decimal")
 			{
-				sb.Append(val.ToString());
+				sb.Append(val is float?((float)val).ToString("R"):val.ToString());
 				sb.Append(ct_tend);
 				return;
 			}
@@ -231,7 +237,7 @@ namespace ZalroRio
 				else if(double.IsPositiveInfinity(v))
 					sb.Append("PI");
 				else
-					sb.Append(v.ToString()); // 不进行可能的URLEncode转换
+					sb.Append(v.ToString("R")); // 不进行可能的URLEncode转换
 				sb.Append(ct_tend);
 				return;
 			}
@@ -279,6 +285,7 @@ namespace ZalroRio
 							sb.Append(ct_sep3);
 						encodeObject(sb,v[i]);
 					}
+					_ObjArrayCircles.Remove(v);
 				}
 				else
 				{
@@ -450,7 +457,10 @@ namespace ZalroRio
 			{
 				if(i!=0)
 					pos++;
-				R.SetValue(decodeByPrefix(prefix,exp,ref pos),i);
+				if(exp[pos]==ct_null&&!R.GetType().GetElementType().IsValueType) // null item (a char item may be '!')
+					pos++;
+				else
+					R.SetValue(decodeByPrefix(prefix,exp,ref pos),i);
 			}
 			return R;
 		}
