@@ -77,6 +77,16 @@ public class ClusterTests
 	}
 
 	[Fact]
+	public void StringTableFindsAStringByItsId()
+	{
+		StringTable table = new StringTable();
+		int first = table.Add("first");
+		table.Add("second");
+		Assert.Equal("first", table[first]);
+		Assert.Equal(first, table["first"]);
+	}
+
+	[Fact]
 	public void NlbHandlerWithoutHeaderRefuses()
 	{
 		Assert.Equal("This file is just for NLB service. do not need browse it directly!", new WebClient().DownloadString(Ports.Url(8080, "ChatNLBService.ashx")));

@@ -31,7 +31,7 @@ namespace ZalroRio
         }
         public string this[int id]{
             get {
-                return (string)_array[id];
+                return (string)_array[id - 1];
             }
         }
         private System.Collections.ArrayList _array = new System.Collections.ArrayList();
