@@ -24,6 +24,14 @@ public class ConfigTests
 	}
 
 	[Fact]
+	public void EnableFalseDisablesAndChildInheritsIt()
+	{
+		Config parent = Create(null, "<EasyHttpZipModule enable='false'/>");
+		Assert.False(parent.Enable);
+		Assert.False(Create(parent, "<EasyHttpZipModule/>").Enable);
+	}
+
+	[Fact]
 	public void UrlWithoutPatternThrows()
 	{
 		Assert.Throws<ConfigurationException>(() => Create(null, "<EasyHttpZipModule><Url/></EasyHttpZipModule>"));

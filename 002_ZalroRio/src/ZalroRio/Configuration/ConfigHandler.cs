@@ -86,7 +86,9 @@ namespace ZalroRio.Configuration
 
 		private void ReadFrom(XmlElement config)
 		{
-			config.GetAttribute("enable");
+			string enable = config.GetAttribute("enable");
+			if (enable != "")
+				_Enable = bool.Parse(enable);
 
             XmlNodeList urlElementsList = config.SelectNodes("Url");
             // With no Url elements, the inherited patterns are kept unchanged.
