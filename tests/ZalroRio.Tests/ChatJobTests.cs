@@ -122,6 +122,33 @@ public class ChatJobTests
 		Assert.Empty(Texts(cy.Sync(ChatClient.Msg("USER_COMMAND", "LOADHISTORY")), 3));
 	}
 
+	/// <summary>
+	/// Once syncs have come in, a sync that brings no messages waits in the system's queue and
+	/// is answered through its callback when the scheduler hands it out.
+	/// </summary>
+	[Fact]
+	public void SyncWithoutMessagesIsQueuedAndAnsweredLater()
+	{
+		ChatClient ann = new ChatClient("queue-ann");
+		Assert.Equal("READY", ann.Connect(NewLobby()));
+		ManualResetEvent answered = new ManualResetEvent(false);
+		IAsyncResult r = null;
+		for (int i = 0; i < 100 && (r == null || r.CompletedSynchronously); i++)
+		{
+			Thread.Sleep(50);
+			lock (ann.Portal)
+			{
+				r = ann.Place.Manager.BeginSyncData(ann.Identity, ann.Cookie, new string[0], null, x => { if (!x.CompletedSynchronously) answered.Set(); }, null);
+			}
+		}
+		Assert.False(r.CompletedSynchronously);
+		Assert.True(answered.WaitOne(30000));
+		lock (ann.Portal)
+		{
+			Assert.Equal("READY", ann.Place.Manager.EndSyncData(r).ReturnCode);
+		}
+	}
+
 	[Fact]
 	public void UserCommandsAndAModeratorsKick()
 	{

@@ -339,7 +339,7 @@ namespace ZalroRio
 			// rate.
 			if(qspan.TotalSeconds > 1)
 			{
-				double currentsps = (double) callCount / qspan.TotalSeconds;
+				double currentsps = (double) syncCount / qspan.TotalSeconds;
 				writer.WriteAttributeString("_currentsps",currentsps.ToString("###,##0"));
 				writer.WriteAttributeString("_limitspan",qspan.TotalSeconds.ToString("###,##0"));
 				writer.WriteAttributeString("_synccount",syncCount.ToString());
@@ -356,9 +356,15 @@ namespace ZalroRio
 
 		int ResetRateLimit()
 		{
-			limitStart = DateTime.Now;
-			syncCount = 0;
-			return lastCalcCount = 0;
+			// Once a second has passed, the syncs counted in it become the number of requests to
+			// hold in the queue, and a new second is counted.
+			if((DateTime.Now - limitStart).TotalSeconds >= 1)
+			{
+				limitStart = DateTime.Now;
+				lastCalcCount = syncCount;
+				syncCount = 0;
+			}
+			return lastCalcCount;
 		}
 		ArrayList pendingRequests = new ArrayList();
 		internal void RecordCall()
@@ -575,7 +581,10 @@ namespace ZalroRio
 			if(ret == null)
 			{
 				ret = new StringsContainer(culture,strs);
-				stringsCache[culture.ToLower()] = ret;
+				lock(stringsCache)
+				{
+					stringsCache[culture.ToLower()] = ret;
+				}
 			}
 			return ret;
 		}
@@ -640,12 +649,15 @@ namespace ZalroRio
 		{
 			// Sets disposing first so the scheduler loop stops before the portals are torn down.
 			this.disposing = true;
-			foreach(object portal in portals.Values)
+			foreach(object portal in GetStartedPortals())
 			{
 				((ChatPortal) portal).Dispose();
 			}
 			// Clears the table so the disposed portals are not handed out again.
-			portals.Clear();
+			lock(portals)
+			{
+				portals.Clear();
+			}
 			this.disposed = true;
 		}
 		/// <summary>
