@@ -347,9 +347,15 @@ namespace ZalroRio
 		{
 			if( chatvars.stc.Count > 0 )
 			{
-				string[] stcs = (string[])chatvars.stc.ToArray(typeof(string));
+				string[] stcs;
+
+				// SyncCallback adds to stc under the portal's lock.
+				lock( chatvars.place.Portal )
+				{
+					stcs = (string[])chatvars.stc.ToArray(typeof(string));
 				
-				chatvars.stc = new ArrayList();
+					chatvars.stc = new ArrayList();
+				}
 
 				foreach( string stc in stcs )
 				{
@@ -404,6 +410,8 @@ namespace ZalroRio
 
 			if( r.ReturnCode != "READY" )
 			{
+				data.connected = false;
+
 				lock( data.place.Portal)
 				{
 					data.place.Manager.Disconnect(data.identity , data.cookie );
@@ -584,7 +592,7 @@ namespace ZalroRio
                     if (user != null)
                         sb.Append(FormatUser(user));
                     else
-                        sb.Append(msg.Sender);
+                        sb.Append(Server.HtmlEncode(msg.Sender));
 
                     sb.Append("</td><td>");
 
@@ -603,7 +611,7 @@ namespace ZalroRio
                         if (user != null)
                             sb.Append(FormatUser(user));
                         else
-                            sb.Append(msg.Target);
+                            sb.Append(Server.HtmlEncode(msg.Target));
                     }
 
                     sb.Append("</td><td> : </td><td style='");
@@ -647,7 +655,7 @@ namespace ZalroRio
 
             sb.Append("<nobr>");
             sb.Append("<img src='");
-            sb.Append(avatar);
+            sb.Append(Server.HtmlEncode(avatar));
             sb.Append("' align='absmiddle'/>");
             sb.Append(" <span class='");
 
@@ -662,7 +670,7 @@ namespace ZalroRio
             if (user.OnlineStatus != "ONLINE")
             {
                 sb.Append(" (");
-                sb.Append(user.OnlineStatus);
+                sb.Append(Server.HtmlEncode(user.OnlineStatus));
                 sb.Append(")");
             }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.UI;
@@ -72,6 +73,78 @@ public class PageTests
 		string html = PageHttp.Text(PageHttp.Send("ChatFrame.aspx?Place=GlobalChannel&GuestName=frame-ann", null));
 		Assert.Contains("Not Connected Yet", html);
 		Assert.Contains("ERROR:License file not found", html);
+	}
+
+	/// <summary>
+	/// ChatFrame.aspx for c's place and name in-process (ProcessRequest runs its OnInit), holding c's
+	/// connection as its Connect would (which the licence check refuses under an HttpContext);
+	/// returns what call gives.
+	/// </summary>
+	static string Frame(ChatClient c, Func<ChatFramePage, string> call)
+	{
+		return InProcess.InRequest("ChatFrame.aspx", "Place=" + c.Place.PlaceName + "&GuestName=" + c.Identity.DisplayName, null, context =>
+		{
+			ChatFramePage page = new ChatFramePage();
+			page.ProcessRequest(context);
+			Type t = typeof(ChatFramePage).GetNestedType("ClientData", BindingFlags.NonPublic);
+			object data = Activator.CreateInstance(t);
+			t.GetField("identity").SetValue(data, c.Identity);
+			t.GetField("place").SetValue(data, c.Place);
+			t.GetField("cookie").SetValue(data, c.Cookie);
+			t.GetField("connected").SetValue(data, true);
+			typeof(ChatFramePage).GetField("_clientdata", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, data);
+			context.Response.Write(call(page));
+		});
+	}
+
+	/// <summary>
+	/// The page shows the messages that its previous sync fetched.
+	/// </summary>
+	static string Messages(ChatFramePage page)
+	{
+		page.GetMessageHtml();
+		return page.GetMessageHtml();
+	}
+
+	[Fact]
+	public void FramePageEncodesTheNamesOfUsersWhoHaveLeft()
+	{
+		ChatClient ann = new ChatClient("frame-ann"), ben = new ChatClient("<b>ben</b>", true), cy = new ChatClient("frame-cy");
+		string place = ChatJobTests.NewLobby();
+		Assert.Equal("READY", ann.Connect(place));
+		Assert.Equal("READY", ben.Connect(place));
+		Assert.Equal("READY", cy.Connect(place));
+		ann.Sync();
+		// A channel's message carries the extension argument where the page reads the target's name.
+		ben.Sync(ChatClient.Msg("USER_MESSAGE", "hi", null, "frame-cy", "<b>cy</b>", "0"));
+		ben.Disconnect();
+		cy.Disconnect();
+		string html = Frame(ann, Messages);
+		Assert.Contains("<td>&lt;b&gt;ben&lt;/b&gt;</td>", html);
+		Assert.Contains(" to &lt;b&gt;cy&lt;/b&gt;</td>", html);
+	}
+
+	[Fact]
+	public void FramePageEncodesTheAvatarAndStatusOfAUser()
+	{
+		ChatClient ann = new ChatClient("frame-list"), ben = new ChatClient("frame-ben");
+		string place = ChatJobTests.NewLobby();
+		Assert.Equal("READY", ann.Connect(place));
+		Assert.Equal("READY", ben.Connect(place));
+		ben.Sync(ChatClient.Msg("USER_COMMAND", "PUBLICPROPERTY", "Avatar", "ben's.gif"), ChatClient.Msg("USER_COMMAND", "ONLINESTATUS", "<b>away</b>"));
+		string html = Frame(ann, p => p.GetOnlineHtml());
+		Assert.Contains("<img src='DrawAvatar.Ashx?Avatar=ben&#39;s.gif'", html);
+		Assert.Contains("frame-ben (&lt;b&gt;away&lt;/b&gt;)", html);
+	}
+
+	[Fact]
+	public void FramePageConnectsAgainWhenItsConnectionIsGone()
+	{
+		ChatClient ann = new ChatClient("frame-gone", true);
+		Assert.Equal("READY", ann.Connect(ChatJobTests.NewLobby()));
+		ann.Disconnect();
+		// The page's sync answers NOCONNECTION; its next view connects again, which is refused here.
+		Assert.Contains("Not Connected Yet", Frame(ann, Messages));
 	}
 
 	[Fact]
