@@ -140,7 +140,7 @@ namespace ZalroRio
 			string __date = DateTime.Now.ToString("yyyy-MM-dd");
 			string __guid  =  Guid.NewGuid().ToString();
 
-			string filelink = this.ResolveUrl( "DownloadFile.ashx?date="+__date+"&guid="+__guid+"&filename="+HttpUtility.UrlEncode(filename) + "&mime="+filemime);
+			string filelink = this.ResolveUrl( "DownloadFile.ashx?date="+__date+"&guid="+__guid+"&filename="+HttpUtility.UrlEncode(filename) + "&mime="+HttpUtility.UrlEncode(filemime));
 
 			try
 			{
@@ -171,8 +171,8 @@ namespace ZalroRio
 			}
 			catch(Exception ex)
 			{
-				this.result.Text =  "Failed ! " + ex.Message;
-				this.result.ToolTip = ex.ToString();
+				this.result.Text =  "Failed ! " + HttpUtility.HtmlEncode(ex.Message);
+				ChatSystem.Instance.LogException(ex);
 				return;
 			}
 

@@ -158,6 +158,14 @@ public class PageTests
 	}
 
 	[Fact]
+	public void SendFileDialogShowsTheErrorOfAPlaceNotStarted()
+	{
+		// A file without an extension passes the type check while no type is set.
+		string path = "DialogSendFile.aspx?PlaceName=Q%26A&MyGuid=" + Guid.NewGuid();
+		Assert.Contains("<span id=\"result\">Failed ! Invalid Place:Q&amp;A</span>", PageHttp.Upload(path, PageHttp.Logon("admin", "adminpass"), "notes", "hello"));
+	}
+
+	[Fact]
 	public void SendFileImplPutsTheFileMessageIntoThePlace()
 	{
 		ChatClient ann = new ChatClient("file-ann", true);
