@@ -69,7 +69,7 @@ namespace ZalroRio
                     // name.
                     if (userinfocookie != null && userinfocookie.Value.Length < 20)
                     {
-                        customcookiename = userinfocookie.Value.Trim();
+                        customcookiename = ProtectQueryString(userinfocookie.Value.Trim());
                     }
                 }
 

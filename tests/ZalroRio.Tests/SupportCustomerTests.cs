@@ -15,6 +15,18 @@ public class SupportCustomerTests
 		Assert.Equal("NOAGENT:", SupportHttp.Send("SupportCustomer.ashx?Type=WAIT&Name=cust", null, cookies));
 	}
 
+	[Fact]
+	public void StoredNameWithAQuoteGivesWayToTheGuestName()
+	{
+		CookieContainer cookies = new CookieContainer();
+		Uri uri = new Uri(Ports.Url(8080, ""));
+		SupportHttp.Send("SupportCustomer.ashx?Type=VISIT", null, cookies);
+		string id = cookies.GetCookies(uri)["CCUID"].Value;
+		cookies.Add(uri, new Cookie("CCLSGN", "O'Hara"));
+		SupportHttp.Send("SupportCustomer.ashx?Type=VISIT", null, cookies);
+		Assert.Equal("Guest_" + id.Substring(6, 8), cookies.GetCookies(uri)["CCLSGN"].Value);
+	}
+
 	/// <summary>
 	/// SupportCustomer.ashx in-process, for the logged-on user of that name.
 	/// </summary>
