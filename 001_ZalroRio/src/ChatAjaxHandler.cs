@@ -249,8 +249,10 @@ namespace ZalroRio
 
 		public void EndProcessRequest(IAsyncResult result)
 		{
+			// A request that failed in Prepair has its error (500) written already.
 			if( method == "PARTIALMESSENGER"
-				|| method == "OPENCONTACT" )
+				|| method == "OPENCONTACT"
+				|| context.Response.StatusCode == 500 )
 				return;
 
 			context.Response.Cache.SetCacheability(HttpCacheability.NoCache);

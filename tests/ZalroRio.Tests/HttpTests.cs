@@ -59,7 +59,7 @@ public class HttpTests
 		int status;
 		string body = SupportHttp.Send("ChatAjax.ashx", "METHOD=CONNECT&ARGCOUNT=0&NVCCOUNT=0", null, out status);
 		Assert.Equal(500, status);
-		Assert.Contains("<exception", body);
+		Assert.Equal("error Invalid Request!", body);
 	}
 
 	[Fact]
