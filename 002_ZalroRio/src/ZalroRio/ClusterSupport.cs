@@ -73,7 +73,10 @@ namespace ZalroRio
 			{
 				throw new Exception((string)answer[1]);
 			}
-			((object[])answer[2]).CopyTo(args, 0);
+			if (answer[2] != null)
+			{
+				((object[])answer[2]).CopyTo(args, 0);
+			}
 			return answer[0];
 		}
 
@@ -108,13 +111,14 @@ namespace ZalroRio
 
 		/// <summary>
 		/// The server side: runs the requested [ChatServerType] method and returns its result, or
-		/// the error's message, serialized, with the arguments as the method left them.
+		/// the error's message, serialized, with the arguments as the method left them when it has
+		/// out parameters.
 		/// </summary>
 		public static byte[] ProcessHttpRequest(Stream stream, string protocol)
 		{
 			object result = null;
 			string error = null;
-			object[] args = new object[0];
+			object[] outargs = null;
 			try
 			{
 				if (!IsClusterServer)
@@ -128,13 +132,16 @@ namespace ZalroRio
 				for (int i = 0; i < types.Length; i++)
 				{
 					types[i] = Type.GetType(typenames[i], true);
+					if (types[i].IsByRef)
+					{
+						outargs = (object[])request[3];
+					}
 				}
 				MethodInfo method = type.GetMethod((string)request[1], BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, types, null);
 				ChatServerTypeAttribute.ValidateMethod(method);
 				try
 				{
-					args = (object[])request[3];
-					result = method.Invoke(null, args);
+					result = method.Invoke(null, (object[])request[3]);
 				}
 				catch (TargetInvocationException x)
 				{
@@ -145,7 +152,7 @@ namespace ZalroRio
 			{
 				error = x.Message;
 			}
-			return Serialize(new object[] { result, error, args });
+			return Serialize(new object[] { result, error, outargs });
 		}
 
 		/// <summary>
