@@ -103,6 +103,12 @@ public class PageTests
 	static string Messages(ChatFramePage page)
 	{
 		page.GetMessageHtml();
+		// Under load the rate limit queues that sync; its callback runs later under the portal's lock.
+		object data = typeof(ChatFramePage).GetField("_clientdata", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+		IAsyncResult sync = (IAsyncResult)data.GetType().GetField("syncing").GetValue(data);
+		for (int i = 0; sync != null && !sync.IsCompleted && i < 100; i++)
+			System.Threading.Thread.Sleep(50);
+		lock (((ChatPlace)data.GetType().GetField("place").GetValue(data)).Portal) { }
 		return page.GetMessageHtml();
 	}
 
