@@ -23,12 +23,12 @@ namespace ZalroRio
         /// Opens the connection immediately, so a bad connection string or a missing file fails
         /// here rather than on the first query.
         /// </summary>
-        public MSAccessDataProvider(AppPortal portal,string conectionstring,string objectprefix)
+        public MSAccessDataProvider(AppPortal portal,string connectionstring,string objectprefix)
         {
        		_portal=portal;
             prefix = objectprefix;
 
-            conn = new OleDbConnection(conectionstring);
+            conn = new OleDbConnection(connectionstring);
             conn.Open();
         }
         public ZalroRio.AppPortal Portal {

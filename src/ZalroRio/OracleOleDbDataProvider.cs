@@ -14,11 +14,11 @@ namespace ZalroRio
 		private OleDbConnection conn;
 		private string prefix;
 		private AppPortal _portal;
-        public OracleOleDbDataProvider(AppPortal portal,string conectionstring, string objectprefix)
+        public OracleOleDbDataProvider(AppPortal portal,string connectionstring, string objectprefix)
 		{
 			_portal=portal;
 			prefix=objectprefix;
-			conn=new OleDbConnection(conectionstring);
+			conn=new OleDbConnection(connectionstring);
 			conn.Open();
 		}
 

@@ -21,11 +21,11 @@ namespace ZalroRio
 		/// CreateCommand runs on it, so each data reader is closed by its using block before the
 		/// next command executes.
 		/// </summary>
-		public SqlServerDataProvider(AppPortal portal, string conectionstring,string objectprefix)
+		public SqlServerDataProvider(AppPortal portal, string connectionstring,string objectprefix)
 		{
 			_portal = portal;
 			this.prefix = objectprefix;
-			this.conn = new SqlConnection(conectionstring);
+			this.conn = new SqlConnection(connectionstring);
 			this.conn.Open();
 		}
 		public AppPortal Portal
