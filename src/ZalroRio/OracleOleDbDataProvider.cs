@@ -901,7 +901,7 @@ namespace ZalroRio
 				}
 			}
 
-			ArrayList list2=new ArrayList();
+			ArrayList agentlist=new ArrayList();
 			foreach(SupportDepartment dep in list)
 			{
 				cmd.CommandText="SELECT AgentUserId FROM "+prefix+"SupportAgent WHERE DepartmentId=@depid";
@@ -913,12 +913,12 @@ namespace ZalroRio
 						SupportAgent agent=new SupportAgent();
 						agent.UserId=Convert.ToString(dr.GetValue(0));
 						agent.Department=dep;
-						list2.Add(agent);
+						agentlist.Add(agent);
 					}
 				}
-				if(list2.Count>0)
-					dep.Agents=(SupportAgent[])list2.ToArray(typeof(SupportAgent));
-				list2=new ArrayList();
+				if(agentlist.Count>0)
+					dep.Agents=(SupportAgent[])agentlist.ToArray(typeof(SupportAgent));
+				agentlist=new ArrayList();
 			}
             return (SupportDepartment[])list.ToArray(typeof(SupportDepartment));
 		}

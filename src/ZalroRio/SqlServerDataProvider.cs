@@ -722,7 +722,7 @@ namespace ZalroRio
 
 		public SupportDepartment[] LoadDepartments()
 		{
-			ArrayList depties = new ArrayList();
+			ArrayList depList = new ArrayList();
 			SqlCommand cmd = this.CreateCommand();
 			cmd.CommandText = "SELECT DepartmentId,DepartmentName FROM " + prefix + "SupportDepartment";
 			using(SqlDataReader rdr = cmd.ExecuteReader())
@@ -732,15 +732,15 @@ namespace ZalroRio
 					SupportDepartment dep = new SupportDepartment();
 					dep.DepartmentId = rdr.GetInt32(0);
 					dep.Name = rdr.GetString(1);
-					depties.Add(dep);
+					depList.Add(dep);
 				}
 			}
 			
 			cmd.CommandText = "SELECT AgentUserId FROM " + prefix + "SupportAgent WHERE DepartmentId=@depid";
 			SqlParameter param = new SqlParameter("@depid", System.Data.SqlDbType.Int);
 			cmd.Parameters.Add(param);
-			ArrayList al = new ArrayList();
-			foreach(SupportDepartment dep in depties)
+			ArrayList agentlist = new ArrayList();
+			foreach(SupportDepartment dep in depList)
 			{
 				param.Value = dep.DepartmentId;
 				using(SqlDataReader rdr = cmd.ExecuteReader())
@@ -750,19 +750,19 @@ namespace ZalroRio
 						SupportAgent ag = new SupportAgent();
 						ag.UserId = rdr.GetString(0);
 						ag.Department = dep;
-						al.Add(ag);
+						agentlist.Add(ag);
 					}
 				}
 				// The agent list is replaced only after it was handed to a department. A
 				// department with no agents keeps its default Agents value rather than an empty
 				// array.
-				if(al.Count != 0)
+				if(agentlist.Count != 0)
 				{
-					dep.Agents = (SupportAgent[])al.ToArray(typeof(SupportAgent));
-					al = new ArrayList();
+					dep.Agents = (SupportAgent[])agentlist.ToArray(typeof(SupportAgent));
+					agentlist = new ArrayList();
 				}
 			}
-			return (SupportDepartment[])depties.ToArray(typeof(SupportDepartment));
+			return (SupportDepartment[])depList.ToArray(typeof(SupportDepartment));
 		}
 		/// <summary>
 		/// Each call inserts a new row, so calling it twice with the same name creates two
