@@ -1371,26 +1371,26 @@ namespace ZalroRio
 			// Compared in lower case, so Messenger and MESSENGER both select the instant message
 			// table.
 			location=location.ToLower();
-			string mode;
+			string tablename;
 			if(location=="messenger")
 			{
-				mode="InstantMessage";
+				tablename="InstantMessage";
 				location=null;
 				placename=null;
 			}else if(location=="support")
 			{
-				mode="SupportMessage";
+				tablename="SupportMessage";
 				location=null;
 				placename=null;
 			}else
 			{
-				mode="LogMessage";
+				tablename="LogMessage";
 			}
 			OleDbCommand cmd=CreateCommand();
-			cmd.CommandText="SELECT MessageId FROM "+prefix+mode;
+			cmd.CommandText="SELECT MessageId FROM "+prefix+tablename;
 
 			StringBuilder sb=new StringBuilder();
-			sb.Append("SELECT MessageId FROM ").Append(prefix).Append(mode);
+			sb.Append("SELECT MessageId FROM ").Append(prefix).Append(tablename);
 
 			ArrayList conlist=new ArrayList();
 
@@ -1434,7 +1434,7 @@ namespace ZalroRio
 			totalcount=idlist.Count;
 			
 			sb=new StringBuilder();
-			sb.Append("SELECT * FROM ").Append(prefix).Append(mode);
+			sb.Append("SELECT * FROM ").Append(prefix).Append(tablename);
 			sb.Append(" WHERE MessageId IN (");
 			// A page past the end gives an empty IN list apart from the trailing 0.
 			int beginindex=pageindex*pagesize;
