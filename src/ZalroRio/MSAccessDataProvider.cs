@@ -985,8 +985,7 @@ namespace ZalroRio
 	    	cmd.CommandText="SELECT COUNT(*) FROM "+prefix+"SupportSession WHERE CustomerId=@CustomerId";
    		    SetParameter(cmd.Parameters,"@CustomerId",customerid);
      		
-			object obj=cmd.ExecuteScalar();
-			return Convert.ToInt32(obj);
+			return Convert.ToInt32(cmd.ExecuteScalar());
 		}
 		public SupportSession[] LoadCustomerSessions(string customerid)
 		{
