@@ -610,7 +610,7 @@ namespace ZalroRio
 			SetParameter(cmd,"@id",NextIdentity(prefix+"LogEvent","EventId"));
 			SetParameter(cmd,"@time",DateTime.Now);
 			SetParameter(cmd,"@category",category);
-			SetParameter(cmd,"@portal",((ChatPortalDataItem)place).Portal.Name);
+			SetParameter(cmd,"@portal",place.Portal.Name);
 			SetParameter(cmd,"@place",place.PlaceName);
 			SetParameter(cmd,"@username",user==null?(object)System.DBNull.Value:user.DisplayName);
 			SetParameter(cmd,"@userid",user==null?(object)System.DBNull.Value:user.UniqueId);
