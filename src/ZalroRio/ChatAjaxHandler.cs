@@ -17,7 +17,7 @@ namespace ZalroRio
 
 		private HttpContext context;
 
-		private void Prepair()
+		private void Prepare()
 		{
 			ChatUtility.CheckQueryString( context );
 
@@ -27,23 +27,23 @@ namespace ZalroRio
 				throw new Exception("Invalid Request!");
 			}
 
-			int cb = int.Parse(context.Request.Form["ARGCOUNT"]);
-			if( cb < 0 || cb > context.Request.Form.Count )
+			int argcount = int.Parse(context.Request.Form["ARGCOUNT"]);
+			if( argcount < 0 || argcount > context.Request.Form.Count )
 			{
 				throw new Exception("Invalid Request!");
 			}
-			args = new string[cb];
-			for(int i=0;i<cb;i++)
+			args = new string[argcount];
+			for(int i=0;i<argcount;i++)
 			{
 				args[i] = context.Request.Form["ARG" + i.ToString()];
 			}
 
-			int cc = int.Parse(context.Request.Form["NVCCOUNT"]);
-			if( cc < 0 || cc > context.Request.Form.Count )
+			int nvccount = int.Parse(context.Request.Form["NVCCOUNT"]);
+			if( nvccount < 0 || nvccount > context.Request.Form.Count )
 			{
 				throw new Exception("Invalid Request!");
 			}
-			for(int i=0;i<cc;i++)
+			for(int i=0;i<nvccount;i++)
 			{
 				string key = context.Request.Form["KEY" + i.ToString()];
 				string val = context.Request.Form["VAL" + i.ToString()];
@@ -141,7 +141,7 @@ namespace ZalroRio
 			{
 				try
 				{
-					Prepair();
+					Prepare();
 				}
 				catch(Exception ex)
 				{
@@ -249,7 +249,7 @@ namespace ZalroRio
 
 		public void EndProcessRequest(IAsyncResult result)
 		{
-			// A request that failed in Prepair has its error (500) written already.
+			// A request that failed in Prepare has its error (500) written already.
 			if( method == "PARTIALMESSENGER"
 				|| method == "OPENCONTACT"
 				|| context.Response.StatusCode == 500 )
