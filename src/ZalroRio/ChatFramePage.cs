@@ -17,7 +17,7 @@ namespace ZalroRio
     {		
         private Guid _clientid;
 
-        private string _place;
+        private string _placename;
 
         class ClientData
 		{
@@ -73,7 +73,7 @@ namespace ZalroRio
 
         public string PlaceName
 		{
-			get{ return _place; }
+			get{ return _placename; }
 		}
 
 		private ClientData chatvars
@@ -133,7 +133,7 @@ namespace ZalroRio
 			Response.Cache.SetAllowResponseInBrowserHistory(false);
 			Response.Cache.SetMaxAge(TimeSpan.Zero);
 
-			_place = Request.QueryString["Place"];
+			_placename = Request.QueryString["Place"];
 			_guestname = Request.Params["GuestName"];
 
 			if (_guestname != null)
