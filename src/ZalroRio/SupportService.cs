@@ -70,8 +70,8 @@ namespace ZalroRio {
                 return LoginWrongPassword;
             }
 
-            string identity = ChatProvider.Instance.ToUserId(loginName);
-            System.Web.Security.FormsAuthentication.SetAuthCookie(identity, false);
+            string userid = ChatProvider.Instance.ToUserId(loginName);
+            System.Web.Security.FormsAuthentication.SetAuthCookie(userid, false);
 
             return LoginOK;
         }
