@@ -30,8 +30,8 @@ namespace ZalroRio
         {
             // A null culture falls back to the default string set.
             if (ci == null) return ChatApi.Strings;
-            string post_name = ci.ToString();
-            return ChatApi.GetStrings(post_name);
+            string culture = ci.ToString();
+            return ChatApi.GetStrings(culture);
         }
 
         //==================================================
