@@ -94,13 +94,13 @@ namespace ZalroRio
 
 		protected internal override void DispatchMessage(ChatConnection conn, NameValueCollection nvc, string[] args)
 		{
-			string htmlcontent = args[0];
-			string textcontent = args[1];
+			string text = args[0];
+			string html = args[1];
 			string targetuserid = args[2];
 			string targetname = args[3];
 
 			string errormsg;
-			if (!this.CheckMessage(conn, htmlcontent, ref textcontent, out errormsg))
+			if (!this.CheckMessage(conn, text, ref html, out errormsg))
 			{
 				Manager.PushSTCMessage(conn, "SYS_ERROR_MESSAGE", null, new string[]{errormsg});
 				return;
@@ -146,8 +146,8 @@ namespace ZalroRio
 				(string)conn.PlaceUser.ObjectGuid,
 				conn.PlaceUser.Identity.UniqueId,
 				conn.PlaceUser.DisplayName,
-				htmlcontent,
-				textcontent,
+				text,
+				html,
 				targetuserid,
 				targetname,
                 offline ? "1" : "0",
@@ -158,14 +158,14 @@ namespace ZalroRio
 				MessengerConnection targetconn = targetUser.Connection as MessengerConnection;
                 if (targetconn != null)
 				{
-					targetconn.RecordInstantMessage(conn.PlaceUser, htmlcontent, textcontent);
+					targetconn.RecordInstantMessage(conn.PlaceUser, text, html);
 				}
 
                 Manager.PushSTCMessage(targetUser.Connection, message);
 			}
 
             this.Manager.PushSTCMessage(conn, message);
-            this.Portal.DataManager.AsyncLogInstantMessage(conn.Identity, targetuserid, targetname, offline, htmlcontent, textcontent);
+            this.Portal.DataManager.AsyncLogInstantMessage(conn.Identity, targetuserid, targetname, offline, text, html);
         }
 
 		protected internal override void LoadHistoryMessages(ChatConnection conn)
@@ -287,13 +287,13 @@ internal class MessengerConnection : ChatConnection
 		return "ACTIVE:" + sb.ToString();
 	}
 
-    internal void RecordInstantMessage(ChatPlaceUser targetUser, string html, string text)
+    internal void RecordInstantMessage(ChatPlaceUser sender, string text, string html)
     {
-        string jsid = ChatUtility.EncodeJScriptString(targetUser.Identity.UniqueId);
-        string jsname = ChatUtility.EncodeJScriptString(targetUser.DisplayName);
+        string jsid = ChatUtility.EncodeJScriptString(sender.Identity.UniqueId);
+        string jsname = ChatUtility.EncodeJScriptString(sender.DisplayName);
         string jshtml = ChatUtility.EncodeJScriptString(html);
         string jstext = ChatUtility.EncodeJScriptString(text);
-        string json = "[" + jsid + "," + jsname + "," + jshtml + "," + jstext + "]";
+        string json = "[" + jsid + "," + jsname + "," + jstext + "," + jshtml + "]";
         this._msgs.Add(json);
     }
 

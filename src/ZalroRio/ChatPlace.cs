@@ -600,12 +600,12 @@ namespace ZalroRio
 
 		public virtual void SendFileMessage(ChatConnection conn, ChatPlaceUser target, string filename,	long len, string filelink, string filemime)
 		{
-			string htmlcontent = filename + "(" + (len / 1000).ToString("###,##0") + ")";
-			string textcontent = "<a target='_blank' href='" + HttpUtility.HtmlEncode(filelink) + "'>" + HttpUtility.HtmlEncode(filename) + "(" +
+			string text = filename + "(" + (len / 1000).ToString("###,##0") + ")";
+			string html = "<a target='_blank' href='" + HttpUtility.HtmlEncode(filelink) + "'>" + HttpUtility.HtmlEncode(filename) + "(" +
 				Math.Ceiling(len / 1000.0f).ToString("###,##0") + "KB)</a>";
 			if (filemime != null && filemime.ToLower().StartsWith("image/"))
 			{
-				textcontent = "<img src='" + HttpUtility.HtmlEncode(filelink) + "' alt='" + HttpUtility.HtmlEncode(filename) + "' border='0' /><br/>" + textcontent;
+				html = "<img src='" + HttpUtility.HtmlEncode(filelink) + "' alt='" + HttpUtility.HtmlEncode(filename) + "' border='0' /><br/>" + html;
 			}
 
 			string targetid = null;
@@ -616,7 +616,7 @@ namespace ZalroRio
 				targetname = target.DisplayName;
 			}
 
-			this.Manager.HandleCTSUserMessage(conn, null, new string[]{htmlcontent, textcontent, targetid, targetname, null});
+			this.Manager.HandleCTSUserMessage(conn, null, new string[]{text, html, targetid, targetname, null});
 		}
 	}
 	#endregion
