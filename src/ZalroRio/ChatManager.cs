@@ -821,12 +821,12 @@ namespace ZalroRio
 				PushSTCMessage(conn,"SYS_INFO_MESSAGE",null, "INVATESTATUS" );
 				return true;
 			}
-			string sender=args[0];
-			string msg = args[1];
-			sender=ChatUtility.StripScript(sender);
-			msg = ChatUtility.StripScript(msg);
-			args[0]=sender;
-			args[1]=msg;
+			string text=args[0];
+			string html = args[1];
+			text=ChatUtility.StripScript(text);
+			html = ChatUtility.StripScript(html);
+			args[0]=text;
+			args[1]=html;
 			Place.DispatchMessage(conn,nvc,args);
 			conn.PlaceUser.OnSendMessage();
 			return true;
@@ -1152,24 +1152,24 @@ namespace ZalroRio
 			}
 			else if(command=="ADDMODERATOR")
 			{							
-				string disp = Portal.DataManager.IsMemberDisplayName(args[1]);
-				if(disp==null)
+				string userid = Portal.DataManager.IsMemberDisplayName(args[1]);
+				if(userid==null)
 				{
 					PushSTCMessage(conn,"SYS_ERROR_MESSAGE",null,"INVALIDTARGET");					
 					return true;
 				}
-				Place.AddModerator(disp);
+				Place.AddModerator(userid);
 				return true;
 			}
 			else if(command=="REMOVEMODERATOR")
 			{				
-				string disp = Portal.DataManager.IsMemberDisplayName(args[1]);
-				if(disp==null)
+				string userid = Portal.DataManager.IsMemberDisplayName(args[1]);
+				if(userid==null)
 				{
 					PushSTCMessage(conn,"SYS_ERROR_MESSAGE",null,"INVALIDTARGET");					
 					return true;
 				}
-				Place.RemoveModerator(disp);
+				Place.RemoveModerator(userid);
 				return true;
 			}
 			else
