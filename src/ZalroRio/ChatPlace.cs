@@ -16,15 +16,15 @@ namespace ZalroRio
 	public abstract class ChatPlace : ChatPortalDataItem
 	{
 		private string _placeName;
-		private int _maxonline = 2147483647;
+		private int _maxonline = int.MaxValue;
 		private string _password;
 		private bool _locked;
-		private bool _allowanoymous = true;
+		private bool _allowanonymous = true;
 
 		private int _hislimit = 20;
 		private int _hisday = 20;
-		private int _maxidle = 2147483647;
-		private int _autoawaytime = 2147483647;
+		private int _maxidle = int.MaxValue;
+		private int _autoawaytime = int.MaxValue;
 
 		private bool _moderatemode;
 
@@ -113,11 +113,11 @@ namespace ZalroRio
 		{
 			get
 			{
-				return this._allowanoymous;
+				return this._allowanonymous;
 			}
 			set
 			{
-				this._allowanoymous = value;
+				this._allowanonymous = value;
 			}
 		}
 
@@ -303,8 +303,7 @@ namespace ZalroRio
 			{
 				if (this._manager == null)
 				{
-					ChatManager justManager = this.CreateManagerInstance();
-					this._manager = justManager;
+					this._manager = this.CreateManagerInstance();
 				}
 
 				return _manager;
