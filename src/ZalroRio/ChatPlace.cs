@@ -431,12 +431,12 @@ namespace ZalroRio
 				return false;
 			}
             
-			string[] args = text.Split(new char[]{' ', '\\', '/', '-', '.', ',', '@', '#', '$', '?', '|'});
-			if (args.Length >= 1)
+			string[] words = text.Split(new char[]{' ', '\\', '/', '-', '.', ',', '@', '#', '$', '?', '|'});
+			if (words.Length >= 1)
 			{
-				for (int i = 0; i < args.Length; i++)
+				for (int i = 0; i < words.Length; i++)
 				{
-					if (args[i].Length >= maxwordlen)
+					if (words[i].Length >= maxwordlen)
 					{
 						errormsg = conn.Strings.WordExceededMaxLen + " (" + maxwordlen + ").";
 						return false;
@@ -444,15 +444,15 @@ namespace ZalroRio
 				}
 			}
 
-			IChatRule[] ss = this.Portal.DataManager.GetBadWords();
-			if (ss == null || ss.Length == 0)
+			IChatRule[] badwords = this.Portal.DataManager.GetBadWords();
+			if (badwords == null || badwords.Length == 0)
 			{
 				return true;
 			}
 
 			text = text.ToLower();
 
-			foreach (IChatRule r in ss)
+			foreach (IChatRule r in badwords)
 			{
 				if (this.IsMatch(text, r))
 				{
