@@ -159,9 +159,7 @@ namespace ZalroRio
             {
                 if (_datamanager == null)
                 {
-                    ChatDataManager dm = CreateDataManagerInstance();
-
-                    _datamanager = dm;
+                    _datamanager = CreateDataManagerInstance();
                 }
                 return _datamanager;
             }
@@ -180,13 +178,13 @@ namespace ZalroRio
             {
                 if (_messenger == null)
                 {
-                    ChatMessenger ar = CreateMessengerInstance();
+                    ChatMessenger messenger = CreateMessengerInstance();
 
                     // Init runs before the field is assigned, so a failing Init leaves the
                     // messenger unset and the next read tries again.
-                    ar.Init();
+                    messenger.Init();
 
-                    _messenger = ar;
+                    _messenger = messenger;
 
                     DataManager.AsyncLogEvent(_messenger, null,
                         "PLACEADDED", _messenger.PlaceName);
