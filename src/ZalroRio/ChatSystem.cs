@@ -142,11 +142,11 @@ namespace ZalroRio
 			}
 		}
 
-		static void OnUnhandledException(object x,UnhandledExceptionEventArgs y)
+		static void OnUnhandledException(object sender,UnhandledExceptionEventArgs e)
 		{
 			if(instance != null)
 			{
-				Exception error = y.ExceptionObject as Exception;
+				Exception error = e.ExceptionObject as Exception;
 				if(error != null)
 				{
 					instance.LogException(new ApplicationException("Crit Error! " + error.Message , error));
@@ -265,7 +265,7 @@ namespace ZalroRio
 		{
 			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandledException);
 		}
-		void RunScheduler(object x)
+		void RunScheduler(object state)
 		{
 			// A run that was queued before Dispose returns here without queuing another.
 			if(this.disposing || this.disposed)
@@ -372,7 +372,7 @@ namespace ZalroRio
 			callCount ++;
 			syncCount ++;
 		}
-		internal bool TryEnqueue(PortalAsyncResult x)
+		internal bool TryEnqueue(PortalAsyncResult request)
 		{
 			if(ClusterSupport.IsClusterServer)
 			{
@@ -385,7 +385,7 @@ namespace ZalroRio
 				int queued = this.ResetRateLimit();
 				if(queued > 0)
 				{
-					pendingRequests.Add(x);
+					pendingRequests.Add(request);
 					asyncCount ++;
 					return true;
 				}
@@ -435,9 +435,9 @@ namespace ZalroRio
 				Monitor.Exit(queue);
 			}
 		}
-		void ExecuteRequest(object x)
+		void ExecuteRequest(object state)
 		{
-			PortalAsyncResult request = (PortalAsyncResult) x;
+			PortalAsyncResult request = (PortalAsyncResult) state;
 			try
 			{
 				ChatPortal portal = request.Portal;
