@@ -548,8 +548,8 @@ namespace ZalroRio
 				strs.Columns.Add("culture",typeof(string));
 				strs.Columns.Add("name",typeof(string));
 				strs.Columns.Add("value",typeof(string));
-				string [] resourfiles = Directory.GetFiles(CombineApplicationPath("Languages"),"*.xml");
-				foreach(string p in resourfiles)
+				string [] resourcefiles = Directory.GetFiles(CombineApplicationPath("Languages"),"*.xml");
+				foreach(string p in resourcefiles)
 				{
 					string c = Path.GetFileNameWithoutExtension(p).ToLower();
 					// Texts from en-us.xml are stored under the empty culture. Every other file
@@ -649,9 +649,9 @@ namespace ZalroRio
 		{
 			// Sets disposing first so the scheduler loop stops before the portals are torn down.
 			this.disposing = true;
-			foreach(object portal in GetStartedPortals())
+			foreach(ChatPortal portal in GetStartedPortals())
 			{
-				((ChatPortal) portal).Dispose();
+				portal.Dispose();
 			}
 			// Clears the table so the disposed portals are not handed out again.
 			lock(portals)
