@@ -16,15 +16,15 @@ namespace ZalroRio
 	public abstract class ChatPlace : ChatPortalDataItem
 	{
 		private string _placeName;
-		private int _maxonline = 2147483647;
+		private int _maxonline = int.MaxValue;
 		private string _password;
 		private bool _locked;
-		private bool _allowanoymous = true;
+		private bool _allowanonymous = true;
 
 		private int _hislimit = 20;
 		private int _hisday = 20;
-		private int _maxidle = 2147483647;
-		private int _autoawaytime = 2147483647;
+		private int _maxidle = int.MaxValue;
+		private int _autoawaytime = int.MaxValue;
 
 		private bool _moderatemode;
 
@@ -113,11 +113,11 @@ namespace ZalroRio
 		{
 			get
 			{
-				return this._allowanoymous;
+				return this._allowanonymous;
 			}
 			set
 			{
-				this._allowanoymous = value;
+				this._allowanonymous = value;
 			}
 		}
 
@@ -303,8 +303,7 @@ namespace ZalroRio
 			{
 				if (this._manager == null)
 				{
-					ChatManager justManager = this.CreateManagerInstance();
-					this._manager = justManager;
+					this._manager = this.CreateManagerInstance();
 				}
 
 				return _manager;
@@ -432,12 +431,12 @@ namespace ZalroRio
 				return false;
 			}
             
-			string[] args = text.Split(new char[]{' ', '\\', '/', '-', '.', ',', '@', '#', '$', '?', '|'});
-			if (args.Length >= 1)
+			string[] words = text.Split(new char[]{' ', '\\', '/', '-', '.', ',', '@', '#', '$', '?', '|'});
+			if (words.Length >= 1)
 			{
-				for (int i = 0; i < args.Length; i++)
+				for (int i = 0; i < words.Length; i++)
 				{
-					if (args[i].Length >= maxwordlen)
+					if (words[i].Length >= maxwordlen)
 					{
 						errormsg = conn.Strings.WordExceededMaxLen + " (" + maxwordlen + ").";
 						return false;
@@ -445,15 +444,15 @@ namespace ZalroRio
 				}
 			}
 
-			IChatRule[] ss = this.Portal.DataManager.GetBadWords();
-			if (ss == null || ss.Length == 0)
+			IChatRule[] badwords = this.Portal.DataManager.GetBadWords();
+			if (badwords == null || badwords.Length == 0)
 			{
 				return true;
 			}
 
 			text = text.ToLower();
 
-			foreach (IChatRule r in ss)
+			foreach (IChatRule r in badwords)
 			{
 				if (this.IsMatch(text, r))
 				{
@@ -600,12 +599,12 @@ namespace ZalroRio
 
 		public virtual void SendFileMessage(ChatConnection conn, ChatPlaceUser target, string filename,	long len, string filelink, string filemime)
 		{
-			string htmlcontent = filename + "(" + (len / 1000).ToString("###,##0") + ")";
-			string textcontent = "<a target='_blank' href='" + HttpUtility.HtmlEncode(filelink) + "'>" + HttpUtility.HtmlEncode(filename) + "(" +
+			string text = filename + "(" + (len / 1000).ToString("###,##0") + ")";
+			string html = "<a target='_blank' href='" + HttpUtility.HtmlEncode(filelink) + "'>" + HttpUtility.HtmlEncode(filename) + "(" +
 				Math.Ceiling(len / 1000.0f).ToString("###,##0") + "KB)</a>";
 			if (filemime != null && filemime.ToLower().StartsWith("image/"))
 			{
-				textcontent = "<img src='" + HttpUtility.HtmlEncode(filelink) + "' alt='" + HttpUtility.HtmlEncode(filename) + "' border='0' /><br/>" + textcontent;
+				html = "<img src='" + HttpUtility.HtmlEncode(filelink) + "' alt='" + HttpUtility.HtmlEncode(filename) + "' border='0' /><br/>" + html;
 			}
 
 			string targetid = null;
@@ -616,7 +615,7 @@ namespace ZalroRio
 				targetname = target.DisplayName;
 			}
 
-			this.Manager.HandleCTSUserMessage(conn, null, new string[]{htmlcontent, textcontent, targetid, targetname, null});
+			this.Manager.HandleCTSUserMessage(conn, null, new string[]{text, html, targetid, targetname, null});
 		}
 	}
 	#endregion
