@@ -470,14 +470,14 @@ namespace ZalroRio
         {
             get
             {
-                String san = GetCurrentPortalProperty("CustomCulture");
-                if (san != null && san != "")
+                String culture = GetCurrentPortalProperty("CustomCulture");
+                if (culture != null && culture != "")
                 {
-                    return san;
+                    return culture;
                 }
 
-                String sanv = GetCurrentPortalProperty("CultureType");
-                if (sanv == null || sanv == "" || sanv == "Client")
+                String cultureType = GetCurrentPortalProperty("CultureType");
+                if (cultureType == null || cultureType == "" || cultureType == "Client")
                 {
                     System.Web.HttpContext context = System.Web.HttpContext.Current;
                     if (context != null)
@@ -489,8 +489,7 @@ namespace ZalroRio
                             // A header value such as "en-US;q=0.8" carries a quality suffix that
                             // CultureInfo rejects, so a browser that sends one lands in the
                             // fallback.
-                            san = new CultureInfo(context.Request.UserLanguages[0]).Name;
-                            return san;
+                            return new CultureInfo(context.Request.UserLanguages[0]).Name;
                         }
                         catch { }
                     }
