@@ -97,11 +97,11 @@ namespace ZalroRio {
                xw.WriteAttributeString("name",dept.Name);
 
                foreach (SupportAgent sa in dept.Agents) {
-                  IChatUserInfo agetnUserinfo = Portal.DataManager.GetUserInfo(sa.UserId);
+                  IChatUserInfo agentUserinfo = Portal.DataManager.GetUserInfo(sa.UserId);
                   xw.WriteStartElement("agent");
                   xw.WriteAttributeString("userid",sa.UserId);
-                  if (agetnUserinfo.DisplayName != null)
-                     xw.WriteAttributeString("name",agetnUserinfo.DisplayName);
+                  if (agentUserinfo.DisplayName != null)
+                     xw.WriteAttributeString("name",agentUserinfo.DisplayName);
                   xw.WriteEndElement();
                }
                xw.WriteEndElement();
@@ -688,13 +688,13 @@ namespace ZalroRio {
          endtime = endtime.AddDays(1);
          endtime = endtime.AddMinutes(-1);
          string agentid = args[3];
-         string customerid = args[4];
-         string caption1 = args[5];
-         string caption2 = args[6];
-         string caption3 = args[7];
-         string sessionkeyword = args[8];
-         this.Portal.DataManager.DeleteAgentSessions(begintime,endtime,agentid,customerid
-            ,caption1,caption2,caption3,sessionkeyword);
+         string departmentid = args[4];
+         string customer = args[5];
+         string email = args[6];
+         string ipaddr = args[7];
+         string culture = args[8];
+         this.Portal.DataManager.DeleteAgentSessions(begintime,endtime,agentid,departmentid
+            ,customer,email,ipaddr,culture);
       }
 
       public void SearchAgentSessions(ChatConnection conn,string[] args) {
@@ -703,14 +703,14 @@ namespace ZalroRio {
          endtime = endtime.AddDays(1);
          endtime = endtime.AddMinutes(-1);
          string agentid = args[3];
-         string customerid = args[4];
-         string caption1 = args[5];
-         string caption2 = args[6];
-         string caption3 = args[7];
-         string sessionkeyword = args[8];
+         string departmentid = args[4];
+         string customer = args[5];
+         string email = args[6];
+         string ipaddr = args[7];
+         string culture = args[8];
          this.Manager.PushSTCMessage(conn,"AGENTSESSIONSTART",null);
-         SupportSession[] sessions = this.Portal.DataManager.SearchAgentSessions(begintime,endtime,agentid,customerid
-            ,caption1,caption2,caption3,sessionkeyword);
+         SupportSession[] sessions = this.Portal.DataManager.SearchAgentSessions(begintime,endtime,agentid,departmentid
+            ,customer,email,ipaddr,culture);
          foreach (SupportSession session in sessions) {
             this.Manager.PushSTCMessage(conn,"AGENTSESSION",null,session.SessionId.ToString()
                ,session.BeginTime.ToUniversalTime().Ticks.ToString() 
