@@ -690,11 +690,11 @@ namespace ZalroRio
 
 			string filepath = Path.Combine( HttpRuntime.AppDomainAppPath, virdir );
 
-			string phisicalDir = Path.GetDirectoryName( filepath );
+			string physicalDir = Path.GetDirectoryName( filepath );
 
-			if( !Directory.Exists( phisicalDir ) )
+			if( !Directory.Exists( physicalDir ) )
 			{
-				Directory.CreateDirectory( phisicalDir );
+				Directory.CreateDirectory( physicalDir );
 			}
 
 			using( FileStream fs = new FileStream( filepath, FileMode.Create, FileAccess.Write ))
@@ -702,11 +702,9 @@ namespace ZalroRio
 				fs.Write( bytes, 0, bytes.Length );
 			}
 
-			string final_mime = mime;
+			string fileurl = "DownloadFile.ashx?date=" + datestr + "&guid=" + randstr + "&filename="+HttpUtility.UrlEncode(filename) + "&mime=" + mime;
 
-			string fileurl = "DownloadFile.ashx?date=" + datestr + "&guid=" + randstr + "&filename="+HttpUtility.UrlEncode(filename) + "&mime=" + final_mime;
-
-            SendFileMessage(conn, null, filename, bytes.Length, fileurl, final_mime);
+            SendFileMessage(conn, null, filename, bytes.Length, fileurl, mime);
 
 		}
 
