@@ -83,7 +83,7 @@ namespace ZalroRio
 		static Type getTypeFromPrefix(string x)
 		{
 			if(x.StartsWith("arr,"))
-				return Type.GetType(getExprPrefix(x.Remove(0,4)).FullName+"[]");
+				return Type.GetType(getExprType(x.Remove(0,4)).FullName+"[]");
 			Type R=(Type)_PrefixToType[x];
 			if(R!=null)
 				return R;
@@ -116,7 +116,7 @@ namespace ZalroRio
 			return R as string;
 		}
 		
-		static Type getExprPrefix(string x)
+		static Type getExprType(string x)
 		{
 			if(x==null)
 				throw new ArgumentNullException("prefix");
@@ -452,7 +452,7 @@ namespace ZalroRio
 			int p1=exp.IndexOf(ct_sep1,pos);
 			int len=Int32.Parse(exp.Substring(pos,p1-pos));
 			pos=p1+1;
-			Array R=Array.CreateInstance(getExprPrefix(prefix),len);
+			Array R=Array.CreateInstance(getExprType(prefix),len);
 			for(int i=0;i<len;i++)
 			{
 				if(i!=0)
