@@ -98,11 +98,11 @@ namespace ZalroRio
 					}
 					else
 					{
-						bool y;
-						x=standard(x,out y);
+						bool stdform;
+						x=standard(x,out stdform);
 						if(testonly)
 							continue;
-						if(y)
+						if(stdform)
 						{
 							ok=x==ipaddr;
 						}
