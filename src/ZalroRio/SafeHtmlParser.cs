@@ -58,16 +58,16 @@ namespace ZalroRio
 				} else {
 					// Split off the prefix; further colons in the local name are replaced.
 					string[] pieces = name.Split(new Char[] {':'}, 2);
-					string newName = pieces[0];
-					string newPrefix = pieces[1];
-					newPrefix = newPrefix.Replace(':', '-');
-					if (newPrefix == "") {
-						return document.CreateElement(newName);
+					string prefix = pieces[0];
+					string localName = pieces[1];
+					localName = localName.Replace(':', '-');
+					if (localName == "") {
+						return document.CreateElement(prefix);
 					}
-					if (newName == "") {
-						return document.CreateElement(newPrefix);
+					if (prefix == "") {
+						return document.CreateElement(localName);
 					}
-					return document.CreateElement(newName, newPrefix, "http://unknownprefix/" + newName);
+					return document.CreateElement(prefix, localName, "http://unknownprefix/" + prefix);
 				}
 			} catch {
 			}
@@ -269,7 +269,7 @@ namespace ZalroRio
 
 					// Step 2. Create the element and add it to the doc tree.
 					XmlElement element = ElementFactory(name);
-					string lcName = element.LocalName.ToUpper();
+					string upperName = element.LocalName.ToUpper();
 					currentNode.AppendChild(element);
 
 					// Step 3. Parse attributes, if any.
@@ -299,13 +299,13 @@ namespace ZalroRio
 
 					// Some elements, such as <META>, do not have a closing tag
 					// in HTML (though they do in XML).
-					if (htmlEmptyTags.IndexOf("," + lcName + ",") != -1)
+					if (htmlEmptyTags.IndexOf("," + upperName + ",") != -1)
 						return;
 
 					// The <script> element would mess up the parser, so its
 					// content is read as literal text.
 
-					if (lcName == "SCRIPT") {
+					if (upperName == "SCRIPT") {
 						// Read until </script> as literal text.
 						int nextTag = xmlLowercase.IndexOf("</script", parserPosition);
 						string text;
@@ -328,7 +328,7 @@ namespace ZalroRio
 						element.AppendChild(document.CreateTextNode("*/"));
 					} else {
 						Parse(ref element);
-						if (htmlBlockTags.IndexOf("," + lcName + ",") != -1 && element.ChildNodes.Count == 0) {
+						if (htmlBlockTags.IndexOf("," + upperName + ",") != -1 && element.ChildNodes.Count == 0) {
 							// Keep an empty text node so the block element
 							// is not collapsed
 							element.AppendChild(document.CreateTextNode(""));
@@ -510,9 +510,9 @@ namespace ZalroRio
 			int xmlLength = this.xmlLength;		// faster
 
 			// Get target
-			string String = ElementNameScout();
-			if (String != null) {
-				parserPosition += String.Length;
+			string target = ElementNameScout();
+			if (target != null) {
+				parserPosition += target.Length;
 
 				// eat it, up to its '>'
 				ParseTextToString('>');
@@ -696,9 +696,7 @@ namespace ZalroRio
 			if (newPosition == parserPosition)
 				return null;
 
-			string found = xml.Substring(parserPosition, newPosition-parserPosition);
-
-			return found;
+			return xml.Substring(parserPosition, newPosition-parserPosition);
 		}
 
 		private string ElementNameScout(out string followingWhitespace)
@@ -781,22 +779,22 @@ namespace ZalroRio
 			StringBuilder builder = new StringBuilder();
 			int length = text.Length;
 			int index = 0;
-			int closeIndex = text.IndexOf('&');
-			while (closeIndex != -1) {
-				int charIndex = text.IndexOfAny(AmpClose, closeIndex+1);
+			int ampIndex = text.IndexOf('&');
+			while (ampIndex != -1) {
+				int charIndex = text.IndexOfAny(AmpClose, ampIndex+1);
 				if (charIndex == -1) {
 					break;
 				}
 				if (text[charIndex] == '&') {
 					builder.Append(text, index, charIndex-index);
 					index = charIndex;
-					closeIndex = charIndex;
+					ampIndex = charIndex;
 					continue;
 				}
-				if (index != closeIndex) {
-					builder.Append(text, index, closeIndex-index);
+				if (index != ampIndex) {
+					builder.Append(text, index, ampIndex-index);
 				}
-				string token = text.Substring(closeIndex, charIndex+1-closeIndex);
+				string token = text.Substring(ampIndex, charIndex+1-ampIndex);
 
 				builder.Append(DecodeSgmlToken(token));
 
@@ -804,7 +802,7 @@ namespace ZalroRio
 				if (index >= length)
 					break;
 
-				closeIndex = text.IndexOf('&', index);
+				ampIndex = text.IndexOf('&', index);
 			}
 			if (index<length)
 				builder.Append(text, index, length-index);
