@@ -38,8 +38,8 @@ internal class SafeHtmlWriter : StringWriter
 	// conform XSLT
 	public void WriteNodes(XmlNodeList nodes)
 	{
-		foreach(XmlNode D in nodes)
-			WriteNode(D);
+		foreach(XmlNode node in nodes)
+			WriteNode(node);
 	}
 	public void WriteNode(XmlNode node)
 	{
