@@ -31,8 +31,8 @@ internal class HtmlSkipFilter : HtmlSinkBase
 
 	public override void HandleElement(XmlElement element,out ElementSkipMode skipmode)
 	{
-		string N=element.LocalName.ToLower();
-		string mode=(string)Tags[N];
+		string name=element.LocalName.ToLower();
+		string mode=(string)Tags[name];
 		if(mode=="All")
 		{
 			skipmode=ElementSkipMode.SkipAll;
@@ -44,7 +44,7 @@ internal class HtmlSkipFilter : HtmlSinkBase
 			return;
 		}
 		// 表情元素img meaning属性的处理
-		if(N=="img" && element.GetAttribute("meaning")!="")
+		if(name=="img" && element.GetAttribute("meaning")!="")
 		{
 			element.AppendChild (element.OwnerDocument.CreateTextNode(element.GetAttribute("meaning")));
 			skipmode=ElementSkipMode.SkipElement;
