@@ -8,8 +8,8 @@ class PortalAsyncResult : IAsyncResult
 	private object _userState;
 	private bool _isCompleted;
 	private bool _completedSynchronously;
-	private AsyncCallback _userCompleteCallback;
-	private AsyncCallback _userCallbackDelegate;
+	private AsyncCallback _userCallback;
+	private AsyncCallback _completeCallback;
 
 	private Exception _err;
 
@@ -34,11 +34,11 @@ class PortalAsyncResult : IAsyncResult
 	{
 		get
 		{
-			return _userCallbackDelegate;
+			return _completeCallback;
 		}
 		set
 		{
-			_userCallbackDelegate = value;
+			_completeCallback = value;
 		}
 	}
 
@@ -46,11 +46,11 @@ class PortalAsyncResult : IAsyncResult
     {
         get
         {
-            return _userCompleteCallback;
+            return _userCallback;
         }
         set
         {
-            _userCompleteCallback = value;
+            _userCallback = value;
         }
     }
 
