@@ -14,7 +14,7 @@ internal class DeflateEngine
 
 		internal int Pending;
 
-		internal int Wrap;
+		internal int NoHeader;
 
 		internal Xceed.Compression.CompressionEngine.Managed.DataTypeValue DataType;
 
@@ -38,9 +38,9 @@ internal class DeflateEngine
 
 		internal uint MinLookahead;
 
-		internal ushort[] HashHead;
-
 		internal ushort[] HashPrev;
+
+		internal ushort[] HashHead;
 
 		internal uint InsH;
 
@@ -242,7 +242,7 @@ internal class DeflateEngine
 			level = 6;
 		}
 		int noHeader;
-		// A negative windowBits asks for raw output with no header or trailer. Wrap holds that
+		// A negative windowBits asks for raw output with no header or trailer. NoHeader holds that
 		// choice.
 		if (windowBits < 0)
 		{
@@ -272,7 +272,7 @@ internal class DeflateEngine
 			DeflateEngine.DeflateState state = new DeflateEngine.DeflateState();
 			stream.pe = state;
 			state.Stream = stream;
-			state.Wrap = noHeader;
+			state.NoHeader = noHeader;
 			state.WindowBits = (uint)windowBits;
 			state.WindowSize = 1u << (int)state.WindowBits;
 			state.WindowMask = state.WindowSize - 1u;
@@ -291,8 +291,8 @@ internal class DeflateEngine
 			// The window is twice WindowSize so that FillWindow can slide the upper half down
 			// while keeping a full WindowSize of history.
 			state.Window = new byte[2 * (int)state.WindowSize];
-			state.HashHead = new ushort[(int)state.WindowSize];
-			state.HashPrev = new ushort[(int)state.HashSize];
+			state.HashPrev = new ushort[(int)state.WindowSize];
+			state.HashHead = new ushort[(int)state.HashSize];
 			// With memLevel 8, LitBufSize is 16384 and PendingBuf is 65536 bytes. Symbols share
 			// that buffer: two distance bytes per symbol start at LitBufSize, and one
 			// length/literal byte per symbol starts at 3*LitBufSize.
@@ -322,13 +322,13 @@ internal class DeflateEngine
 		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.pe;
 		state.Pending = 0;
 		state.PendingOut = 0u;
-		if (state.Wrap < 0)
+		if (state.NoHeader < 0)
 		{
-			state.Wrap = 0;
+			state.NoHeader = 0;
 		}
 		// A stream with a header starts in INIT_STATE so that the first CompressStream call writes
 		// the header. A raw stream skips straight to BUSY_STATE.
-		state.Status = ((state.Wrap != 0) ? DeflateEngine.StreamState.BUSY_STATE : DeflateEngine.StreamState.INIT_STATE);
+		state.Status = ((state.NoHeader != 0) ? DeflateEngine.StreamState.BUSY_STATE : DeflateEngine.StreamState.INIT_STATE);
 		stream.pg = 1u;
 		state.LastFlush = Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH;
 		TreeEncoder.ji(state);
@@ -471,17 +471,17 @@ internal class DeflateEngine
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_OK;
 		}
-		// A non-zero Wrap means no header was written, so no trailer follows either.
-		if (state.Wrap != 0)
+		// A non-zero NoHeader means no header was written, so no trailer follows either.
+		if (state.NoHeader != 0)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_END;
 		}
-		// The trailer is the four bytes of pg, most significant first. Setting Wrap to -1 keeps it
+		// The trailer is the four bytes of pg, most significant first. Setting NoHeader to -1 keeps it
 		// from being written twice; ResetStream turns -1 back into 0.
 		DeflateEngine.PutShortMSB(state, stream.pg >> 16);
 		DeflateEngine.PutShortMSB(state, stream.pg & 65535u);
 		DeflateEngine.FlushPending(stream);
-		state.Wrap = -1;
+		state.NoHeader = -1;
 		// If the trailer could not be fully copied out, Z_OK asks the caller to call again with
 		// more output space.
 		if (state.Pending != 0)
@@ -507,8 +507,8 @@ internal class DeflateEngine
 		case DeflateEngine.StreamState.FINISH_STATE:
 		{
 			((DeflateEngine.DeflateState)stream.pe).PendingBuf = null;
-			((DeflateEngine.DeflateState)stream.pe).HashPrev = null;
 			((DeflateEngine.DeflateState)stream.pe).HashHead = null;
+			((DeflateEngine.DeflateState)stream.pe).HashPrev = null;
 			((DeflateEngine.DeflateState)stream.pe).Window = null;
 			stream.pe = null;
 			Xceed.Compression.CompressionEngine.Managed.ReturnCode result;
@@ -945,16 +945,16 @@ internal class DeflateEngine
 				uint position = count;
 				do
 				{
-					uint entry = (uint)state.HashPrev[(int)(position -= 1u)];
-					state.HashPrev[(int)position] = (ushort)((entry >= state.WindowSize) ? (entry - state.WindowSize) : 0u);
+					uint entry = (uint)state.HashHead[(int)(position -= 1u)];
+					state.HashHead[(int)position] = (ushort)((entry >= state.WindowSize) ? (entry - state.WindowSize) : 0u);
 				}
 				while ((count -= 1u) != 0u);
 				count = state.WindowSize;
 				position = count;
 				do
 				{
-					uint entry = (uint)state.HashHead[(int)(position -= 1u)];
-					state.HashHead[(int)position] = (ushort)((entry >= state.WindowSize) ? (entry - state.WindowSize) : 0u);
+					uint entry = (uint)state.HashPrev[(int)(position -= 1u)];
+					state.HashPrev[(int)position] = (ushort)((entry >= state.WindowSize) ? (entry - state.WindowSize) : 0u);
 				}
 				while ((count -= 1u) != 0u);
 				more += state.WindowSize;
@@ -1061,7 +1061,7 @@ internal class DeflateEngine
 					scanEnd = state.Window[(long)scan + bestLength];
 				}
 			}
-			curMatch = (uint)state.HashHead[(int)(curMatch & windowMask)];
+			curMatch = (uint)state.HashPrev[(int)(curMatch & windowMask)];
 			if (curMatch <= limit)
 			{
 				break;
@@ -1089,9 +1089,9 @@ internal class DeflateEngine
 			return 0;
 		}
 		stream.ox -= length;
-		// Only a stream with a header (Wrap 0) updates pg, because only such a stream writes it in
+		// Only a stream with a header (NoHeader 0) updates pg, because only such a stream writes it in
 		// the header and trailer.
-		if (((DeflateEngine.DeflateState)stream.pe).Wrap == 0)
+		if (((DeflateEngine.DeflateState)stream.pe).NoHeader == 0)
 		{
 			stream.pg = Checksum.ps(stream.pg, stream.ov, stream.ow, length);
 		}
@@ -1103,10 +1103,10 @@ internal class DeflateEngine
 
 	private static void ClearHash(DeflateEngine.DeflateState state)
 	{
-		state.HashPrev[(int)(state.HashSize - 1u)] = 0;
-		for (int i = 0; i < state.HashPrev.Length; i++)
+		state.HashHead[(int)(state.HashSize - 1u)] = 0;
+		for (int i = 0; i < state.HashHead.Length; i++)
 		{
-			state.HashPrev[i] = 0;
+			state.HashHead[i] = 0;
 		}
 	}
 
@@ -1159,7 +1159,7 @@ internal class DeflateEngine
 	private static uint InsertString(DeflateEngine.DeflateState state, uint position, ref uint hashHead)
 	{
 		DeflateEngine.UpdateHash(state, ref state.InsH, state.Window[(int)(position + 2u)]);
-		hashHead = (uint)(state.HashHead[(int)(position & state.WindowMask)] = state.HashPrev[(int)state.InsH]);
-		return (uint)(state.HashPrev[(int)state.InsH] = (ushort)position);
+		hashHead = (uint)(state.HashPrev[(int)(position & state.WindowMask)] = state.HashHead[(int)state.InsH]);
+		return (uint)(state.HashHead[(int)state.InsH] = (ushort)position);
 	}
 }
