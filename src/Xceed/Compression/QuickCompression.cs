@@ -158,8 +158,8 @@ namespace Xceed.Compression
 					byte[] outputBufferDeflated64;
 
 					bool outputBufferDeflated64Created = true;
-					int outputBufferId = 0;
-					int resultDeflated64 = inflater64.Decompress( buffer, offset, count, ref outputBufferDeflated64Created, out outputBufferDeflated64, out outputBufferId );
+					int outputBufferCount64 = 0;
+					int resultDeflated64 = inflater64.Decompress( buffer, offset, count, ref outputBufferDeflated64Created, out outputBufferDeflated64, out outputBufferCount64 );
 
 					if( resultDeflated64 < outputBufferDeflated64.Length )
 					{
