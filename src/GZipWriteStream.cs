@@ -72,8 +72,7 @@ internal class GZipWriteStream : GZipStreamBase
 			}
 			else
 			{
-				Xceed.Compression.Formats.GZipCompressedStream gzStream = new Xceed.Compression.Formats.GZipCompressedStream(_innerStream, Xceed.Compression.CompressionLevel.Normal);
-				_compStream = gzStream;
+				_compStream = new Xceed.Compression.Formats.GZipCompressedStream(_innerStream, Xceed.Compression.CompressionLevel.Normal);
 			}
 		}
 		_compStream.Write(buffer, offset, count);
