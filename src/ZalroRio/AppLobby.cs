@@ -13,7 +13,7 @@ namespace ZalroRio
 		private string _title="";
 		private string _topic="";
 		private string _announcement="";
-		private int _maxonlinecount=2147483647;
+		private int _maxonlinecount=int.MaxValue;
 		private bool _locked=false;
 		private bool _allowanonymous=true;
 		private string _password="";
@@ -21,8 +21,8 @@ namespace ZalroRio
 		private string _avatarchaturl="";
 		private string _integration="";
 		private string _managerlist="";
-		private int _maxidleminute=2147483647;
-		private int _autoawayminute=2147483647;
+		private int _maxidleminute=int.MaxValue;
+		private int _autoawayminute=int.MaxValue;
 		private int _historycount=20;
 		private int _historyday=20;
 		private int _sortindex=0;
