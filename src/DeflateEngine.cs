@@ -235,7 +235,7 @@ internal class DeflateEngine
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
-		stream.pd = null;
+		stream.Msg = null;
 		// Level -1 selects the default level 6.
 		if (level == -1)
 		{
@@ -270,7 +270,7 @@ internal class DeflateEngine
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 			}
 			DeflateEngine.DeflateState state = new DeflateEngine.DeflateState();
-			stream.pe = state;
+			stream.State = state;
 			state.Stream = stream;
 			state.NoHeader = noHeader;
 			state.WindowBits = (uint)windowBits;
@@ -311,15 +311,15 @@ internal class DeflateEngine
 
 	internal static Xceed.Compression.CompressionEngine.Managed.ReturnCode ResetStream(CompressionStream stream)
 	{
-		if (stream == null || stream.pe == null)
+		if (stream == null || stream.State == null)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
-		stream.pc = 0uL;
-		stream.oy = 0uL;
-		stream.pd = null;
-		stream.pf = Xceed.Compression.CompressionEngine.Managed.DataTypeValue.Z_UNKNOWN;
-		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.pe;
+		stream.TotalOut = 0uL;
+		stream.TotalIn = 0uL;
+		stream.Msg = null;
+		stream.DataType = Xceed.Compression.CompressionEngine.Managed.DataTypeValue.Z_UNKNOWN;
+		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.State;
 		state.Pending = 0;
 		state.PendingOut = 0u;
 		if (state.NoHeader < 0)
@@ -329,9 +329,9 @@ internal class DeflateEngine
 		// A stream with a header starts in INIT_STATE so that the first CompressStream call writes
 		// the header. A raw stream skips straight to BUSY_STATE.
 		state.Status = ((state.NoHeader != 0) ? DeflateEngine.StreamState.BUSY_STATE : DeflateEngine.StreamState.INIT_STATE);
-		stream.pg = 1u;
+		stream.Adler = 1u;
 		state.LastFlush = Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH;
-		TreeEncoder.ji(state);
+		TreeEncoder.Init(state);
 		DeflateEngine.LongestMatchInit(state);
 		return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_OK;
 	}
@@ -343,16 +343,16 @@ internal class DeflateEngine
 	internal static Xceed.Compression.CompressionEngine.Managed.ReturnCode CompressStream(CompressionStream stream, Xceed.Compression.CompressionEngine.Managed.FlushValue flush)
 	{
 		// Flush values outside 0-4 are rejected before the state is touched.
-		if (stream == null || stream.pe == null || (int)flush > 4 || flush < Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH)
+		if (stream == null || stream.State == null || (int)flush > 4 || flush < Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
-		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.pe;
-		if (stream.oz == null || (stream.ov == null && stream.ox != 0u) || (state.Status == DeflateEngine.StreamState.FINISH_STATE && flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH))
+		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.State;
+		if (stream.OutputBuffer == null || (stream.InputBuffer == null && stream.AvailIn != 0u) || (state.Status == DeflateEngine.StreamState.FINISH_STATE && flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH))
 		{
 			return DeflateEngine.SetErrorMessage(stream, Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR);
 		}
-		if (stream.pb == 0u)
+		if (stream.AvailOut == 0u)
 		{
 			return DeflateEngine.SetErrorMessage(stream, Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_BUF_ERROR);
 		}
@@ -375,7 +375,7 @@ internal class DeflateEngine
 			}
 			header |= levelFlags << 6;
 			// StrStart is non-zero here only if data was placed in the window before the first
-			// call. In that case bit 5 is set and the four bytes of pg follow the header.
+			// call. In that case bit 5 is set and the four bytes of Adler follow the header.
 			if (state.StrStart != 0u)
 			{
 				header |= 32u;
@@ -387,15 +387,15 @@ internal class DeflateEngine
 			DeflateEngine.PutShortMSB(state, header);
 			if (state.StrStart != 0u)
 			{
-				DeflateEngine.PutShortMSB(state, stream.pg >> 16);
-				DeflateEngine.PutShortMSB(state, stream.pg & 65535u);
+				DeflateEngine.PutShortMSB(state, stream.Adler >> 16);
+				DeflateEngine.PutShortMSB(state, stream.Adler & 65535u);
 			}
-			stream.pg = 1u;
+			stream.Adler = 1u;
 		}
 		if (state.Pending != 0)
 		{
 			DeflateEngine.FlushPending(stream);
-			if (stream.pb == 0u)
+			if (stream.AvailOut == 0u)
 			{
 				// A LastFlush of -1 compares below every real flush value. The next call with the
 				// same flush and no new input is therefore not rejected as a repeat.
@@ -403,18 +403,18 @@ internal class DeflateEngine
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_OK;
 			}
 		}
-		else if (stream.ox == 0u && (((int)flush <= (int)oldFlush && flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)))
+		else if (stream.AvailIn == 0u && (((int)flush <= (int)oldFlush && flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)))
 		{
 			return DeflateEngine.SetErrorMessage(stream, Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_BUF_ERROR);
 		}
 		// Once finishing has begun, new input cannot be accepted.
-		if (state.Status == DeflateEngine.StreamState.FINISH_STATE && stream.ox != 0u)
+		if (state.Status == DeflateEngine.StreamState.FINISH_STATE && stream.AvailIn != 0u)
 		{
 			return DeflateEngine.SetErrorMessage(stream, Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_BUF_ERROR);
 		}
 		// Compression runs when there is input, buffered lookahead, or a flush request that has
 		// not yet ended the stream.
-		if (stream.ox != 0u || state.Lookahead != 0u || ((flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH && (state.Status != DeflateEngine.StreamState.FINISH_STATE))))
+		if (stream.AvailIn != 0u || state.Lookahead != 0u || ((flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH && (state.Status != DeflateEngine.StreamState.FINISH_STATE))))
 		{
 			DeflateEngine.BlockState blockState = (DeflateEngine.BlockState)(-1);
 			switch (DeflateEngine.ConfigurationTable[state.Level].DeflateFunction)
@@ -435,11 +435,11 @@ internal class DeflateEngine
 			{
 				state.Status = DeflateEngine.StreamState.FINISH_STATE;
 			}
-			// need_more and finish_started both mean the caller must call again. A zero pb means
+			// need_more and finish_started both mean the caller must call again. A zero AvailOut means
 			// output ran out, and the repeat-flush check must not fire on the retry.
 			if (blockState == DeflateEngine.BlockState.need_more || blockState == DeflateEngine.BlockState.finish_started)
 			{
-				if (stream.pb == 0u)
+				if (stream.AvailOut == 0u)
 				{
 					state.LastFlush = (Xceed.Compression.CompressionEngine.Managed.FlushValue)(-1);
 				}
@@ -449,18 +449,18 @@ internal class DeflateEngine
 			{
 				if (flush == Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_PARTIAL_FLUSH)
 				{
-					TreeEncoder.jj(state);
+					TreeEncoder.Align(state);
 				}
 				else
 				{
-					TreeEncoder.jq(state, null, 0, 0u, false);
+					TreeEncoder.StoredBlock(state, null, 0, 0u, false);
 					if (flush == Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FULL_FLUSH)
 					{
 						DeflateEngine.ClearHash(state);
 					}
 				}
 				DeflateEngine.FlushPending(stream);
-				if (stream.pb == 0u)
+				if (stream.AvailOut == 0u)
 				{
 					state.LastFlush = (Xceed.Compression.CompressionEngine.Managed.FlushValue)(-1);
 					return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_OK;
@@ -476,10 +476,10 @@ internal class DeflateEngine
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_END;
 		}
-		// The trailer is the four bytes of pg, most significant first. Setting NoHeader to -1 keeps it
+		// The trailer is the four bytes of Adler, most significant first. Setting NoHeader to -1 keeps it
 		// from being written twice; ResetStream turns -1 back into 0.
-		DeflateEngine.PutShortMSB(state, stream.pg >> 16);
-		DeflateEngine.PutShortMSB(state, stream.pg & 65535u);
+		DeflateEngine.PutShortMSB(state, stream.Adler >> 16);
+		DeflateEngine.PutShortMSB(state, stream.Adler & 65535u);
 		DeflateEngine.FlushPending(stream);
 		state.NoHeader = -1;
 		// If the trailer could not be fully copied out, Z_OK asks the caller to call again with
@@ -493,24 +493,24 @@ internal class DeflateEngine
 
 	internal static Xceed.Compression.CompressionEngine.Managed.ReturnCode EndCompression(CompressionStream stream)
 	{
-		if (stream == null || stream.pe == null)
+		if (stream == null || stream.State == null)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
 		// Ending while still in BUSY_STATE returns Z_DATA_ERROR, because the stream was never
 		// finished. The state is released in every accepted state.
-		DeflateEngine.StreamState status = ((DeflateEngine.DeflateState)stream.pe).Status;
+		DeflateEngine.StreamState status = ((DeflateEngine.DeflateState)stream.State).Status;
 		switch (status)
 		{
 		case DeflateEngine.StreamState.INIT_STATE:
 		case DeflateEngine.StreamState.BUSY_STATE:
 		case DeflateEngine.StreamState.FINISH_STATE:
 		{
-			((DeflateEngine.DeflateState)stream.pe).PendingBuf = null;
-			((DeflateEngine.DeflateState)stream.pe).HashHead = null;
-			((DeflateEngine.DeflateState)stream.pe).HashPrev = null;
-			((DeflateEngine.DeflateState)stream.pe).Window = null;
-			stream.pe = null;
+			((DeflateEngine.DeflateState)stream.State).PendingBuf = null;
+			((DeflateEngine.DeflateState)stream.State).HashHead = null;
+			((DeflateEngine.DeflateState)stream.State).HashPrev = null;
+			((DeflateEngine.DeflateState)stream.State).Window = null;
+			stream.State = null;
 			Xceed.Compression.CompressionEngine.Managed.ReturnCode result;
 			if (status != DeflateEngine.StreamState.BUSY_STATE)
 			{
@@ -530,11 +530,11 @@ internal class DeflateEngine
 	internal static Xceed.Compression.CompressionEngine.Managed.ReturnCode SetLevelAndStrategy(CompressionStream stream, int level, Xceed.Compression.CompressionEngine.Managed.CompressionStrategy strategy)
 	{
 		Xceed.Compression.CompressionEngine.Managed.ReturnCode result = Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_OK;
-		if (stream == null || stream.pe == null)
+		if (stream == null || stream.State == null)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
-		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.pe;
+		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.State;
 		if (level == -1)
 		{
 			level = 6;
@@ -548,8 +548,8 @@ internal class DeflateEngine
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
 		// The pending symbols were gathered by the old match routine, so they are flushed before
-		// the routine changes. This is skipped when no input has been read yet (oy is 0).
-		if (DeflateEngine.ConfigurationTable[state.Level].DeflateFunction != DeflateEngine.ConfigurationTable[level].DeflateFunction && stream.oy != 0uL)
+		// the routine changes. This is skipped when no input has been read yet (TotalIn is 0).
+		if (DeflateEngine.ConfigurationTable[state.Level].DeflateFunction != DeflateEngine.ConfigurationTable[level].DeflateFunction && stream.TotalIn != 0uL)
 		{
 			result = DeflateEngine.CompressStream(stream, Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_PARTIAL_FLUSH);
 		}
@@ -583,7 +583,7 @@ internal class DeflateEngine
 
 	private static Xceed.Compression.CompressionEngine.Managed.ReturnCode SetErrorMessage(CompressionStream stream, Xceed.Compression.CompressionEngine.Managed.ReturnCode code)
 	{
-		stream.pd = DeflateEngine.GetErrorMessage(code);
+		stream.Msg = DeflateEngine.GetErrorMessage(code);
 		return code;
 	}
 
@@ -593,31 +593,31 @@ internal class DeflateEngine
 	/// </summary>
 	private static void PutShortMSB(DeflateEngine.DeflateState state, uint value)
 	{
-		TreeEncoder.jk(state, (byte)(value >> 8 & 255u));
-		TreeEncoder.jk(state, (byte)(value & 255u));
+		TreeEncoder.PutByte(state, (byte)(value >> 8 & 255u));
+		TreeEncoder.PutByte(state, (byte)(value & 255u));
 	}
 
 	/// <summary>
-	/// Copies as much pending output as pb allows. The rest stays at PendingOut for the next call,
+	/// Copies as much pending output as AvailOut allows. The rest stays at PendingOut for the next call,
 	/// and PendingOut goes back to 0 only once everything has been sent.
 	/// </summary>
 	private static void FlushPending(CompressionStream stream)
 	{
-		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.pe;
+		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.State;
 		uint length = (uint)state.Pending;
-		if (length > stream.pb)
+		if (length > stream.AvailOut)
 		{
-			length = stream.pb;
+			length = stream.AvailOut;
 		}
 		if (length == 0u)
 		{
 			return;
 		}
-		System.Array.Copy(state.PendingBuf, (long)state.PendingOut, stream.oz, (long)stream.pa, (long)length);
-		stream.pa += length;
+		System.Array.Copy(state.PendingBuf, (long)state.PendingOut, stream.OutputBuffer, (long)stream.NextOut, (long)length);
+		stream.NextOut += length;
 		state.PendingOut += length;
-		stream.pc += length;
-		stream.pb -= length;
+		stream.TotalOut += length;
+		stream.AvailOut -= length;
 		state.Pending -= (int)length;
 		if (state.Pending == 0)
 		{
@@ -660,7 +660,7 @@ internal class DeflateEngine
 				state.Lookahead = state.StrStart - maxStart;
 				state.StrStart = maxStart;
 				DeflateEngine.FlushBlockOnly(state, false);
-				if (state.Stream.pb == 0u)
+				if (state.Stream.AvailOut == 0u)
 				{
 					return DeflateEngine.BlockState.need_more;
 				}
@@ -670,14 +670,14 @@ internal class DeflateEngine
 			if ((long)state.StrStart - state.BlockStart >= (long)state.MaxDist)
 			{
 				DeflateEngine.FlushBlockOnly(state, false);
-				if (state.Stream.pb == 0u)
+				if (state.Stream.AvailOut == 0u)
 				{
 					return DeflateEngine.BlockState.need_more;
 				}
 			}
 		}
 		DeflateEngine.FlushBlockOnly(state, flush == Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH);
-		if (state.Stream.pb != 0u)
+		if (state.Stream.AvailOut != 0u)
 		{
 			if (flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)
 			{
@@ -764,14 +764,14 @@ internal class DeflateEngine
 			if (mustFlush)
 			{
 				DeflateEngine.FlushBlockOnly(state, false);
-				if (state.Stream.pb == 0u)
+				if (state.Stream.AvailOut == 0u)
 				{
 					return DeflateEngine.BlockState.need_more;
 				}
 			}
 		}
 		DeflateEngine.FlushBlockOnly(state, flush == Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH);
-		if (state.Stream.pb != 0u)
+		if (state.Stream.AvailOut != 0u)
 		{
 			if (flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)
 			{
@@ -861,7 +861,7 @@ internal class DeflateEngine
 				if (mustFlush)
 				{
 					DeflateEngine.FlushBlockOnly(state, false);
-					if (state.Stream.pb == 0u)
+					if (state.Stream.AvailOut == 0u)
 					{
 						return DeflateEngine.BlockState.need_more;
 					}
@@ -880,7 +880,7 @@ internal class DeflateEngine
 					}
 					state.StrStart += 1u;
 					state.Lookahead -= 1u;
-					if (state.Stream.pb == 0u)
+					if (state.Stream.AvailOut == 0u)
 					{
 						return DeflateEngine.BlockState.need_more;
 					}
@@ -900,7 +900,7 @@ internal class DeflateEngine
 			state.MatchAvailable = 0;
 		}
 		DeflateEngine.FlushBlockOnly(state, flush == Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH);
-		if (state.Stream.pb == 0u)
+		if (state.Stream.AvailOut == 0u)
 		{
 			if (flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)
 			{
@@ -959,7 +959,7 @@ internal class DeflateEngine
 				while ((count -= 1u) != 0u);
 				more += state.WindowSize;
 			}
-			if (state.Stream.ox != 0u)
+			if (state.Stream.AvailIn != 0u)
 			{
 				uint bytesRead = (uint)DeflateEngine.ReadBuffer(state.Stream, state.Window, state.StrStart + state.Lookahead, more);
 				state.Lookahead += bytesRead;
@@ -972,7 +972,7 @@ internal class DeflateEngine
 				}
 			}
 		}
-		while (state.Lookahead < state.MinLookahead && state.Stream.ox != 0u);
+		while (state.Lookahead < state.MinLookahead && state.Stream.AvailIn != 0u);
 	}
 
 	/// <summary>
@@ -987,15 +987,15 @@ internal class DeflateEngine
 		state.PendingBuf[state.SymBufOffset + (long)state.SymNext++] = (byte)lengthOrLiteral;
 		if (distance == 0u)
 		{
-			state.DynLTree[(int)lengthOrLiteral].ki += 1;
+			state.DynLTree[(int)lengthOrLiteral].Freq += 1;
 		}
 		else
 		{
 			state.Matches += 1u;
 			distance -= 1u;
-			int code = (int)TreeEncoder.je[(int)lengthOrLiteral];
-			state.DynLTree[code + 256 + 1].ki += 1;
-			state.DynDTree[(int)TreeEncoder.jl(distance)].ki += 1;
+			int code = (int)TreeEncoder.LengthCode[(int)lengthOrLiteral];
+			state.DynLTree[code + 256 + 1].Freq += 1;
+			state.DynDTree[(int)TreeEncoder.DistanceCode(distance)].Freq += 1;
 		}
 		return state.SymNext == state.LitBufSize - 1u;
 	}
@@ -1079,7 +1079,7 @@ internal class DeflateEngine
 
 	private static int ReadBuffer(CompressionStream stream, byte[] buffer, uint start, uint size)
 	{
-		uint length = stream.ox;
+		uint length = stream.AvailIn;
 		if (length > size)
 		{
 			length = size;
@@ -1088,16 +1088,16 @@ internal class DeflateEngine
 		{
 			return 0;
 		}
-		stream.ox -= length;
-		// Only a stream with a header (NoHeader 0) updates pg, because only such a stream writes it in
+		stream.AvailIn -= length;
+		// Only a stream with a header (NoHeader 0) updates Adler, because only such a stream writes it in
 		// the header and trailer.
-		if (((DeflateEngine.DeflateState)stream.pe).NoHeader == 0)
+		if (((DeflateEngine.DeflateState)stream.State).NoHeader == 0)
 		{
-			stream.pg = Checksum.ps(stream.pg, stream.ov, stream.ow, length);
+			stream.Adler = Checksum.Adler32(stream.Adler, stream.InputBuffer, stream.NextIn, length);
 		}
-		System.Array.Copy(stream.ov, (long)stream.ow, buffer, (long)start, (long)length);
-		stream.ow += length;
-		stream.oy += (ulong)length;
+		System.Array.Copy(stream.InputBuffer, (long)stream.NextIn, buffer, (long)start, (long)length);
+		stream.NextIn += length;
+		stream.TotalIn += (ulong)length;
 		return (int)length;
 	}
 
@@ -1116,7 +1116,7 @@ internal class DeflateEngine
 	/// </summary>
 	private static void FlushBlockOnly(DeflateEngine.DeflateState state, bool lastBlock)
 	{
-		TreeEncoder.jp(state, (state.BlockStart >= 0) ? state.Window : null, state.BlockStart, (uint)((long)state.StrStart - state.BlockStart), lastBlock);
+		TreeEncoder.FlushBlock(state, (state.BlockStart >= 0) ? state.Window : null, state.BlockStart, (uint)((long)state.StrStart - state.BlockStart), lastBlock);
 		state.BlockStart = (int)state.StrStart;
 		DeflateEngine.FlushPending(state.Stream);
 	}
