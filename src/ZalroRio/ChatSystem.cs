@@ -339,7 +339,7 @@ namespace ZalroRio
 			// rate.
 			if(qspan.TotalSeconds > 1)
 			{
-				double currentsps = (double) syncCount / qspan.TotalSeconds;
+				double currentsps = syncCount / qspan.TotalSeconds;
 				writer.WriteAttributeString("_currentsps",currentsps.ToString("###,##0"));
 				writer.WriteAttributeString("_limitspan",qspan.TotalSeconds.ToString("###,##0"));
 				writer.WriteAttributeString("_synccount",syncCount.ToString());
