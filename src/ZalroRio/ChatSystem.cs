@@ -490,6 +490,12 @@ namespace ZalroRio
 						Monitor.Enter(portal);
 						try
 						{
+							// Dispose sets disposing before the portals are disposed under this
+							// lock, so a pass under way maintains no portal after its Dispose.
+							if(this.disposing)
+							{
+								break;
+							}
 							portal.Maintain();
 							connectionCount += portal.GetConnectionCount();
 						}
