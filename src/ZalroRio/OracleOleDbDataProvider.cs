@@ -305,7 +305,6 @@ namespace ZalroRio
 
 			cmd.CommandText="UPDATE "+prefix+"User SET DisplayName=@name,Description=@desc,ServerProperties=@server,PublicProperties=@public,PrivateProperties=@private,BuildinContacts=@contacts,BuildinIgnores=@ignores"+
 				" WHERE UserId=@userid";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@name",chatuser.DisplayName);
 			SetParameter(cmd,"@desc",chatuser.Description);
 			SetParameter(cmd,"@server",chatuser.ServerProperties);
@@ -349,7 +348,6 @@ namespace ZalroRio
             AppPortalInfo chatportal = (AppPortalInfo)portalinfo;
             OleDbCommand cmd = CreateCommand();
             cmd.CommandText = "UPDATE " + prefix + "Portal SET Properties=@props WHERE PortalName=@portalname";
-            OleDbParameterCollection prms = cmd.Parameters;
             SetParameter(cmd, "@props", chatportal.Properties);
             SetParameter(cmd, "@portalname", chatportal.PortalName);
             int countupdated = cmd.ExecuteNonQuery();
@@ -446,7 +444,6 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			cmd.CommandText="INSERT INTO "+prefix+"Lobby (LobbyId,Title,Topic,Announcement,MaxOnlineCount,Locked,AllowAnonymous,Password,Description,Integration,ManagerList,MaxIdleMinute,AutoAwayMinute,HistoryDay,HistoryCount,SortIndex)"+
 				" VALUES(@id,@title,@topic,@announce,@maxonline,@locked,@anony,@pwd,@description,@integration,@managerlist,@maxidle,@autoaway,@hisday,@hiscount,@sort)";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@id",lobby.LobbyId);
 			SetParameter(cmd,"@title",lobby.Title);
 			SetParameter(cmd,"@topic",lobby.Topic);
@@ -480,7 +477,6 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			cmd.CommandText="UPDATE "+prefix+"Lobby SET Title=@title,Topic=@topic,Announcement=@announce,MaxOnlineCount=@maxonline,Locked=@locked,"+
 				"AllowAnonymous=@anony,Password=@pwd,Description=@description,Integration=@integration,ManagerList=@managerlist,MaxIdleMinute=@maxidle,AutoAwayMinute=@autoaway,HistoryDay=@hisday,HistoryCount=@hiscount,SortIndex=@sort WHERE LobbyId=@lobbyid";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@title",lobby.Title);
 			SetParameter(cmd,"@topic",lobby.Topic);
 			SetParameter(cmd,"@announce",lobby.Announcement);
@@ -558,7 +554,6 @@ namespace ZalroRio
 			rule.RuleId=NextIdentity(prefix+"Rule","RuleId");
 			OleDbCommand cmd=CreateCommand();
 			cmd.CommandText="INSERT INTO "+prefix+"Rule (RuleId,Category,Disabled,RuleMode,Expression,SortIndex) VALUES (@id,@category,@disabled,@mode,@expression,@sort)";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@id",rule.RuleId);
 			SetParameter(cmd,"@category",rule.Category);
 			SetParameter(cmd,"@disabled",rule.Disabled);
@@ -581,7 +576,6 @@ namespace ZalroRio
             AppRule rule = (AppRule)irule;
 			OleDbCommand cmd=CreateCommand();
 			cmd.CommandText="UPDATE "+prefix+"Rule SET Category=@category,Disabled=@disabled,RuleMode=@mode,Expression=@expression,SortIndex=@sort WHERE RuleId=@ruleid";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@category",rule.Category);
 			SetParameter(cmd,"@disabled",rule.Disabled);
 			SetParameter(cmd,"@mode",rule.Mode);
@@ -606,7 +600,6 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			cmd.CommandText="INSERT INTO "+prefix+"LogEvent (EventId,EvtTime,Category,Portal,Place,UserName,UserId,Message)"+
 				" VALUES (@id,@time,@category,@portal,@place,@username,@userid,@message)";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@id",NextIdentity(prefix+"LogEvent","EventId"));
 			SetParameter(cmd,"@time",DateTime.Now);
 			SetParameter(cmd,"@category",category);
@@ -623,7 +616,6 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			cmd.CommandText="INSERT INTO "+prefix+"LogMessage (MessageId,MsgTime,Location,Place,Sender,SenderId,Target,TargetId,Whisper,IPAddress,Text,Html)"+
 				" VALUES (@id,@time,@location,@place,@sendername,@senderid,@targetname,@targetid,@whisper,@ipaddr,@text,@html)";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@id",NextIdentity(prefix+"LogMessage","MessageId"));
 			SetParameter(cmd,"@time",DateTime.Now);
 			SetParameter(cmd,"@location",place.Location);
@@ -645,7 +637,6 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			cmd.CommandText="INSERT INTO "+prefix+"InstantMessage (MessageId,MsgTime,Sender,SenderId,Target,TargetId,f_Offline,IPAddress,Text,Html)"+
 				" VALUES (@id,@time,@sendername,@senderid,@targetname,@targetid,@offline,@ipaddr,@text,@html)";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@id",NextIdentity(prefix+"InstantMessage","MessageId"));
 			SetParameter(cmd,"@time",DateTime.Now);
 			SetParameter(cmd,"@sendername",sender.DisplayName);
@@ -983,7 +974,6 @@ namespace ZalroRio
 			session.SessionId=NextIdentity(prefix+"SupportSession","SessionId");
 			
 			cmd.CommandText="INSERT INTO "+prefix+"SupportSession (SessionId,BeginTime, DepartmentId, AgentUserId, CustomerId, DisplayName, ActiveTime, Email, IPAddress, Culture, Platform, Browser, AgentRating, SessionData,Url,Referrer) \r\nVALUES(@id, @BeginTime, @DepartmentId, @AgentUserId, @CustomerId, @DisplayName, @ActiveTime, @Email, @IPAddress, @Culture, @Platform, @Browser, @AgentRating, @SessionData,@Url,@Referrer)";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@id",session.SessionId);
 			SetParameter(cmd,"@BeginTime",session.BeginTime);
 			SetParameter(cmd,"@DepartmentId",session.DepartmentId);
@@ -1008,7 +998,6 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			
 			cmd.CommandText="UPDATE "+prefix+"SupportSession SET BeginTime=@BeginTime, DepartmentId=@DepartmentId, AgentUserId=@AgentUserId, CustomerId=@CustomerId, DisplayName=@DisplayName, ActiveTime=@ActiveTime, Email=@Email, IPAddress=@IPAddress, Culture=@Culture, Platform=@Platform, Browser=@Browser, AgentRating=@AgentRating, SessionData=@SessionData,Url=@Url,Referrer=@Referrer WHERE SessionId=@SessionId";
-			OleDbParameterCollection prms=cmd.Parameters;
 			
 			SetParameter(cmd,"@BeginTime",session.BeginTime);
 			SetParameter(cmd,"@DepartmentId",session.DepartmentId);
@@ -1232,7 +1221,6 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			
 			cmd.CommandText="UPDATE "+prefix+"SupportFeedback SET FbTime=@FbTime,CustomerId=@CustomerId,Name=@Name,DisplayName=@DisplayName,Email=@Email,Title=@Title,Content=@Content,f_Comment=@f_Comment,CommentBy=@CommentBy WHERE FeedbackId=@FeedbackId";
-			OleDbParameterCollection prms=cmd.Parameters;
 			
 			SetParameter(cmd,"@FbTime",feedback.FbTime);
 			SetParameter(cmd,"@CustomerId",feedback.CustomerId);
@@ -1254,7 +1242,6 @@ namespace ZalroRio
             OleDbCommand cmd = CreateCommand();
 
             cmd.CommandText = "INSERT INTO " + prefix + "SupportFeedback (FeedbackId,FbTime,CustomerId,Name,DisplayName,Email,Title,Content,f_Comment,CommentBy) VALUES (@id,@FbTime,@CustomerId,@Name,@DisplayName,@Email,@Title,@Content,@f_Comment,@CommentBy)";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@id",feedback.FeedbackId);
 			SetParameter(cmd,"@FbTime",feedback.FbTime);
 			SetParameter(cmd,"@CustomerId",feedback.CustomerId);
@@ -1350,7 +1337,6 @@ namespace ZalroRio
 			OleDbCommand cmd=CreateCommand();
 			cmd.CommandText="INSERT INTO "+prefix+"SupportMessage (MessageId,MsgTime,SessionId,MsgType,Sender,SenderId,Target,TargetId,Text,Html)"+
 				" VALUES (@id,@time,@sessionid,@msgtype,@sendername,@senderid,@targetname,@targetid,@text,@html)";
-			OleDbParameterCollection prms=cmd.Parameters;
 			SetParameter(cmd,"@id",NextIdentity(prefix+"SupportMessage","MessageId"));
 			SetParameter(cmd,"@time",DateTime.Now);
 			SetParameter(cmd,"@sessionid",session.SessionId);
