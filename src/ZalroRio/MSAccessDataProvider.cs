@@ -924,25 +924,25 @@ namespace ZalroRio
 			{
 				while(rd.Read())
 				{
-					SupportSession obj=new SupportSession();
-					 obj.SessionId = (int)rd["SessionId"];
-					 obj.BeginTime = (DateTime)rd["BeginTime"];
-					 obj.DepartmentId = (int)rd["DepartmentId"];
-					 obj.AgentUserId = (string)rd["AgentUserId"];
-					 obj.CustomerId = (string)rd["CustomerId"];
-					 obj.DisplayName = (string)rd["DisplayName"];
-					 obj.ActiveTime = (DateTime)rd["ActiveTime"];
-					 obj.Email = rd["Email"].ToString();
-					 obj.IPAddress = rd["IPAddress"].ToString();
-					 obj.Culture = rd["Culture"].ToString();
-					 obj. Platform = rd["Platform"].ToString();
-					 obj.Browser = rd["Browser"].ToString();
-					 obj.AgentRating = Convert.ToInt32(rd["AgentRating"]);
-					 obj.SessionData = rd["SessionData"] as string;
-					 obj. Url = rd["Url"] as string;
-					 obj.Referrer = rd["Referrer"] as string;
+					SupportSession session=new SupportSession();
+					 session.SessionId = (int)rd["SessionId"];
+					 session.BeginTime = (DateTime)rd["BeginTime"];
+					 session.DepartmentId = (int)rd["DepartmentId"];
+					 session.AgentUserId = (string)rd["AgentUserId"];
+					 session.CustomerId = (string)rd["CustomerId"];
+					 session.DisplayName = (string)rd["DisplayName"];
+					 session.ActiveTime = (DateTime)rd["ActiveTime"];
+					 session.Email = rd["Email"].ToString();
+					 session.IPAddress = rd["IPAddress"].ToString();
+					 session.Culture = rd["Culture"].ToString();
+					 session.Platform = rd["Platform"].ToString();
+					 session.Browser = rd["Browser"].ToString();
+					 session.AgentRating = Convert.ToInt32(rd["AgentRating"]);
+					 session.SessionData = rd["SessionData"] as string;
+					 session.Url = rd["Url"] as string;
+					 session.Referrer = rd["Referrer"] as string;
    
-					list.Add(obj);
+					list.Add(session);
  
 				}
 			}
@@ -959,8 +959,8 @@ namespace ZalroRio
 			cmd.CommandText = "SELECT * FROM " + prefix + "SupportSession WHERE SessionId=@SessionId";
 			SetParameter(cmd.Parameters,"@SessionId",sessionid);
 
-			SupportSession[] objects=LoadSessions(cmd);
-			if(objects.Length==1)return objects[0];
+			SupportSession[] sessions=LoadSessions(cmd);
+			if(sessions.Length==1)return sessions[0];
 			return null;
 
 		}
@@ -974,8 +974,8 @@ namespace ZalroRio
 			cmd.CommandText = "SELECT TOP 1 * FROM " + prefix + "SupportSession WHERE CustomerId=@CustomerId ORDER BY SessionId DESC";
 			SetParameter(cmd.Parameters,"@CustomerId",customerid);
 
-			SupportSession[] objects=LoadSessions(cmd);
-			if(objects.Length==1)return objects[0];
+			SupportSession[] sessions=LoadSessions(cmd);
+			if(sessions.Length==1)return sessions[0];
 			return null;
 		}
 
@@ -1160,19 +1160,19 @@ namespace ZalroRio
 			{
 				while(rd.Read())
 				{
-					 SupportFeedback obj=new SupportFeedback();
-					 obj.FeedbackId = (int)rd["FeedbackId"];
-					 obj.FbTime = (DateTime)rd["FbTime"];
-					 obj.Name = (string)rd["Name"];
-					 obj.DisplayName = (string)rd["DisplayName"];
-					 obj.CustomerId = rd["CustomerId"] as string;
-					 obj.Email = rd["Email"].ToString();
-					 obj.Title = (string)rd["Title"];
-					 obj.Content = (string)rd["Content"];
-				 	 obj.Comment = rd["Comment"] as string;
-					 obj.CommentBy = rd["CommentBy"] as string;
+					 SupportFeedback feedback=new SupportFeedback();
+					 feedback.FeedbackId = (int)rd["FeedbackId"];
+					 feedback.FbTime = (DateTime)rd["FbTime"];
+					 feedback.Name = (string)rd["Name"];
+					 feedback.DisplayName = (string)rd["DisplayName"];
+					 feedback.CustomerId = rd["CustomerId"] as string;
+					 feedback.Email = rd["Email"].ToString();
+					 feedback.Title = (string)rd["Title"];
+					 feedback.Content = (string)rd["Content"];
+				 	 feedback.Comment = rd["Comment"] as string;
+					 feedback.CommentBy = rd["CommentBy"] as string;
    
-					list.Add(obj);
+					list.Add(feedback);
  
 				}
 			}
@@ -1196,19 +1196,19 @@ namespace ZalroRio
 			{
 				if(rd.Read())
 				{
-					 SupportFeedback obj=new SupportFeedback();
-					 obj.FeedbackId = (int)rd["FeedbackId"];
-					 obj.FbTime = (DateTime)rd["FbTime"];
-					 obj.Name = (string)rd["Name"];
-					 obj.DisplayName = (string)rd["DisplayName"];
-					 obj.CustomerId = rd["CustomerId"] as string;
-					 obj.Email = rd["Email"].ToString();
-					 obj.Title = (string)rd["Title"];
-					 obj.Content = (string)rd["Content"];
-				 	 obj.Comment = rd["Comment"] as string;
-					 obj.CommentBy = rd["CommentBy"] as string;
+					 SupportFeedback feedback=new SupportFeedback();
+					 feedback.FeedbackId = (int)rd["FeedbackId"];
+					 feedback.FbTime = (DateTime)rd["FbTime"];
+					 feedback.Name = (string)rd["Name"];
+					 feedback.DisplayName = (string)rd["DisplayName"];
+					 feedback.CustomerId = rd["CustomerId"] as string;
+					 feedback.Email = rd["Email"].ToString();
+					 feedback.Title = (string)rd["Title"];
+					 feedback.Content = (string)rd["Content"];
+				 	 feedback.Comment = rd["Comment"] as string;
+					 feedback.CommentBy = rd["CommentBy"] as string;
    
-					return obj;
+					return feedback;
  
 				}
 			}
