@@ -115,8 +115,8 @@ namespace ZalroRio
 				// Zero rows affected means the setting does not exist yet. The same parameters are
 				// reused for the INSERT, so its column order must keep Data before Name to match
 				// their positions.
-				int c=cmd.ExecuteNonQuery();
-				if(c==0)
+				int countupdated=cmd.ExecuteNonQuery();
+				if(countupdated==0)
 				{
 					cmd.CommandText="INSERT INTO "+prefix+"Settings (SettingData,SettingName) VALUES (@Data,@Name)";
 					cmd.ExecuteNonQuery();
@@ -183,8 +183,8 @@ namespace ZalroRio
 
 
 
-			int c=cmd.ExecuteNonQuery();
-			if(c==0)
+			int countupdated=cmd.ExecuteNonQuery();
+			if(countupdated==0)
 			{
 				// The INSERT column list repeats the UPDATE order, with UserId last, so the
 				// already-bound parameters line up.
@@ -229,8 +229,8 @@ namespace ZalroRio
 			SetParameter(pcoll,"@props",info.Properties);
 			SetParameter(pcoll,"@portalname",info.PortalName);
 
-			int c=cmd.ExecuteNonQuery();
-			if(c==0)
+			int countupdated=cmd.ExecuteNonQuery();
+			if(countupdated==0)
 			{
 				cmd.CommandText="INSERT INTO "+prefix+"Portal (Properties,PortalName) VALUES (@props,@portalname)";
 
@@ -1320,8 +1320,8 @@ namespace ZalroRio
 				SetParameter(cmd.Parameters,"@value",value);
 				SetParameter(cmd.Parameters,"@userid",userid);
  				cmd.CommandText = "UPDATE "+prefix+"SupportCustomer SET CustomerData=@value WHERE CustomerId=@userid";
- 				int c= cmd.ExecuteNonQuery();
-				if(c==0)
+ 				int countupdated= cmd.ExecuteNonQuery();
+				if(countupdated==0)
 				{
  					cmd.CommandText = "INSERT INTO "+prefix+"SupportCustomer (CustomerData,CustomerId) VALUES (@value,@userid)";
 					cmd.ExecuteNonQuery();
