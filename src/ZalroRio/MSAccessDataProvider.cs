@@ -781,12 +781,12 @@ namespace ZalroRio
 
 			//Load agent list
 			cmd.CommandText="SELECT AgentUserId FROM "+prefix+"SupportAgent WHERE DepartmentId=@depid";
-			OleDbParameter pa=new OleDbParameter("@depid",OleDbType.Integer);
-			cmd.Parameters.Add(pa);
+			OleDbParameter param=new OleDbParameter("@depid",OleDbType.Integer);
+			cmd.Parameters.Add(param);
 			ArrayList agentlist=new ArrayList();
 			foreach(SupportDepartment  depart in depList)
 			{
-				pa.Value=depart.DepartmentId;
+				param.Value=depart.DepartmentId;
 
 				using (IDataReader rd=cmd.ExecuteReader())
 				{
