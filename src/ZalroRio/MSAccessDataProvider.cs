@@ -476,7 +476,7 @@ namespace ZalroRio
 		/// </summary>
 		public void LogEvent(ChatPlace place,ChatIdentity user,string category,string message)
 		{
-			//disgard invalid message
+			//discard invalid message
 			if(message.Length>3000)return;
 			if(SkipEvent(place,user,category))
 				return;

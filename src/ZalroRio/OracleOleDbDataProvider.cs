@@ -185,7 +185,7 @@ namespace ZalroRio
 
 
 		/// <summary>
-		/// Translate a float or double into its string representaion.
+		/// Translate a float or double into its string representation.
 		/// If the value is NaN or Infinity then throw an ArgumentException since
 		/// there is no way to represent these numbers in SQL.
 		/// </summary>
@@ -501,7 +501,7 @@ namespace ZalroRio
 		#endregion
 
 
-		#region "Role" methods
+		#region "Rule" methods
 		public IChatRule[] GetRules()
 		{
 			ArrayList list=new ArrayList();
