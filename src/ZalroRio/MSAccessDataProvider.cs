@@ -115,8 +115,8 @@ namespace ZalroRio
 				// Zero rows affected means the setting does not exist yet. The same parameters are
 				// reused for the INSERT, so its column order must keep Data before Name to match
 				// their positions.
-				int c=cmd.ExecuteNonQuery();
-				if(c==0)
+				int countupdated=cmd.ExecuteNonQuery();
+				if(countupdated==0)
 				{
 					cmd.CommandText="INSERT INTO "+prefix+"Settings (SettingData,SettingName) VALUES (@Data,@Name)";
 					cmd.ExecuteNonQuery();
@@ -183,8 +183,8 @@ namespace ZalroRio
 
 
 
-			int c=cmd.ExecuteNonQuery();
-			if(c==0)
+			int countupdated=cmd.ExecuteNonQuery();
+			if(countupdated==0)
 			{
 				// The INSERT column list repeats the UPDATE order, with UserId last, so the
 				// already-bound parameters line up.
@@ -229,8 +229,8 @@ namespace ZalroRio
 			SetParameter(pcoll,"@props",info.Properties);
 			SetParameter(pcoll,"@portalname",info.PortalName);
 
-			int c=cmd.ExecuteNonQuery();
-			if(c==0)
+			int countupdated=cmd.ExecuteNonQuery();
+			if(countupdated==0)
 			{
 				cmd.CommandText="INSERT INTO "+prefix+"Portal (Properties,PortalName) VALUES (@props,@portalname)";
 
@@ -476,7 +476,7 @@ namespace ZalroRio
 		/// </summary>
 		public void LogEvent(ChatPlace place,ChatIdentity user,string category,string message)
 		{
-			//disgard invalid message
+			//discard invalid message
 			if(message.Length>3000)return;
 			if(SkipEvent(place,user,category))
 				return;
@@ -781,12 +781,12 @@ namespace ZalroRio
 
 			//Load agent list
 			cmd.CommandText="SELECT AgentUserId FROM "+prefix+"SupportAgent WHERE DepartmentId=@depid";
-			OleDbParameter pa=new OleDbParameter("@depid",OleDbType.Integer);
-			cmd.Parameters.Add(pa);
+			OleDbParameter param=new OleDbParameter("@depid",OleDbType.Integer);
+			cmd.Parameters.Add(param);
 			ArrayList agentlist=new ArrayList();
 			foreach(SupportDepartment  depart in depList)
 			{
-				pa.Value=depart.DepartmentId;
+				param.Value=depart.DepartmentId;
 
 				using (IDataReader rd=cmd.ExecuteReader())
 				{
@@ -924,25 +924,25 @@ namespace ZalroRio
 			{
 				while(rd.Read())
 				{
-					SupportSession obj=new SupportSession();
-					 obj.SessionId = (int)rd["SessionId"];
-					 obj.BeginTime = (DateTime)rd["BeginTime"];
-					 obj.DepartmentId = (int)rd["DepartmentId"];
-					 obj.AgentUserId = (string)rd["AgentUserId"];
-					 obj.CustomerId = (string)rd["CustomerId"];
-					 obj.DisplayName = (string)rd["DisplayName"];
-					 obj.ActiveTime = (DateTime)rd["ActiveTime"];
-					 obj.Email = rd["Email"].ToString();
-					 obj.IPAddress = rd["IPAddress"].ToString();
-					 obj.Culture = rd["Culture"].ToString();
-					 obj. Platform = rd["Platform"].ToString();
-					 obj.Browser = rd["Browser"].ToString();
-					 obj.AgentRating = Convert.ToInt32(rd["AgentRating"]);
-					 obj.SessionData = rd["SessionData"] as string;
-					 obj. Url = rd["Url"] as string;
-					 obj.Referrer = rd["Referrer"] as string;
+					SupportSession session=new SupportSession();
+					 session.SessionId = (int)rd["SessionId"];
+					 session.BeginTime = (DateTime)rd["BeginTime"];
+					 session.DepartmentId = (int)rd["DepartmentId"];
+					 session.AgentUserId = (string)rd["AgentUserId"];
+					 session.CustomerId = (string)rd["CustomerId"];
+					 session.DisplayName = (string)rd["DisplayName"];
+					 session.ActiveTime = (DateTime)rd["ActiveTime"];
+					 session.Email = rd["Email"].ToString();
+					 session.IPAddress = rd["IPAddress"].ToString();
+					 session.Culture = rd["Culture"].ToString();
+					 session.Platform = rd["Platform"].ToString();
+					 session.Browser = rd["Browser"].ToString();
+					 session.AgentRating = Convert.ToInt32(rd["AgentRating"]);
+					 session.SessionData = rd["SessionData"] as string;
+					 session.Url = rd["Url"] as string;
+					 session.Referrer = rd["Referrer"] as string;
    
-					list.Add(obj);
+					list.Add(session);
  
 				}
 			}
@@ -959,8 +959,8 @@ namespace ZalroRio
 			cmd.CommandText = "SELECT * FROM " + prefix + "SupportSession WHERE SessionId=@SessionId";
 			SetParameter(cmd.Parameters,"@SessionId",sessionid);
 
-			SupportSession[] objects=LoadSessions(cmd);
-			if(objects.Length==1)return objects[0];
+			SupportSession[] sessions=LoadSessions(cmd);
+			if(sessions.Length==1)return sessions[0];
 			return null;
 
 		}
@@ -974,8 +974,8 @@ namespace ZalroRio
 			cmd.CommandText = "SELECT TOP 1 * FROM " + prefix + "SupportSession WHERE CustomerId=@CustomerId ORDER BY SessionId DESC";
 			SetParameter(cmd.Parameters,"@CustomerId",customerid);
 
-			SupportSession[] objects=LoadSessions(cmd);
-			if(objects.Length==1)return objects[0];
+			SupportSession[] sessions=LoadSessions(cmd);
+			if(sessions.Length==1)return sessions[0];
 			return null;
 		}
 
@@ -1160,19 +1160,19 @@ namespace ZalroRio
 			{
 				while(rd.Read())
 				{
-					 SupportFeedback obj=new SupportFeedback();
-					 obj.FeedbackId = (int)rd["FeedbackId"];
-					 obj.FbTime = (DateTime)rd["FbTime"];
-					 obj.Name = (string)rd["Name"];
-					 obj.DisplayName = (string)rd["DisplayName"];
-					 obj.CustomerId = rd["CustomerId"] as string;
-					 obj.Email = rd["Email"].ToString();
-					 obj.Title = (string)rd["Title"];
-					 obj.Content = (string)rd["Content"];
-				 	 obj.Comment = rd["Comment"] as string;
-					 obj.CommentBy = rd["CommentBy"] as string;
+					 SupportFeedback feedback=new SupportFeedback();
+					 feedback.FeedbackId = (int)rd["FeedbackId"];
+					 feedback.FbTime = (DateTime)rd["FbTime"];
+					 feedback.Name = (string)rd["Name"];
+					 feedback.DisplayName = (string)rd["DisplayName"];
+					 feedback.CustomerId = rd["CustomerId"] as string;
+					 feedback.Email = rd["Email"].ToString();
+					 feedback.Title = (string)rd["Title"];
+					 feedback.Content = (string)rd["Content"];
+				 	 feedback.Comment = rd["Comment"] as string;
+					 feedback.CommentBy = rd["CommentBy"] as string;
    
-					list.Add(obj);
+					list.Add(feedback);
  
 				}
 			}
@@ -1196,19 +1196,19 @@ namespace ZalroRio
 			{
 				if(rd.Read())
 				{
-					 SupportFeedback obj=new SupportFeedback();
-					 obj.FeedbackId = (int)rd["FeedbackId"];
-					 obj.FbTime = (DateTime)rd["FbTime"];
-					 obj.Name = (string)rd["Name"];
-					 obj.DisplayName = (string)rd["DisplayName"];
-					 obj.CustomerId = rd["CustomerId"] as string;
-					 obj.Email = rd["Email"].ToString();
-					 obj.Title = (string)rd["Title"];
-					 obj.Content = (string)rd["Content"];
-				 	 obj.Comment = rd["Comment"] as string;
-					 obj.CommentBy = rd["CommentBy"] as string;
+					 SupportFeedback feedback=new SupportFeedback();
+					 feedback.FeedbackId = (int)rd["FeedbackId"];
+					 feedback.FbTime = (DateTime)rd["FbTime"];
+					 feedback.Name = (string)rd["Name"];
+					 feedback.DisplayName = (string)rd["DisplayName"];
+					 feedback.CustomerId = rd["CustomerId"] as string;
+					 feedback.Email = rd["Email"].ToString();
+					 feedback.Title = (string)rd["Title"];
+					 feedback.Content = (string)rd["Content"];
+				 	 feedback.Comment = rd["Comment"] as string;
+					 feedback.CommentBy = rd["CommentBy"] as string;
    
-					return obj;
+					return feedback;
  
 				}
 			}
@@ -1320,8 +1320,8 @@ namespace ZalroRio
 				SetParameter(cmd.Parameters,"@value",value);
 				SetParameter(cmd.Parameters,"@userid",userid);
  				cmd.CommandText = "UPDATE "+prefix+"SupportCustomer SET CustomerData=@value WHERE CustomerId=@userid";
- 				int c= cmd.ExecuteNonQuery();
-				if(c==0)
+ 				int countupdated= cmd.ExecuteNonQuery();
+				if(countupdated==0)
 				{
  					cmd.CommandText = "INSERT INTO "+prefix+"SupportCustomer (CustomerData,CustomerId) VALUES (@value,@userid)";
 					cmd.ExecuteNonQuery();
