@@ -121,7 +121,7 @@ namespace ZalroRio
 		}
 		#endregion
 
-		#region for setttings
+		#region for settings
 		/// <summary>
 		/// Returns the stored text for a setting, or null when no row has that name.
 		/// </summary>
