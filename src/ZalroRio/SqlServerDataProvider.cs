@@ -747,10 +747,10 @@ namespace ZalroRio
 				{
 					while(rdr.Read())
 					{
-						SupportAgent ag = new SupportAgent();
-						ag.UserId = rdr.GetString(0);
-						ag.Department = dep;
-						agentlist.Add(ag);
+						SupportAgent agent = new SupportAgent();
+						agent.UserId = rdr.GetString(0);
+						agent.Department = dep;
+						agentlist.Add(agent);
 					}
 				}
 				// The agent list is replaced only after it was handed to a department. A
