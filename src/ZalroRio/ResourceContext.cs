@@ -119,8 +119,7 @@ namespace ZalroRio
             // Matches keys in double square brackets made of word characters, hyphens, underscores
             // and spaces; for example, "[[Send]]" gives the key "Send".
             Regex reg = new Regex(@"\[\[([\w-_ ]+)\]\]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-            text = reg.Replace(text, new MatchEvaluator(ReplaceItem));
-            return text;
+            return reg.Replace(text, new MatchEvaluator(ReplaceItem));
         }
 
         //==================================================
