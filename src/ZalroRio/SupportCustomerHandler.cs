@@ -42,7 +42,7 @@ namespace ZalroRio
 
             string customerid = ChatWebUtility.InitUniqueId(out isnewid);
 
-            string customcookiename = ProtectQueryString(context.Request.QueryString["Name"]);
+            string name = ProtectQueryString(context.Request.QueryString["Name"]);
             string email = ProtectQueryString(context.Request.QueryString["Email"]);
             string department = ProtectQueryString(context.Request.QueryString["Department"]);
             string question = context.Request.QueryString["Question"];
@@ -52,42 +52,42 @@ namespace ZalroRio
             string browser = ChatWebUtility.GetBrowser();
             string platform = ChatWebUtility.GetPlatform();
 
-            AppChatIdentity logonorg = ChatWebUtility.GetLogonIdentity();
+            AppChatIdentity identity = ChatWebUtility.GetLogonIdentity();
 
             //确定用户上次保存的名字。
-            if (customcookiename == null || customcookiename == "")
+            if (name == null || name == "")
             {
-                if (logonorg != null)
+                if (identity != null)
                 {
-                    customcookiename = logonorg.DisplayName;
+                    name = identity.DisplayName;
                 }
 
-                if (customcookiename == null || customcookiename == "")
+                if (name == null || name == "")
                 {
                     HttpCookie userinfocookie = context.Request.Cookies["CCLSGN"];
                     // Cookie values of 20 or more characters are ignored and never used as the
                     // name.
                     if (userinfocookie != null && userinfocookie.Value.Length < 20)
                     {
-                        customcookiename = ProtectQueryString(userinfocookie.Value.Trim());
+                        name = ProtectQueryString(userinfocookie.Value.Trim());
                     }
                 }
 
-                if (customcookiename == null || customcookiename == "")
+                if (name == null || name == "")
                 {
                     // The last fallback derives the name from the id. For example, "Guest:ab12-cd"
                     // becomes "Guest_ab12": it is cut at the first hyphen, then the colon is
                     // replaced.
-                    customcookiename = customerid;
+                    name = customerid;
 
-                    int p = customcookiename.IndexOf('-');
-                    if (p != -1) { customcookiename = customcookiename.Substring(0, p); }
+                    int p = name.IndexOf('-');
+                    if (p != -1) { name = name.Substring(0, p); }
 
-                    customcookiename = customcookiename.Replace(':', '_');
+                    name = name.Replace(':', '_');
                 }
             }
 
-            HttpCookie httpCookie = new HttpCookie("CCLSGN", customcookiename);
+            HttpCookie httpCookie = new HttpCookie("CCLSGN", name);
             // The cookie lasts a year unless the setting is exactly "False"; otherwise it ends
             // with the browser session.
             if (ChatWebUtility.GetConfig("EnableLongTimeCookies") != "False")
@@ -95,8 +95,8 @@ namespace ZalroRio
 
             context.Response.Cookies.Add(httpCookie);
 
-            if (logonorg == null) {
-                logonorg = new AppChatIdentity(customcookiename, true, customerid, ChatWebUtility.GetIP(context));
+            if (identity == null) {
+                identity = new AppChatIdentity(name, true, customerid, ChatWebUtility.GetIP(context));
             }
 
             string culture = "";
@@ -148,7 +148,7 @@ namespace ZalroRio
                 }
             }
 
-            string result = ExecuteRequest(requestType, logonorg, customerid, customcookiename, ipaddr, culture, platform, browser, url, referrer, email, department, question, customdata);
+            string result = ExecuteRequest(requestType, identity, customerid, name, ipaddr, culture, platform, browser, url, referrer, email, department, question, customdata);
 
             context.Response.Write(result);
         }
