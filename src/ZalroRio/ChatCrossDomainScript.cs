@@ -173,33 +173,33 @@ namespace ZalroRio
                 return (string)ClusterSupport.ExecuteCurrentMethod(requestType , identity, customerid, name, ipaddr, culture, platform, browser, url, referrer, email, department, question);
             }
 
-            string htmlresult = null;
-            string templatename = null;
+            string returncode = null;
+            string detail = null;
 
             ChatPortal portal = ChatSystem.Instance.GetCurrentPortal();
 
             lock (portal)
             {
 
-                SupportAgentChannel supportallchannel = (SupportAgentChannel)portal.GetPlace("SupportAgent");
+                SupportAgentChannel agentchannel = (SupportAgentChannel)portal.GetPlace("SupportAgent");
 
                 if (requestType == "VISIT")
                 {
-                    htmlresult = supportallchannel.HandleCustomerVisit(identity, name, ipaddr, culture, platform, browser, url, referrer, out templatename);
+                    returncode = agentchannel.HandleCustomerVisit(identity, name, ipaddr, culture, platform, browser, url, referrer, out detail);
                 }
                 
                 if (requestType == "ACCEPT")
                 {
-                    htmlresult = supportallchannel.HandleCustomerAcceptInvite(customerid, out templatename);
+                    returncode = agentchannel.HandleCustomerAcceptInvite(customerid, out detail);
                 }
 
                 if (requestType == "REJECT")
                 {
-                    htmlresult = supportallchannel.HandleCustomerRejectInvite(customerid, out templatename);
+                    returncode = agentchannel.HandleCustomerRejectInvite(customerid, out detail);
                 }
             }
 
-            return htmlresult + ":" + templatename;
+            return returncode + ":" + detail;
         }
 	}
 }
