@@ -137,10 +137,10 @@ namespace ZalroRio
 			string filename = Path.GetFileName( file.FileName );
 			string filemime = file.ContentType;
 
-			string __date = DateTime.Now.ToString("yyyy-MM-dd");
-			string __guid  =  Guid.NewGuid().ToString();
+			string date = DateTime.Now.ToString("yyyy-MM-dd");
+			string guid  =  Guid.NewGuid().ToString();
 
-			string filelink = this.ResolveUrl( "DownloadFile.ashx?date="+__date+"&guid="+__guid+"&filename="+HttpUtility.UrlEncode(filename) + "&mime="+HttpUtility.UrlEncode(filemime));
+			string filelink = this.ResolveUrl( "DownloadFile.ashx?date="+date+"&guid="+guid+"&filename="+HttpUtility.UrlEncode(filename) + "&mime="+HttpUtility.UrlEncode(filemime));
 
 			try
 			{
@@ -150,7 +150,7 @@ namespace ZalroRio
 				if( save_folder == null || save_folder.Length == 0)
 					save_folder = "~/ZalroRioSendFiles";
 
-				string save_path = save_folder + "/" + __date +"/" + __guid + ".licx";
+				string save_path = save_folder + "/" + date +"/" + guid + ".licx";
 				if( save_path.StartsWith("~/") || save_path.StartsWith("/") )
 				{
 					save_path = ChatWebUtility.ProcessWebPath(Context, null, save_path);
@@ -161,8 +161,8 @@ namespace ZalroRio
 					save_physical =save_path.Replace('/','\\');
 				}
 
-				string save_folder2 = Path.GetDirectoryName( save_physical );
-				if( !Directory.Exists( save_folder2 ) ) Directory.CreateDirectory( save_folder2 );
+				string save_physical_folder = Path.GetDirectoryName( save_physical );
+				if( !Directory.Exists( save_physical_folder ) ) Directory.CreateDirectory( save_physical_folder );
 
 				file.SaveAs( save_physical );
 
