@@ -335,7 +335,7 @@ namespace ZalroRio
 							if(!before && ShouldQueueSync(conn.PlaceUser) && ChatSystem.Instance.TryEnqueue(aresult))
 							{
 								SyncCallbackState callbackState = new SyncCallbackState();
-								callbackState._this = this;
+								callbackState.manager = this;
 								callbackState.res = res;
 								callbackState.conn = conn;
 								aresult.MarkPending();
@@ -361,7 +361,7 @@ namespace ZalroRio
 
 		private class SyncCallbackState
 		{
-			public ChatManager _this;
+			public ChatManager manager;
 			public ChatConnection conn;
 			public ChatResponse res;
 			public void CompleteCallback(IAsyncResult result)
@@ -369,7 +369,7 @@ namespace ZalroRio
 				PortalAsyncResult aresult=(PortalAsyncResult)result;
 				try
 				{
-					_this.PostSyncData(conn,res);
+					manager.PostSyncData(conn,res);
 				}
 				catch(Exception ex)
 				{
