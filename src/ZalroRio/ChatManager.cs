@@ -327,12 +327,12 @@ namespace ZalroRio
 						PreSyncData(conn,res,ctsmessages);
 						if(res.ReturnCode=="READY")
 						{
-							bool before=false;
+							bool hasmessage=false;
 							if(nvc!=null && nvc["HASMESSAGE"]=="1")
 							{
-								before=true;
+								hasmessage=true;
 							}
-							if(!before && ShouldQueueSync(conn.PlaceUser) && ChatSystem.Instance.TryEnqueue(aresult))
+							if(!hasmessage && ShouldQueueSync(conn.PlaceUser) && ChatSystem.Instance.TryEnqueue(aresult))
 							{
 								SyncCallbackState callbackState = new SyncCallbackState();
 								callbackState.manager = this;
@@ -387,23 +387,23 @@ namespace ZalroRio
 
 		public ChatResponse EndSyncData(IAsyncResult ar)
 		{
-			PortalAsyncResult res=(PortalAsyncResult)ar;	
-			if(!res.CompletedSynchronously)
+			PortalAsyncResult aresult=(PortalAsyncResult)ar;	
+			if(!aresult.CompletedSynchronously)
 			{
 				Trace.WriteLine("EndSyncData","what?");
 			}		
-			if(!res.IsCompleted)
+			if(!aresult.IsCompleted)
 			{
 				Exception e = new Exception("SyncData not completed!");
 				ChatSystem.Instance.LogException(e);
 				throw e;
 			}				
-			if(res.Error!=null)
+			if(aresult.Error!=null)
 			{
-				ChatSystem.Instance.LogException(res.Error);
-				throw new Exception("Error at PostSyncData",res.Error);
+				ChatSystem.Instance.LogException(aresult.Error);
+				throw new Exception("Error at PostSyncData",aresult.Error);
 			}
-			return res.Response;
+			return aresult.Response;
 		}
 
 		protected internal virtual void PreSyncData(ChatConnection conn,ChatResponse res,string[] ctsmessages)
@@ -896,10 +896,10 @@ namespace ZalroRio
 					PushSTCMessage(conn,"SYS_ERROR_MESSAGE",null,"INVALIDCOMMAND");					
 					return true;
 				}
-				string tar = args[1];
-				foreach(ChatPlaceUser tu in prichannel.GetAllUsers())
+				string targetname = args[1];
+				foreach(ChatPlaceUser member in prichannel.GetAllUsers())
 				{
-					if(string.Compare(tu.DisplayName,tar,true)==0)
+					if(string.Compare(member.DisplayName,targetname,true)==0)
 					{
 						return true;
 					}
@@ -916,7 +916,7 @@ namespace ZalroRio
 				{
 					foreach(ChatPlaceUser user in place.GetAllUsers())
 					{
-						if(string.Compare(user.DisplayName,tar,true)==0)
+						if(string.Compare(user.DisplayName,targetname,true)==0)
 						{
 							ChatPrivateInvite inv = new ChatPrivateInvite(place,conn.Identity);							
 							inv.SetPrivateChannel(prichannel);
