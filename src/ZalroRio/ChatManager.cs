@@ -1180,7 +1180,7 @@ namespace ZalroRio
 
 		#endregion
 
-		#region maintainence
+		#region maintenance
 		public virtual void Maintain()
 		{
 			int max_idle = Place.MaxIdleMinute;
