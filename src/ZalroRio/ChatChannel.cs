@@ -29,13 +29,13 @@ namespace ZalroRio
 			string extension = args[3];
 			bool whisper = args[ 4 ] == "1";
 
-			string displayText;
-			// CheckMessage may rewrite html. On failure, displayText is sent back as the error
+			string errormsg;
+			// CheckMessage may rewrite html. On failure, errormsg is sent back as the error
 			// text.
-			if (! CheckMessage(conn, text, ref html, out displayText))
+			if (! CheckMessage(conn, text, ref html, out errormsg))
 			{
 				Manager.PushSTCMessage(
-					conn, "SYS_ERROR_MESSAGE", null, new string[] { displayText } );
+					conn, "SYS_ERROR_MESSAGE", null, new string[] { errormsg } );
 				return;
 			}
 
