@@ -646,16 +646,16 @@ namespace ZalroRio
                     return false;
                 }
 
-                SupportDepartment[] depments = portal.DataManager.GetDepartments();
+                SupportDepartment[] departments = portal.DataManager.GetDepartments();
 
                 SupportDepartment dept = null;
 
-                foreach (SupportDepartment temp in depments)
+                foreach (SupportDepartment candidate in departments)
                 {
                     // Department names are matched case-insensitively, and the first match wins.
-                    if (String.Compare(temp.Name, department, true) == 0)
+                    if (String.Compare(candidate.Name, department, true) == 0)
                     {
-                        dept = temp;
+                        dept = candidate;
                         break;
                     }
                 }
@@ -671,11 +671,11 @@ namespace ZalroRio
                     // "Online" here means not appearing offline; the status string is not checked.
                     if (!user.AppearOffline)
                     {
-                        foreach (SupportAgent temp in dept.Agents)
+                        foreach (SupportAgent agent in dept.Agents)
                         {
                             // Agent user ids are compared case-insensitively with the connected
                             // identity.
-                            if (String.Compare(temp.UserId, user.Identity.UniqueId, true) == 0)
+                            if (String.Compare(agent.UserId, user.Identity.UniqueId, true) == 0)
                             {
                                 return true;
                             }
@@ -709,15 +709,15 @@ namespace ZalroRio
                     return false;
                 }
 
-                SupportDepartment[] depments = portal.DataManager.GetDepartments();
+                SupportDepartment[] departments = portal.DataManager.GetDepartments();
 
                 SupportDepartment dept = null;
 
-                foreach (SupportDepartment temp in depments)
+                foreach (SupportDepartment candidate in departments)
                 {
-                    if (String.Compare(temp.Name, department, true) == 0)
+                    if (String.Compare(candidate.Name, department, true) == 0)
                     {
-                        dept = temp;
+                        dept = candidate;
                         break;
                     }
                 }
@@ -734,9 +734,9 @@ namespace ZalroRio
                     // and the agent does not appear offline, as in HasReadyAgents.
                     if (!user.AppearOffline && user.OnlineStatus == "ONLINE")
                     {
-                        foreach (SupportAgent temp in dept.Agents)
+                        foreach (SupportAgent agent in dept.Agents)
                         {
-                            if (String.Compare(temp.UserId, user.Identity.UniqueId, true) == 0)
+                            if (String.Compare(agent.UserId, user.Identity.UniqueId, true) == 0)
                             {
                                 return true;
                             }
@@ -832,11 +832,11 @@ namespace ZalroRio
             ChatPortal portal = ChatSystem.Instance.GetCurrentPortal();
             lock (portal)
             {
-                SupportDepartment[] depments = portal.DataManager.GetDepartments();
-                String[] result = new String[depments.Length];
-                for (int i = 0; i < depments.Length;i++)
+                SupportDepartment[] departments = portal.DataManager.GetDepartments();
+                String[] result = new String[departments.Length];
+                for (int i = 0; i < departments.Length;i++)
                 {
-                    result[i] = depments[i].Name;
+                    result[i] = departments[i].Name;
                 }
 
                 return result;
