@@ -81,18 +81,18 @@ namespace ZalroRio
             }
             
             ChatPortal portal = ChatSystem.Instance.GetCurrentPortal();
-            IChatLobby[] lobbys;
+            IChatLobby[] lobbies;
             // Only the fetch of the lobby array is made under the lock; LoadPortalData below runs
             // without it.
             lock (portal)
             {
-                lobbys = portal.DataManager.GetLobbies();
+                lobbies = portal.DataManager.GetLobbies();
            }
         
-            LobbyInfo[] infos = new LobbyInfo[lobbys.Length];
-            for (int i = 0; i < lobbys.Length; i++)
+            LobbyInfo[] infos = new LobbyInfo[lobbies.Length];
+            for (int i = 0; i < lobbies.Length; i++)
             {
-                infos[i] = new LobbyInfo(lobbys[i]);
+                infos[i] = new LobbyInfo(lobbies[i]);
 
                 // LoadPortalData takes the portal itself and runs outside the lock, so it sees
                 // live portal state that may change while the loop runs.
