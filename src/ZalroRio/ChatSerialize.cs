@@ -58,21 +58,21 @@ namespace ZalroRio
 		static Hashtable _TypeToPrefix;
 		static Hashtable _PrefixToType;
 
-		static string getPrefixOfType(Type x) // get prefix
+		static string getPrefixOfType(Type type) // get prefix
 		{
-			string R=(string)_TypeToPrefix[x];
+			string R=(string)_TypeToPrefix[type];
 			if(R!=null)
 				return R;
-			if(x.IsArray)
+			if(type.IsArray)
 			{
-				if(x.GetArrayRank()!=1)
+				if(type.GetArrayRank()!=1)
 					return null; // multil-array not supported
-				Type elemtype=x.GetElementType();
+				Type elemtype=type.GetElementType();
 				if(elemtype==typeof(byte))
 					return "bytes"; // a special Array<byte>
 				if(elemtype==typeof(object))
 					return "objects"; // a special Array<object>
-				string p=getExprPrefix(x.GetElementType());
+				string p=getExprPrefix(type.GetElementType());
 				if(p==null)
 					return null;
 				return "arr,"+p;
@@ -80,57 +80,57 @@ namespace ZalroRio
 
 			return null;
 		}
-		static Type getTypeFromPrefix(string x)
+		static Type getTypeFromPrefix(string prefix)
 		{
-			if(x.StartsWith("arr,"))
-				return Type.GetType(getExprType(x.Remove(0,4)).FullName+"[]");
-			Type R=(Type)_PrefixToType[x];
+			if(prefix.StartsWith("arr,"))
+				return Type.GetType(getExprType(prefix.Remove(0,4)).FullName+"[]");
+			Type R=(Type)_PrefixToType[prefix];
 			if(R!=null)
 				return R;
-			if(x=="bytes")
+			if(prefix=="bytes")
 				return typeof(byte[]);
-			if(x=="objects")
+			if(prefix=="objects")
 				return typeof(object[]);
-			throw new ArgumentOutOfRangeException("prefix",x,"Unknown prefix");
+			throw new ArgumentOutOfRangeException("prefix",prefix,"Unknown prefix");
 		}
 
 
 
-		static string getExprPrefix(Type x) // get expression prefix
+		static string getExprPrefix(Type type) // get expression prefix
 		{
 			// get cached
-			if(x==null)
+			if(type==null)
 				throw new ArgumentNullException("type");
-			object R=_TypeToExp[x];
+			object R=_TypeToExp[type];
 			if(R==null)
 			{
-				string p=getPrefixOfType(x);
+				string p=getPrefixOfType(type);
 				lock(_TypeToExp)
 				{
 					if(p==null)
-						R=_TypeToExp[x]=DBNull.Value;
+						R=_TypeToExp[type]=DBNull.Value;
 					else
-						R=_TypeToExp[x]=p;
+						R=_TypeToExp[type]=p;
 				}
 			}
 			return R as string;
 		}
 		
-		static Type getExprType(string x)
+		static Type getExprType(string prefix)
 		{
-			if(x==null)
+			if(prefix==null)
 				throw new ArgumentNullException("prefix");
-			object _R=_ExpToType[x];
+			object _R=_ExpToType[prefix];
 			Type R=_R as Type;
 			if(_R==null)
 			{
-				R=getTypeFromPrefix(x);
+				R=getTypeFromPrefix(prefix);
 				lock(_ExpToType)
 				{
 					if(R==null)
-						_ExpToType[x]=DBNull.Value;
+						_ExpToType[prefix]=DBNull.Value;
 					else
-						_ExpToType[x]=R;
+						_ExpToType[prefix]=R;
 				}
 			}
 			return R;
