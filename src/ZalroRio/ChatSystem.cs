@@ -424,9 +424,9 @@ namespace ZalroRio
 					{
 						// Always takes index 0, so requests are handed out in the order they were
 						// queued.
-						PortalAsyncResult obj = (PortalAsyncResult) pendingRequests[0];
+						PortalAsyncResult request = (PortalAsyncResult) pendingRequests[0];
 						pendingRequests.RemoveAt(0);
-						ThreadPool.QueueUserWorkItem(new WaitCallback(this.ExecuteRequest),obj);
+						ThreadPool.QueueUserWorkItem(new WaitCallback(this.ExecuteRequest),request);
 					}
 				}
 			}
