@@ -7,7 +7,7 @@ using System.Text;
 namespace ZalroRio
 {
 	// 支持把一个对象化为字符串,以和将此字符串恢复为原始对象
-	// 包括: 支持的对象也支持Array类型,也可以使基元类型组成的arraay
+	// 包括: 支持的对象也支持Array类型,也可以使基元类型组成的array
 	public class ChatSerialize
 	{
 		// 是否支持对此类型进行序列化(静态)
@@ -19,9 +19,9 @@ namespace ZalroRio
 		}
 		
 		const char ct_null='!'; // null value
-		const char ct_sep1='='; // seperate character between sub-tokens in expression
-		const char ct_sep2='-'; // seperate character between prefix and value tokens in expression
-		const char ct_sep3=','; // seperate character between every item of array
+		const char ct_sep1='='; // separate character between sub-tokens in expression
+		const char ct_sep2='-'; // separate character between prefix and value tokens in expression
+		const char ct_sep3=','; // separate character between every item of array
 
 
 		const char ct_tend=';'; // token's end
@@ -66,7 +66,7 @@ namespace ZalroRio
 			if(type.IsArray)
 			{
 				if(type.GetArrayRank()!=1)
-					return null; // multil-array not supported
+					return null; // multi-array not supported
 				Type elemtype=type.GetElementType();
 				if(elemtype==typeof(byte))
 					return "bytes"; // a special Array<byte>
