@@ -148,9 +148,9 @@ namespace ZalroRio {
             Manager.PushSTCMessage(conn,"FEEDBACKHISTORYSTART",null);
          }
          SupportFeedback[] feedbacks = this.Portal.DataManager.LoadFeedbacks(history);
-         foreach (SupportFeedback sp in feedbacks) {
-            string msgBody = ChatUtility.JoinToMsg(msgid,null,sp.FeedbackId.ToString(),sp.FbTime.ToUniversalTime().Ticks.ToString()
-               ,sp.CustomerId,sp.Name,sp.DisplayName,sp.Email,sp.Title,sp.Content,sp.Comment,sp.CommentBy);
+         foreach (SupportFeedback feedback in feedbacks) {
+            string msgBody = ChatUtility.JoinToMsg(msgid,null,feedback.FeedbackId.ToString(),feedback.FbTime.ToUniversalTime().Ticks.ToString()
+               ,feedback.CustomerId,feedback.Name,feedback.DisplayName,feedback.Email,feedback.Title,feedback.Content,feedback.Comment,feedback.CommentBy);
             Manager.PushSTCMessage(conn,msgBody);
          }
          if (history) {
@@ -569,13 +569,13 @@ namespace ZalroRio {
             this.Manager.PushSTCMessage(conn,"LSAGENT_COMMAND",null,"GOSESSION",customerid,"NOCUSTOMER");
             return;
          }
-         ChatPlaceUser apl = FindUser(agentid);
-         if (apl == null) {
+         ChatPlaceUser agentpu = FindUser(agentid);
+         if (agentpu == null) {
             this.Manager.PushSTCMessage(conn,"LSAGENT_COMMAND",null,"GOSESSION",customerid,"NOAGENT");
             return;
          }
          SupportGoSessionItem sitem = new SupportGoSessionItem(this
-            , conn.PlaceUser,item.Identity ,apl ,transfer);
+            , conn.PlaceUser,item.Identity ,agentpu ,transfer);
          Manager.AddPlaceItem(sitem);
 
          string msg = ChatUtility.JoinToMsg("LSAGENT_COMMAND",null ,"GOSESSION",customerid,agentid,
