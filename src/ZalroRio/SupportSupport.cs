@@ -686,9 +686,9 @@ namespace ZalroRio
 
 			string randstr = System.Guid.NewGuid().ToString();
 
-			string virdir = "ZalroRioSendFiles/" + datestr + "/" +randstr+ ".licx";
+			string virpath = "ZalroRioSendFiles/" + datestr + "/" +randstr+ ".licx";
 
-			string filepath = Path.Combine( HttpRuntime.AppDomainAppPath, virdir );
+			string filepath = Path.Combine( HttpRuntime.AppDomainAppPath, virpath );
 
 			string physicalDir = Path.GetDirectoryName( filepath );
 
