@@ -83,9 +83,9 @@ namespace ZalroRio
             }
         }
 
-        public string JoinClient(string spliter)
+        public string JoinClient(string splitter)
         {
-            return String.Join(spliter, _clients.Split('|'));
+            return String.Join(splitter, _clients.Split('|'));
         }
     }
 }
