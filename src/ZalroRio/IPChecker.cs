@@ -143,10 +143,10 @@ namespace ZalroRio
 		{
 			try
 			{
-				string[] range=ipaddr.Split(".".ToCharArray());
-				if(range.Length!=4)
+				string[] parts=ipaddr.Split(".".ToCharArray());
+				if(parts.Length!=4)
 					throw new Exception("ip is not 4 parts : "+ipaddr);
-				return (long)IPPartParse(range[0])*16777216 +(long)IPPartParse(range[1])*65536 +IPPartParse(range[2])*256 +IPPartParse(range[3]);
+				return (long)IPPartParse(parts[0])*16777216 +(long)IPPartParse(parts[1])*65536 +IPPartParse(parts[2])*256 +IPPartParse(parts[3]);
 			}
 			catch(Exception E)
 			{
@@ -163,19 +163,19 @@ namespace ZalroRio
 				else
 					return 0;
 			}
-			string[] range=x.Split(".".ToCharArray());
-			long r=(long)IPPartParse(range[0])*16777216;
-			if(range.Length>1)
-				r+=(long)IPPartParse(range[1])*65536;
+			string[] parts=x.Split(".".ToCharArray());
+			long r=(long)IPPartParse(parts[0])*16777216;
+			if(parts.Length>1)
+				r+=(long)IPPartParse(parts[1])*65536;
 			else if(max)
 				r+=255*256*256;
-			if(range.Length>2)
-				r+=IPPartParse(range[2])*256;
+			if(parts.Length>2)
+				r+=IPPartParse(parts[2])*256;
 			else if(max)
 				r+=255*256;
-			if(range.Length>3)
+			if(parts.Length>3)
 			{
-				r+=IPPartParse(range[3]);
+				r+=IPPartParse(parts[3]);
 			}
 			else if(max)
 				r+=255;
