@@ -182,7 +182,7 @@ namespace ZalroRio
 			return r;
 		}
 
-		// can only contain A-9 . * or null,othter char value result degrade
+		// can only contain A-9 . * or null,other char value result degrade
 		static string standard(string exp)
 		{
 			bool stdform;
