@@ -265,7 +265,7 @@ internal class DeflateEngine
 			{
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 			}
-			if (strategy < Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_DEFAULT_STRATEGY || (int)strategy > 2)
+			if (strategy < Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_DEFAULT_STRATEGY || strategy > Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_HUFFMAN_ONLY)
 			{
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 			}
@@ -343,7 +343,7 @@ internal class DeflateEngine
 	internal static Xceed.Compression.CompressionEngine.Managed.ReturnCode CompressStream(CompressionStream stream, Xceed.Compression.CompressionEngine.Managed.FlushValue flush)
 	{
 		// Flush values outside 0-4 are rejected before the state is touched.
-		if (stream == null || stream.State == null || (int)flush > 4 || flush < Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH)
+		if (stream == null || stream.State == null || flush > Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH || flush < Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
@@ -403,7 +403,7 @@ internal class DeflateEngine
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_OK;
 			}
 		}
-		else if (stream.AvailIn == 0u && (((int)flush <= (int)oldFlush && flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)))
+		else if (stream.AvailIn == 0u && ((flush <= oldFlush && flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)))
 		{
 			return DeflateEngine.SetErrorMessage(stream, Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_BUF_ERROR);
 		}
@@ -543,7 +543,7 @@ internal class DeflateEngine
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
-		if (strategy < Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_DEFAULT_STRATEGY || (int)strategy > 2)
+		if (strategy < Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_DEFAULT_STRATEGY || strategy > Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_HUFFMAN_ONLY)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
