@@ -556,10 +556,10 @@ internal class DeflateEngine
 		if (state.Level != level)
 		{
 			state.Level = level;
-			state.MaxLazyMatch = (uint)DeflateEngine.ConfigurationTable[level].MaxLazy;
-			state.GoodMatch = (uint)DeflateEngine.ConfigurationTable[level].GoodLength;
-			state.NiceMatch = (int)DeflateEngine.ConfigurationTable[level].NiceLength;
-			state.MaxChainLength = (uint)DeflateEngine.ConfigurationTable[level].MaxChain;
+			state.MaxLazyMatch = DeflateEngine.ConfigurationTable[level].MaxLazy;
+			state.GoodMatch = DeflateEngine.ConfigurationTable[level].GoodLength;
+			state.NiceMatch = DeflateEngine.ConfigurationTable[level].NiceLength;
+			state.MaxChainLength = DeflateEngine.ConfigurationTable[level].MaxChain;
 		}
 		state.Strategy = strategy;
 		return result;
@@ -569,10 +569,10 @@ internal class DeflateEngine
 	{
 		state.WindowBufferSize = 2u * state.WindowSize;
 		DeflateEngine.ClearHash(state);
-		state.MaxLazyMatch = (uint)DeflateEngine.ConfigurationTable[state.Level].MaxLazy;
-		state.GoodMatch = (uint)DeflateEngine.ConfigurationTable[state.Level].GoodLength;
-		state.NiceMatch = (int)DeflateEngine.ConfigurationTable[state.Level].NiceLength;
-		state.MaxChainLength = (uint)DeflateEngine.ConfigurationTable[state.Level].MaxChain;
+		state.MaxLazyMatch = DeflateEngine.ConfigurationTable[state.Level].MaxLazy;
+		state.GoodMatch = DeflateEngine.ConfigurationTable[state.Level].GoodLength;
+		state.NiceMatch = DeflateEngine.ConfigurationTable[state.Level].NiceLength;
+		state.MaxChainLength = DeflateEngine.ConfigurationTable[state.Level].MaxChain;
 		state.StrStart = 0u;
 		state.BlockStart = 0;
 		state.Lookahead = 0u;
@@ -751,7 +751,7 @@ internal class DeflateEngine
 				{
 					state.StrStart += state.MatchLength;
 					state.MatchLength = 0u;
-					state.InsH = (uint)state.Window[(int)state.StrStart];
+					state.InsH = state.Window[(int)state.StrStart];
 					DeflateEngine.UpdateHash(state, ref state.InsH, state.Window[(int)(state.StrStart + 1u)]);
 				}
 			}
@@ -945,7 +945,7 @@ internal class DeflateEngine
 				uint position = count;
 				do
 				{
-					uint entry = (uint)state.HashHead[(int)(position -= 1u)];
+					uint entry = state.HashHead[(int)(position -= 1u)];
 					state.HashHead[(int)position] = (ushort)((entry >= state.WindowSize) ? (entry - state.WindowSize) : 0u);
 				}
 				while ((count -= 1u) != 0u);
@@ -953,7 +953,7 @@ internal class DeflateEngine
 				position = count;
 				do
 				{
-					uint entry = (uint)state.HashPrev[(int)(position -= 1u)];
+					uint entry = state.HashPrev[(int)(position -= 1u)];
 					state.HashPrev[(int)position] = (ushort)((entry >= state.WindowSize) ? (entry - state.WindowSize) : 0u);
 				}
 				while ((count -= 1u) != 0u);
@@ -967,7 +967,7 @@ internal class DeflateEngine
 				// InsertString only has to add the third.
 				if (state.Lookahead >= 3u)
 				{
-					state.InsH = (uint)state.Window[(int)state.StrStart];
+					state.InsH = state.Window[(int)state.StrStart];
 					DeflateEngine.UpdateHash(state, ref state.InsH, state.Window[(int)(state.StrStart + 1u)]);
 				}
 			}
@@ -1061,7 +1061,7 @@ internal class DeflateEngine
 					scanEnd = state.Window[(long)scan + bestLength];
 				}
 			}
-			curMatch = (uint)state.HashPrev[(int)(curMatch & windowMask)];
+			curMatch = state.HashPrev[(int)(curMatch & windowMask)];
 			if (curMatch <= limit)
 			{
 				break;
@@ -1097,7 +1097,7 @@ internal class DeflateEngine
 		}
 		System.Array.Copy(stream.InputBuffer, (long)stream.NextIn, buffer, (long)start, (long)length);
 		stream.NextIn += length;
-		stream.TotalIn += (ulong)length;
+		stream.TotalIn += length;
 		return (int)length;
 	}
 
@@ -1130,12 +1130,12 @@ internal class DeflateEngine
 
 	private static void UpdateHash(DeflateEngine.DeflateState state, ref uint hash, byte value)
 	{
-		hash = (hash << (int)state.HashShift ^ (uint)value) & state.HashMask;
+		hash = (hash << (int)state.HashShift ^ value) & state.HashMask;
 	}
 
 	private static void TallyLiteral(DeflateEngine.DeflateState state, byte literal, ref bool mustFlush)
 	{
-		mustFlush = DeflateEngine.Tally(state, 0u, (uint)literal);
+		mustFlush = DeflateEngine.Tally(state, 0u, literal);
 	}
 
 	private static void TallyDistance(DeflateEngine.DeflateState state, uint distance, uint length, ref bool mustFlush)
@@ -1159,7 +1159,7 @@ internal class DeflateEngine
 	private static uint InsertString(DeflateEngine.DeflateState state, uint position, ref uint hashHead)
 	{
 		DeflateEngine.UpdateHash(state, ref state.InsH, state.Window[(int)(position + 2u)]);
-		hashHead = (uint)(state.HashPrev[(int)(position & state.WindowMask)] = state.HashHead[(int)state.InsH]);
-		return (uint)(state.HashHead[(int)state.InsH] = (ushort)position);
+		hashHead = state.HashPrev[(int)(position & state.WindowMask)] = state.HashHead[(int)state.InsH];
+		return state.HashHead[(int)state.InsH] = (ushort)position;
 	}
 }
