@@ -94,13 +94,13 @@ internal class DeflateEngine
 
 		internal ushort[] BlCount = new ushort[16];
 
-		internal int[] Heap = new int[573];
+		internal int[] Heap = new int[(int)DeflateEngine.TreeConstants.HEAP_SIZE];
 
 		internal int HeapLen;
 
 		internal int HeapMax;
 
-		internal byte[] Depth = new byte[573];
+		internal byte[] Depth = new byte[(int)DeflateEngine.TreeConstants.HEAP_SIZE];
 
 		internal int SymBufOffset;
 
@@ -124,7 +124,7 @@ internal class DeflateEngine
 
 		internal DeflateState()
 		{
-			this.DynLTree = new TreeEncoder.TreeNode[573];
+			this.DynLTree = new TreeEncoder.TreeNode[(int)DeflateEngine.TreeConstants.HEAP_SIZE];
 			for (int i = 0; i < this.DynLTree.Length; i++)
 			{
 				this.DynLTree[i] = new TreeEncoder.TreeNode();
@@ -277,17 +277,17 @@ internal class DeflateEngine
 			state.WindowSize = 1u << (int)state.WindowBits;
 			state.WindowMask = state.WindowSize - 1u;
 			state.MaxDist = DeflateEngine.GetMaxDistance(state);
-			state.MaxMatch = 258u;
+			state.MaxMatch = (uint)DeflateEngine.TreeConstants.MAX_MATCH;
 			// 262 = longest match 258 + shortest match 3 + 1. Keeping this much lookahead lets a
 			// match run to full length without reading past valid input.
-			state.MinLookahead = 258u + 3u + 1u;
+			state.MinLookahead = (uint)DeflateEngine.TreeConstants.MIN_LOOKAHEAD;
 			state.HashBits = (uint)(memLevel + 7);
 			state.HashSize = 1u << (int)state.HashBits;
 			state.HashMask = state.HashSize - 1u;
 			// With memLevel 8 the hash has 15 bits and the shift is 5. After three updates, the
 			// first byte has been shifted out of the mask, so the hash depends on exactly the last
 			// three bytes.
-			state.HashShift = (state.HashBits + 3u - 1u) / 3u;
+			state.HashShift = (state.HashBits + (uint)DeflateEngine.TreeConstants.MIN_MATCH - 1u) / (uint)DeflateEngine.TreeConstants.MIN_MATCH;
 			// The window is twice WindowSize so that FillWindow can slide the upper half down
 			// while keeping a full WindowSize of history.
 			state.Window = new byte[2 * (int)state.WindowSize];
@@ -718,7 +718,7 @@ internal class DeflateEngine
 			}
 			// Fewer than 3 bytes cannot be hashed. hashHead then keeps its earlier value, or 0
 			// meaning no candidate.
-			if (state.Lookahead >= 3u)
+			if (state.Lookahead >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 			{
 				DeflateEngine.InsertString(state, state.StrStart, ref hashHead);
 			}
@@ -729,14 +729,14 @@ internal class DeflateEngine
 					state.MatchLength = DeflateEngine.LongestMatch(state, hashHead);
 				}
 			}
-			if (state.MatchLength >= 3u)
+			if (state.MatchLength >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 			{
-				DeflateEngine.TallyDistance(state, state.StrStart - state.MatchStart, state.MatchLength - 3u, ref mustFlush);
+				DeflateEngine.TallyDistance(state, state.StrStart - state.MatchStart, state.MatchLength - (uint)DeflateEngine.TreeConstants.MIN_MATCH, ref mustFlush);
 				state.Lookahead -= state.MatchLength;
 				// For short matches every covered position is hashed, so later matches can start
 				// inside them. Longer ones skip hashing for speed, and the rolling hash is rebuilt
 				// from the two bytes at the new StrStart.
-				if (state.MatchLength <= state.MaxLazyMatch && state.Lookahead >= 3u)
+				if (state.MatchLength <= state.MaxLazyMatch && state.Lookahead >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 				{
 					state.MatchLength -= 1u;
 					do
@@ -811,13 +811,13 @@ internal class DeflateEngine
 					break;
 				}
 			}
-			if (state.Lookahead >= 3u)
+			if (state.Lookahead >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 			{
 				DeflateEngine.InsertString(state, state.StrStart, ref hashHead);
 			}
 			state.PrevLength = state.MatchLength;
 			state.PrevMatch = state.MatchStart;
-			state.MatchLength = 3u - 1u;
+			state.MatchLength = (uint)DeflateEngine.TreeConstants.MIN_MATCH - 1u;
 			// Searching is skipped once the held match already reaches MaxLazyMatch.
 			if (hashHead != 0u && state.PrevLength < state.MaxLazyMatch && state.StrStart - hashHead <= state.MaxDist)
 			{
@@ -829,18 +829,18 @@ internal class DeflateEngine
 				{
 					// A length-3 match more than 4096 bytes back, or any match of 5 or less under
 					// Z_FILTERED, is dropped as not worth its cost.
-					if (state.Strategy == Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_FILTERED || (state.MatchLength == 3u && state.StrStart - state.MatchStart > 4096u))
+					if (state.Strategy == Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_FILTERED || (state.MatchLength == (uint)DeflateEngine.TreeConstants.MIN_MATCH && state.StrStart - state.MatchStart > (uint)DeflateEngine.TreeConstants.TOO_FAR))
 					{
-						state.MatchLength = 3u - 1u;
+						state.MatchLength = (uint)DeflateEngine.TreeConstants.MIN_MATCH - 1u;
 					}
 				}
 			}
-			if (state.PrevLength >= 3u && state.MatchLength <= state.PrevLength)
+			if (state.PrevLength >= (uint)DeflateEngine.TreeConstants.MIN_MATCH && state.MatchLength <= state.PrevLength)
 			{
 				// maxInsert stops hashing within 3 bytes of the input end, where InsertString
 				// would read bytes that are not yet valid.
-				uint maxInsert = state.StrStart + state.Lookahead - 3u;
-				DeflateEngine.TallyDistance(state, state.StrStart - 1u - state.PrevMatch, state.PrevLength - 3u, ref mustFlush);
+				uint maxInsert = state.StrStart + state.Lookahead - (uint)DeflateEngine.TreeConstants.MIN_MATCH;
+				DeflateEngine.TallyDistance(state, state.StrStart - 1u - state.PrevMatch, state.PrevLength - (uint)DeflateEngine.TreeConstants.MIN_MATCH, ref mustFlush);
 				state.Lookahead -= state.PrevLength - 1u;
 				// The match covers PrevLength bytes starting one position back. Two of them, the
 				// previous and the current position, are already inserted; the loop inserts the
@@ -856,7 +856,7 @@ internal class DeflateEngine
 				}
 				while ((state.PrevLength -= 1u) != 0u);
 				state.MatchAvailable = 0;
-				state.MatchLength = 3u - 1u;
+				state.MatchLength = (uint)DeflateEngine.TreeConstants.MIN_MATCH - 1u;
 				state.StrStart += 1u;
 				if (mustFlush)
 				{
@@ -965,7 +965,7 @@ internal class DeflateEngine
 				state.Lookahead += bytesRead;
 				// The rolling hash is primed with the first two bytes at StrStart, so the next
 				// InsertString only has to add the third.
-				if (state.Lookahead >= 3u)
+				if (state.Lookahead >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 				{
 					state.InsH = state.Window[(int)state.StrStart];
 					DeflateEngine.UpdateHash(state, ref state.InsH, state.Window[(int)(state.StrStart + 1u)]);
@@ -994,7 +994,7 @@ internal class DeflateEngine
 			state.Matches += 1u;
 			distance -= 1u;
 			int code = (int)TreeEncoder.LengthCode[(int)lengthOrLiteral];
-			state.DynLTree[code + 256 + 1].Freq += 1;
+			state.DynLTree[code + (int)DeflateEngine.TreeConstants.LITERALS + 1].Freq += 1;
 			state.DynDTree[(int)TreeEncoder.DistanceCode(distance)].Freq += 1;
 		}
 		return state.SymNext == state.LitBufSize - 1u;
@@ -1125,7 +1125,7 @@ internal class DeflateEngine
 	{
 		// With a 32 KB window this is 32506. The last MIN_LOOKAHEAD bytes are kept back so that a
 		// match never reaches past the slid window.
-		return state.WindowSize - 262u;
+		return state.WindowSize - (uint)DeflateEngine.TreeConstants.MIN_LOOKAHEAD;
 	}
 
 	private static void UpdateHash(DeflateEngine.DeflateState state, ref uint hash, byte value)
