@@ -237,7 +237,7 @@ internal class DeflateEngine
 		}
 		stream.Msg = null;
 		// Level -1 selects the default level 6.
-		if (level == -1)
+		if (level == (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_DEFAULT_COMPRESSION)
 		{
 			level = 6;
 		}
@@ -261,7 +261,7 @@ internal class DeflateEngine
 			{
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 			}
-			if (level < 0 || level > 9)
+			if (level < (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_NO_COMPRESSION || level > (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_BEST_COMPRESSION)
 			{
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 			}
@@ -535,11 +535,11 @@ internal class DeflateEngine
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
 		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.State;
-		if (level == -1)
+		if (level == (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_DEFAULT_COMPRESSION)
 		{
 			level = 6;
 		}
-		if (level < 0 || level > 9)
+		if (level < (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_NO_COMPRESSION || level > (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_BEST_COMPRESSION)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
