@@ -923,7 +923,6 @@ internal class DeflateEngine
 	/// </summary>
 	private static void FillWindow(DeflateEngine.DeflateState state)
 	{
-		uint windowSize = state.WindowSize;
 		do
 		{
 			uint more;
@@ -937,7 +936,7 @@ internal class DeflateEngine
 			}
 			else if (state.StrStart >= state.WindowSize + state.MaxDist)
 			{
-				System.Array.Copy(state.Window, (long)state.WindowSize, state.Window, 0L, (long)windowSize);
+				System.Array.Copy(state.Window, (long)state.WindowSize, state.Window, 0L, (long)state.WindowSize);
 				state.MatchStart -= state.WindowSize;
 				state.StrStart -= state.WindowSize;
 				state.BlockStart -= (int)state.WindowSize;
