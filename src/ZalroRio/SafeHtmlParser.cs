@@ -462,8 +462,6 @@ namespace ZalroRio
 		
 		private void ParseComment(XmlElement root)
 		{
-			int xmlLength = this.xmlLength;		// faster
-
 			// CDATA section?
 			if (String.Compare(xml, parserPosition, "[CDATA[", 0, 7, true) == 0) {
 				parserPosition += 7;
@@ -507,8 +505,6 @@ namespace ZalroRio
 
 		private void ParseProcessingInstruction(XmlElement root)
 		{
-			int xmlLength = this.xmlLength;		// faster
-
 			// Get target
 			string target = ElementNameScout();
 			if (target != null) {
@@ -756,8 +752,6 @@ namespace ZalroRio
 
 		private string TextScout()
 		{
-			int xmlLength = this.xmlLength;		// faster
-
 			StringBuilder sb = new StringBuilder();
 
 			int initial = parserPosition;
