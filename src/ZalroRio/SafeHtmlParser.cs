@@ -399,7 +399,7 @@ namespace ZalroRio
 		/// <remarks>
 		/// &lt;foo bar="baz" roz="tru" />
 		/// </remarks>
-		private void ParseAttributes(XmlElement root)
+		private void ParseAttributes(XmlElement element)
 		{
 			while (parserPosition < xmlLength) {
 				SkipWhitespace();
@@ -421,7 +421,7 @@ namespace ZalroRio
 				// Could be that we are at the end of the document... eh?
 				if (parserPosition >= xmlLength)
 				{
-					ParseAttribute(root, key, key);
+					ParseAttribute(element, key, key);
 					return;
 				}
 
@@ -433,7 +433,7 @@ namespace ZalroRio
 					// Could be that we are at the end of the document... eh?
 					if (parserPosition >= xmlLength)
 					{
-						ParseAttribute(root, key, key);
+						ParseAttribute(element, key, key);
 						return;
 					}
 					
@@ -455,7 +455,7 @@ namespace ZalroRio
 					} else {
 						value = DecodeSgmlText(value);
 					}
-					ParseAttribute(root, key, value);
+					ParseAttribute(element, key, value);
 				}
 			}
 		}
