@@ -94,13 +94,13 @@ internal class DeflateEngine
 
 		internal ushort[] BlCount = new ushort[16];
 
-		internal int[] Heap = new int[573];
+		internal int[] Heap = new int[(int)DeflateEngine.TreeConstants.HEAP_SIZE];
 
 		internal int HeapLen;
 
 		internal int HeapMax;
 
-		internal byte[] Depth = new byte[573];
+		internal byte[] Depth = new byte[(int)DeflateEngine.TreeConstants.HEAP_SIZE];
 
 		internal int SymBufOffset;
 
@@ -124,7 +124,7 @@ internal class DeflateEngine
 
 		internal DeflateState()
 		{
-			this.DynLTree = new TreeEncoder.TreeNode[573];
+			this.DynLTree = new TreeEncoder.TreeNode[(int)DeflateEngine.TreeConstants.HEAP_SIZE];
 			for (int i = 0; i < this.DynLTree.Length; i++)
 			{
 				this.DynLTree[i] = new TreeEncoder.TreeNode();
@@ -237,7 +237,7 @@ internal class DeflateEngine
 		}
 		stream.Msg = null;
 		// Level -1 selects the default level 6.
-		if (level == -1)
+		if (level == (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_DEFAULT_COMPRESSION)
 		{
 			level = 6;
 		}
@@ -261,11 +261,11 @@ internal class DeflateEngine
 			{
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 			}
-			if (level < 0 || level > 9)
+			if (level < (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_NO_COMPRESSION || level > (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_BEST_COMPRESSION)
 			{
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 			}
-			if (strategy < Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_DEFAULT_STRATEGY || (int)strategy > 2)
+			if (strategy < Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_DEFAULT_STRATEGY || strategy > Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_HUFFMAN_ONLY)
 			{
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 			}
@@ -277,17 +277,17 @@ internal class DeflateEngine
 			state.WindowSize = 1u << (int)state.WindowBits;
 			state.WindowMask = state.WindowSize - 1u;
 			state.MaxDist = DeflateEngine.GetMaxDistance(state);
-			state.MaxMatch = 258u;
+			state.MaxMatch = (uint)DeflateEngine.TreeConstants.MAX_MATCH;
 			// 262 = longest match 258 + shortest match 3 + 1. Keeping this much lookahead lets a
 			// match run to full length without reading past valid input.
-			state.MinLookahead = 258u + 3u + 1u;
+			state.MinLookahead = (uint)DeflateEngine.TreeConstants.MIN_LOOKAHEAD;
 			state.HashBits = (uint)(memLevel + 7);
 			state.HashSize = 1u << (int)state.HashBits;
 			state.HashMask = state.HashSize - 1u;
 			// With memLevel 8 the hash has 15 bits and the shift is 5. After three updates, the
 			// first byte has been shifted out of the mask, so the hash depends on exactly the last
 			// three bytes.
-			state.HashShift = (state.HashBits + 3u - 1u) / 3u;
+			state.HashShift = (state.HashBits + (uint)DeflateEngine.TreeConstants.MIN_MATCH - 1u) / (uint)DeflateEngine.TreeConstants.MIN_MATCH;
 			// The window is twice WindowSize so that FillWindow can slide the upper half down
 			// while keeping a full WindowSize of history.
 			state.Window = new byte[2 * (int)state.WindowSize];
@@ -343,7 +343,7 @@ internal class DeflateEngine
 	internal static Xceed.Compression.CompressionEngine.Managed.ReturnCode CompressStream(CompressionStream stream, Xceed.Compression.CompressionEngine.Managed.FlushValue flush)
 	{
 		// Flush values outside 0-4 are rejected before the state is touched.
-		if (stream == null || stream.State == null || (int)flush > 4 || flush < Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH)
+		if (stream == null || stream.State == null || flush > Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH || flush < Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_NO_FLUSH)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
@@ -403,7 +403,7 @@ internal class DeflateEngine
 				return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_OK;
 			}
 		}
-		else if (stream.AvailIn == 0u && (((int)flush <= (int)oldFlush && flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)))
+		else if (stream.AvailIn == 0u && ((flush <= oldFlush && flush != Xceed.Compression.CompressionEngine.Managed.FlushValue.Z_FINISH)))
 		{
 			return DeflateEngine.SetErrorMessage(stream, Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_BUF_ERROR);
 		}
@@ -535,15 +535,15 @@ internal class DeflateEngine
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
 		DeflateEngine.DeflateState state = (DeflateEngine.DeflateState)stream.State;
-		if (level == -1)
+		if (level == (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_DEFAULT_COMPRESSION)
 		{
 			level = 6;
 		}
-		if (level < 0 || level > 9)
+		if (level < (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_NO_COMPRESSION || level > (int)Xceed.Compression.CompressionEngine.Managed.CompressionLevel.Z_BEST_COMPRESSION)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
-		if (strategy < Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_DEFAULT_STRATEGY || (int)strategy > 2)
+		if (strategy < Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_DEFAULT_STRATEGY || strategy > Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_HUFFMAN_ONLY)
 		{
 			return Xceed.Compression.CompressionEngine.Managed.ReturnCode.Z_STREAM_ERROR;
 		}
@@ -556,10 +556,10 @@ internal class DeflateEngine
 		if (state.Level != level)
 		{
 			state.Level = level;
-			state.MaxLazyMatch = (uint)DeflateEngine.ConfigurationTable[level].MaxLazy;
-			state.GoodMatch = (uint)DeflateEngine.ConfigurationTable[level].GoodLength;
-			state.NiceMatch = (int)DeflateEngine.ConfigurationTable[level].NiceLength;
-			state.MaxChainLength = (uint)DeflateEngine.ConfigurationTable[level].MaxChain;
+			state.MaxLazyMatch = DeflateEngine.ConfigurationTable[level].MaxLazy;
+			state.GoodMatch = DeflateEngine.ConfigurationTable[level].GoodLength;
+			state.NiceMatch = DeflateEngine.ConfigurationTable[level].NiceLength;
+			state.MaxChainLength = DeflateEngine.ConfigurationTable[level].MaxChain;
 		}
 		state.Strategy = strategy;
 		return result;
@@ -569,10 +569,10 @@ internal class DeflateEngine
 	{
 		state.WindowBufferSize = 2u * state.WindowSize;
 		DeflateEngine.ClearHash(state);
-		state.MaxLazyMatch = (uint)DeflateEngine.ConfigurationTable[state.Level].MaxLazy;
-		state.GoodMatch = (uint)DeflateEngine.ConfigurationTable[state.Level].GoodLength;
-		state.NiceMatch = (int)DeflateEngine.ConfigurationTable[state.Level].NiceLength;
-		state.MaxChainLength = (uint)DeflateEngine.ConfigurationTable[state.Level].MaxChain;
+		state.MaxLazyMatch = DeflateEngine.ConfigurationTable[state.Level].MaxLazy;
+		state.GoodMatch = DeflateEngine.ConfigurationTable[state.Level].GoodLength;
+		state.NiceMatch = DeflateEngine.ConfigurationTable[state.Level].NiceLength;
+		state.MaxChainLength = DeflateEngine.ConfigurationTable[state.Level].MaxChain;
 		state.StrStart = 0u;
 		state.BlockStart = 0;
 		state.Lookahead = 0u;
@@ -718,7 +718,7 @@ internal class DeflateEngine
 			}
 			// Fewer than 3 bytes cannot be hashed. hashHead then keeps its earlier value, or 0
 			// meaning no candidate.
-			if (state.Lookahead >= 3u)
+			if (state.Lookahead >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 			{
 				DeflateEngine.InsertString(state, state.StrStart, ref hashHead);
 			}
@@ -729,14 +729,14 @@ internal class DeflateEngine
 					state.MatchLength = DeflateEngine.LongestMatch(state, hashHead);
 				}
 			}
-			if (state.MatchLength >= 3u)
+			if (state.MatchLength >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 			{
-				DeflateEngine.TallyDistance(state, state.StrStart - state.MatchStart, state.MatchLength - 3u, ref mustFlush);
+				DeflateEngine.TallyDistance(state, state.StrStart - state.MatchStart, state.MatchLength - (uint)DeflateEngine.TreeConstants.MIN_MATCH, ref mustFlush);
 				state.Lookahead -= state.MatchLength;
 				// For short matches every covered position is hashed, so later matches can start
 				// inside them. Longer ones skip hashing for speed, and the rolling hash is rebuilt
 				// from the two bytes at the new StrStart.
-				if (state.MatchLength <= state.MaxLazyMatch && state.Lookahead >= 3u)
+				if (state.MatchLength <= state.MaxLazyMatch && state.Lookahead >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 				{
 					state.MatchLength -= 1u;
 					do
@@ -751,7 +751,7 @@ internal class DeflateEngine
 				{
 					state.StrStart += state.MatchLength;
 					state.MatchLength = 0u;
-					state.InsH = (uint)state.Window[(int)state.StrStart];
+					state.InsH = state.Window[(int)state.StrStart];
 					DeflateEngine.UpdateHash(state, ref state.InsH, state.Window[(int)(state.StrStart + 1u)]);
 				}
 			}
@@ -811,13 +811,13 @@ internal class DeflateEngine
 					break;
 				}
 			}
-			if (state.Lookahead >= 3u)
+			if (state.Lookahead >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 			{
 				DeflateEngine.InsertString(state, state.StrStart, ref hashHead);
 			}
 			state.PrevLength = state.MatchLength;
 			state.PrevMatch = state.MatchStart;
-			state.MatchLength = 3u - 1u;
+			state.MatchLength = (uint)DeflateEngine.TreeConstants.MIN_MATCH - 1u;
 			// Searching is skipped once the held match already reaches MaxLazyMatch.
 			if (hashHead != 0u && state.PrevLength < state.MaxLazyMatch && state.StrStart - hashHead <= state.MaxDist)
 			{
@@ -829,18 +829,18 @@ internal class DeflateEngine
 				{
 					// A length-3 match more than 4096 bytes back, or any match of 5 or less under
 					// Z_FILTERED, is dropped as not worth its cost.
-					if (state.Strategy == Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_FILTERED || (state.MatchLength == 3u && state.StrStart - state.MatchStart > 4096u))
+					if (state.Strategy == Xceed.Compression.CompressionEngine.Managed.CompressionStrategy.Z_FILTERED || (state.MatchLength == (uint)DeflateEngine.TreeConstants.MIN_MATCH && state.StrStart - state.MatchStart > (uint)DeflateEngine.TreeConstants.TOO_FAR))
 					{
-						state.MatchLength = 3u - 1u;
+						state.MatchLength = (uint)DeflateEngine.TreeConstants.MIN_MATCH - 1u;
 					}
 				}
 			}
-			if (state.PrevLength >= 3u && state.MatchLength <= state.PrevLength)
+			if (state.PrevLength >= (uint)DeflateEngine.TreeConstants.MIN_MATCH && state.MatchLength <= state.PrevLength)
 			{
 				// maxInsert stops hashing within 3 bytes of the input end, where InsertString
 				// would read bytes that are not yet valid.
-				uint maxInsert = state.StrStart + state.Lookahead - 3u;
-				DeflateEngine.TallyDistance(state, state.StrStart - 1u - state.PrevMatch, state.PrevLength - 3u, ref mustFlush);
+				uint maxInsert = state.StrStart + state.Lookahead - (uint)DeflateEngine.TreeConstants.MIN_MATCH;
+				DeflateEngine.TallyDistance(state, state.StrStart - 1u - state.PrevMatch, state.PrevLength - (uint)DeflateEngine.TreeConstants.MIN_MATCH, ref mustFlush);
 				state.Lookahead -= state.PrevLength - 1u;
 				// The match covers PrevLength bytes starting one position back. Two of them, the
 				// previous and the current position, are already inserted; the loop inserts the
@@ -856,7 +856,7 @@ internal class DeflateEngine
 				}
 				while ((state.PrevLength -= 1u) != 0u);
 				state.MatchAvailable = 0;
-				state.MatchLength = 3u - 1u;
+				state.MatchLength = (uint)DeflateEngine.TreeConstants.MIN_MATCH - 1u;
 				state.StrStart += 1u;
 				if (mustFlush)
 				{
@@ -923,7 +923,6 @@ internal class DeflateEngine
 	/// </summary>
 	private static void FillWindow(DeflateEngine.DeflateState state)
 	{
-		uint windowSize = state.WindowSize;
 		do
 		{
 			uint more;
@@ -937,7 +936,7 @@ internal class DeflateEngine
 			}
 			else if (state.StrStart >= state.WindowSize + state.MaxDist)
 			{
-				System.Array.Copy(state.Window, (long)state.WindowSize, state.Window, 0L, (long)windowSize);
+				System.Array.Copy(state.Window, (long)state.WindowSize, state.Window, 0L, (long)state.WindowSize);
 				state.MatchStart -= state.WindowSize;
 				state.StrStart -= state.WindowSize;
 				state.BlockStart -= (int)state.WindowSize;
@@ -945,7 +944,7 @@ internal class DeflateEngine
 				uint position = count;
 				do
 				{
-					uint entry = (uint)state.HashHead[(int)(position -= 1u)];
+					uint entry = state.HashHead[(int)(position -= 1u)];
 					state.HashHead[(int)position] = (ushort)((entry >= state.WindowSize) ? (entry - state.WindowSize) : 0u);
 				}
 				while ((count -= 1u) != 0u);
@@ -953,7 +952,7 @@ internal class DeflateEngine
 				position = count;
 				do
 				{
-					uint entry = (uint)state.HashPrev[(int)(position -= 1u)];
+					uint entry = state.HashPrev[(int)(position -= 1u)];
 					state.HashPrev[(int)position] = (ushort)((entry >= state.WindowSize) ? (entry - state.WindowSize) : 0u);
 				}
 				while ((count -= 1u) != 0u);
@@ -965,9 +964,9 @@ internal class DeflateEngine
 				state.Lookahead += bytesRead;
 				// The rolling hash is primed with the first two bytes at StrStart, so the next
 				// InsertString only has to add the third.
-				if (state.Lookahead >= 3u)
+				if (state.Lookahead >= (uint)DeflateEngine.TreeConstants.MIN_MATCH)
 				{
-					state.InsH = (uint)state.Window[(int)state.StrStart];
+					state.InsH = state.Window[(int)state.StrStart];
 					DeflateEngine.UpdateHash(state, ref state.InsH, state.Window[(int)(state.StrStart + 1u)]);
 				}
 			}
@@ -994,7 +993,7 @@ internal class DeflateEngine
 			state.Matches += 1u;
 			distance -= 1u;
 			int code = (int)TreeEncoder.LengthCode[(int)lengthOrLiteral];
-			state.DynLTree[code + 256 + 1].Freq += 1;
+			state.DynLTree[code + (int)DeflateEngine.TreeConstants.LITERALS + 1].Freq += 1;
 			state.DynDTree[(int)TreeEncoder.DistanceCode(distance)].Freq += 1;
 		}
 		return state.SymNext == state.LitBufSize - 1u;
@@ -1061,7 +1060,7 @@ internal class DeflateEngine
 					scanEnd = state.Window[(long)scan + bestLength];
 				}
 			}
-			curMatch = (uint)state.HashPrev[(int)(curMatch & windowMask)];
+			curMatch = state.HashPrev[(int)(curMatch & windowMask)];
 			if (curMatch <= limit)
 			{
 				break;
@@ -1097,7 +1096,7 @@ internal class DeflateEngine
 		}
 		System.Array.Copy(stream.InputBuffer, (long)stream.NextIn, buffer, (long)start, (long)length);
 		stream.NextIn += length;
-		stream.TotalIn += (ulong)length;
+		stream.TotalIn += length;
 		return (int)length;
 	}
 
@@ -1125,17 +1124,17 @@ internal class DeflateEngine
 	{
 		// With a 32 KB window this is 32506. The last MIN_LOOKAHEAD bytes are kept back so that a
 		// match never reaches past the slid window.
-		return state.WindowSize - 262u;
+		return state.WindowSize - (uint)DeflateEngine.TreeConstants.MIN_LOOKAHEAD;
 	}
 
 	private static void UpdateHash(DeflateEngine.DeflateState state, ref uint hash, byte value)
 	{
-		hash = (hash << (int)state.HashShift ^ (uint)value) & state.HashMask;
+		hash = (hash << (int)state.HashShift ^ value) & state.HashMask;
 	}
 
 	private static void TallyLiteral(DeflateEngine.DeflateState state, byte literal, ref bool mustFlush)
 	{
-		mustFlush = DeflateEngine.Tally(state, 0u, (uint)literal);
+		mustFlush = DeflateEngine.Tally(state, 0u, literal);
 	}
 
 	private static void TallyDistance(DeflateEngine.DeflateState state, uint distance, uint length, ref bool mustFlush)
@@ -1159,7 +1158,7 @@ internal class DeflateEngine
 	private static uint InsertString(DeflateEngine.DeflateState state, uint position, ref uint hashHead)
 	{
 		DeflateEngine.UpdateHash(state, ref state.InsH, state.Window[(int)(position + 2u)]);
-		hashHead = (uint)(state.HashPrev[(int)(position & state.WindowMask)] = state.HashHead[(int)state.InsH]);
-		return (uint)(state.HashHead[(int)state.InsH] = (ushort)position);
+		hashHead = state.HashPrev[(int)(position & state.WindowMask)] = state.HashHead[(int)state.InsH];
+		return state.HashHead[(int)state.InsH] = (ushort)position;
 	}
 }

@@ -399,7 +399,7 @@ namespace ZalroRio
 		/// <remarks>
 		/// &lt;foo bar="baz" roz="tru" />
 		/// </remarks>
-		private void ParseAttributes(XmlElement root)
+		private void ParseAttributes(XmlElement element)
 		{
 			while (parserPosition < xmlLength) {
 				SkipWhitespace();
@@ -421,7 +421,7 @@ namespace ZalroRio
 				// Could be that we are at the end of the document... eh?
 				if (parserPosition >= xmlLength)
 				{
-					ParseAttribute(root, key, key);
+					ParseAttribute(element, key, key);
 					return;
 				}
 
@@ -433,7 +433,7 @@ namespace ZalroRio
 					// Could be that we are at the end of the document... eh?
 					if (parserPosition >= xmlLength)
 					{
-						ParseAttribute(root, key, key);
+						ParseAttribute(element, key, key);
 						return;
 					}
 					
@@ -455,15 +455,13 @@ namespace ZalroRio
 					} else {
 						value = DecodeSgmlText(value);
 					}
-					ParseAttribute(root, key, value);
+					ParseAttribute(element, key, value);
 				}
 			}
 		}
 		
 		private void ParseComment(XmlElement root)
 		{
-			int xmlLength = this.xmlLength;		// faster
-
 			// CDATA section?
 			if (String.Compare(xml, parserPosition, "[CDATA[", 0, 7, true) == 0) {
 				parserPosition += 7;
@@ -507,8 +505,6 @@ namespace ZalroRio
 
 		private void ParseProcessingInstruction(XmlElement root)
 		{
-			int xmlLength = this.xmlLength;		// faster
-
 			// Get target
 			string target = ElementNameScout();
 			if (target != null) {
@@ -756,8 +752,6 @@ namespace ZalroRio
 
 		private string TextScout()
 		{
-			int xmlLength = this.xmlLength;		// faster
-
 			StringBuilder sb = new StringBuilder();
 
 			int initial = parserPosition;
